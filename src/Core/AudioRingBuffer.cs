@@ -44,6 +44,7 @@ public sealed class AudioRingBuffer
                 int total = samples.Length;
                 samples = samples.Slice(total - discarded, total - (total - discarded));
                 _writePos = 0;
+                _totalWritten += total - discarded;
             }
 
             // Copies in up to two parts: first to the end of the array, then wrapping to the

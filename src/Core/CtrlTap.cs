@@ -223,3 +223,6 @@ public sealed record DictationOutcome(
 
     public static DictationOutcome Failed(string error) => new(DictationOutcomeKind.Failed, Error: error);
 }
+
+/// <summary>Issue d'une dictée demandée au <see cref="DictationBroker"/>.</summary>
+public enum DictationOutcomeKind { Ok, Busy, Cancelled, TimedOut, Failed }

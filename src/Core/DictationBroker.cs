@@ -135,11 +135,9 @@ public sealed class DictationBroker
                             // §7.10 — l'initial borné d'un outil d'action directe (12 s) ou, sinon, le
                             // silence d'une session ouverte par MCP (45 s).
                             initialSilenceMs ?? McpInitialSilenceMs,
-                            // §7.3 — session d'agent : la fin s'annonce de manière audible.
-                            announceEnd: true,
+                            // §7.3 — session d'agent : elle s'arrête d'elle-même au silence, fin audible.
+                            forceAutoStop: true,
                             mode: TranscriptionMode.Prompt,
-                            // §7.21 — une dictée d'agent n'ouvre pas de session d'historique.
-                            modeStartsHistorySession: false,
                             addToHistory: addToHistory);
                     }
                     finally

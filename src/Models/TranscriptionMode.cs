@@ -1,0 +1,11 @@
+namespace VoxLocal.Models;
+
+/// <summary>
+/// Post-traitement d'un transcript : dictée ordinaire, ou consigne destinée à une IA
+/// (sessions ouvertes par un agent, §7.3).
+/// </summary>
+public enum TranscriptionMode
+{
+    Dictation,
+    Prompt,
+}
