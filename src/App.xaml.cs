@@ -1282,7 +1282,7 @@ public partial class App : System.Windows.Application
                 {
                     // With the badge on, an empty or non-text selection gives a 2200 ms error
                     // flash instead of a tray notification.
-                    if (settings.Badge.Enabled && capture.Status is SelectionCaptureStatus.NoSelection or SelectionCaptureStatus.NonTextual)
+                    if (settings.Badge.Enabled && capture.Status is SelectionCaptureStatus.NothingSelected or SelectionCaptureStatus.NonTextual)
                     {
                         _badge!.FlashActivity(capture.Status == SelectionCaptureStatus.NonTextual
                             ? Loc.T("App_Badge_SelectionNonTextuelle") : Loc.T("App_Badge_AucunTexteSelectionne"),
@@ -1398,9 +1398,9 @@ public partial class App : System.Windows.Application
         // 60000 passed as the window.
         var freshness = _hotkeys!.ClipboardWatch.Freshness(Win32.GetClipboardSequenceNumber(), Environment.TickCount64, 60000);
         var plan = ImageAttachmentRule.Plan(context, image, freshness, AiRewriteService.DisplayNameOf(settings.Ai.Provider));
-        if (plan.Kind != AttachmentPlanKind.None)
+        if (plan.Kind != AttachmentPlanKind.Aucun)
         {
-            var detail = image is null || image.Status != ClipboardImageStatus.Ok
+            var detail = image is null || image.Status != ClipboardImageStatus.Jointe
                 ? "."
                 : $", {image.Width} × {image.Height} px, {(image.Jpeg?.Length ?? 0) / 1024} Ko.";
             _log!.Info($"§7.13.9 : aperçu de la pièce jointe — {plan.Kind}, fraîcheur {freshness}" + detail);

@@ -96,3 +96,16 @@ public sealed class StateMachine : IDisposable
         }
     }
 }
+
+/// <summary>The states of the dictation cycle, as the badge, tray icon and onboarding read them.</summary>
+public enum AppState
+{
+    Idle,
+    Loading,
+    Listening,
+    Speaking,
+    Recording,
+    Processing,
+    Injecting,
+    Error,
+}

@@ -131,6 +131,6 @@ namespace VoxLocal.Core
         /// <summary>
         /// Every kind except Absente shows a preview.
         /// </summary>
-        internal bool ShowsPreview => Kind != AttachmentPlanKind.Absente;
+        internal bool ShowsPreview => Kind != AttachmentPlanKind.Aucun;
     }
 }

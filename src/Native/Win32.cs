@@ -47,6 +47,11 @@ public static class Win32
     private const uint KEYEVENTF_KEYUP = 0x0002;
 
     public delegate nint LowLevelKeyboardProc(int nCode, nint wParam, nint lParam);
+    public delegate nint LowLevelMouseProc(int nCode, nint wParam, nint lParam);
+
+    /// <summary>MSLLHOOKSTRUCT : la molette porte son delta signé dans le mot haut de mouseData.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MSLLHOOKSTRUCT { public POINT pt; public uint mouseData; public uint flags; public uint time; public nint dwExtraInfo; }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct POINT { public int X; public int Y; }
@@ -129,6 +134,8 @@ public static class Win32
     public static extern bool UnregisterHotKey(nint hWnd, int id);
     [DllImport("user32.dll", SetLastError = true)]
     public static extern nint SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, nint hMod, uint dwThreadId);
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern nint SetWindowsHookEx(int idHook, LowLevelMouseProc lpfn, nint hMod, uint dwThreadId);
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool UnhookWindowsHookEx(nint hhk);
     [DllImport("user32.dll")]

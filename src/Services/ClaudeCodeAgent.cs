@@ -638,7 +638,7 @@ public sealed class ClaudeCodeAgent
                     if (!callsById.TryGetValue(id, out var index) || calls[index].Outcome is not ToolOutcome.Pending)
                     { ignoredResults++; continue; }     // résultat inconnu ou appel déjà résolu
                     // Records are immutable, so the list slot is replaced with an updated copy.
-                    calls[index] = calls[index] with { Outcome = isError ? ToolOutcome.Failed : ToolOutcome.Success };
+                    calls[index] = calls[index] with { Outcome = isError ? ToolOutcome.Failed : ToolOutcome.Succeeded };
                 }
                 continue;
             }

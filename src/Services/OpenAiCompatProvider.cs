@@ -9,6 +9,7 @@
  * it.
  */
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;

@@ -1,7 +1,7 @@
 /*
  * The file operations that persistence goes through (FileSystemStore in the program, another store
- * in tests), the causes a failed write is reported with, and the entries of history.json and
- * favorites.json.
+ * in tests), the causes a failed write is reported with, and the outcomes of pinning and removing
+ * a favourite. The entries of history.json and favorites.json are in Models/Entries.cs.
  */
 namespace VoxLocal.Services;
 
@@ -17,26 +17,6 @@ public interface IPersistentStore
 }
 
 public enum PersistIssue { None, DestinationUnavailable, DiskFull, AccessDenied, Serialization, Unknown }
-
-public sealed class HistoryEntry
-{
-    public DateTime Timestamp { get; set; }
-    public string Text { get; set; } = "";
-    public double DurationSeconds { get; set; }
-}
-
-public sealed class FavoriteEntry
-{
-    public string Id { get; set; } = "";
-    public string Text { get; set; } = "";
-    public string Label { get; set; } = "";
-    public string Title { get; set; } = "";
-    public DateTime CreatedAt { get; set; }
-    public DateTime? LastUsedAt { get; set; }
-    public int UseCount { get; set; }
-    /// <summary>Case du tableau ; négative = pas encore attribuée.</summary>
-    public int Slot { get; set; } = -1;
-}
 
 public enum PinOutcome { Pinned, PinnedNotSaved, AlreadyPinned, Full, Empty }
 

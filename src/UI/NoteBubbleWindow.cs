@@ -1316,7 +1316,7 @@ public partial class NoteBubbleWindow : Window
         var report = await _injector.InjectAsync(_text, target,
             _settings.Current.Behavior.PreserveClipboard, ForegroundPolicy.Reactivate);
 
-        if (report.Outcome == InjectionOutcome.Success)
+        if (report.Outcome == InjectionOutcome.Injected)
         {
             if (_settings.Current.Bubble.CloseAfterUse)
             {
