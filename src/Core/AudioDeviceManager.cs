@@ -102,7 +102,7 @@ namespace VoxLocal.Core
         {
             // 1) Aucun identifiant : on SUIT le micro par défaut du système, en le re-résolvant à
             //    chaque appel. C'est ce qui fait fonctionner « Microphone par défaut du système ».
-            if (audio.DeviceId == null)
+            if (string.IsNullOrEmpty(audio.DeviceId))
             {
                 // Nothing is cached here: if the default changes between two calls, the second
                 // call gets the new device.

@@ -11,15 +11,19 @@ namespace VoxLocal.Core;
 public enum DeviceResolutionKind
 {
     /// <summary>Device résolu par son ID stable.</summary>
-    Resolved,
+    ById,
+    /// <summary>ID périmé : device retrouvé par son nom, ID mis à jour.</summary>
+    ByNameIdUpdated,
     /// <summary>Sélection « Automatique (Windows) ».</summary>
-    Automatic,
+    DefaultTracking,
     /// <summary>Device mémorisé indisponible → retour sur le défaut Windows, info à afficher.</summary>
-    FellBack,
+    FallbackToDefault,
+    /// <summary>Aucun micro actif.</summary>
+    NoDevice,
 }
 
 /// <summary>Résultat de résolution d'un device d'entrée micro.</summary>
 /// <param name="Device">Device WASAPI capture actif à utiliser.</param>
 /// <param name="Kind">Type de résultat de résolution.</param>
 /// <param name="UserNotice">Message utilisateur éventuel (ex. device de secours).</param>
-public sealed record DeviceResolution(MMDevice Device, DeviceResolutionKind Kind, string? UserNotice);
+public sealed record DeviceResolution(MMDevice? Device, DeviceResolutionKind Kind, string? UserNotice);

@@ -29,3 +29,55 @@ public interface IDictationSession
 
     void CancelSession(long sessionId, string notice = "");
 }
+
+/// <summary>Ce que l'essai du parcours écoute d'une session de dictée (§17.10).</summary>
+public interface IEcouteDeDictee
+{
+    event Action<string>? AccumulatedTextChanged;
+    event Action<SessionResult>? SessionEnded;
+}
+
+/// <summary>Le décodage de la parole tel que la session l'utilise : 16 kHz mono.</summary>
+public interface ISpeechDecoder
+{
+    string DecodeFinal(float[] samples);
+    /// <summary>Null when no partial recognizer is loaded.</summary>
+    string? DecodePartial(float[] samples);
+}
+
+/// <summary>Le micro de l'écran ② du parcours : lister, ouvrir, suivre le niveau, fermer.</summary>
+public interface IMicroDuParcours
+{
+    event EventHandler? ListeChangee;
+    event EventHandler? Arretee;
+    bool EnCours { get; }
+    float Niveau { get; }
+    IReadOnlyList<AudioDeviceInfo> Lister();
+    bool Ouvrir(string? identifiant);
+    void Fermer();
+}
+
+/// <summary>Un périphérique de capture tel que l'énumère <see cref="AudioDeviceManager"/>.</summary>
+public sealed record AudioDeviceInfo(string Id, string FriendlyName, bool IsDefault, bool IsActive);
+
+/// <summary>Ce que l'injection fait dans le système : fenêtres, presse-papiers, Ctrl+V.</summary>
+public interface IInjectionPlatform
+{
+    bool IsWindow(nint hwnd);
+    nint GetForegroundWindow();
+    void Reactivate(nint hwnd);
+    ClipboardSnapshot? ReadClipboard();
+    bool SetTranscribedText(string text);
+    bool RestoreUserText(string text);
+    void Pause(int ms);
+    void SendPaste();
+}
+
+/// <summary>Une image du presse-papiers, lue sans dépendre de WPF.</summary>
+public interface IClipboardImageSource
+{
+    int PixelWidth { get; }
+    int PixelHeight { get; }
+    /// <summary>Null when the image cannot be encoded.</summary>
+    byte[]? EncodeJpeg(int width, int height);
+}

@@ -30,3 +30,7 @@ public delegate bool DemarrageDEssai(ArgumentsDEssai arguments, out string erreu
 
 /// <summary>Registers a hotkey with the system; false with the refusal when it cannot.</summary>
 public delegate bool EssaiDEnregistrement(uint modificateurs, uint toucheVirtuelle, out string erreur);
+
+/// <summary>Installs the speech model; the onboarding's download screen runs it.</summary>
+public delegate Task<VoxLocal.Services.ModelInstallResult> InstallationDuModele(
+    IProgress<string> phase, IProgress<double> pourcentage, CancellationToken jeton);

@@ -7,6 +7,7 @@
  * decides whether AI output replaces the selection or goes to a bubble, and which provenance
  * banner labels it.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;

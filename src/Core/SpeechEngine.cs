@@ -7,6 +7,7 @@
  * same recognizer wait in turn. CreateVad and DecodeFinal need a successful Load first; Load and
  * Dispose both release the recognizers under their locks.
  */
+using System.IO;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using SherpaOnnx;

@@ -927,7 +927,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                             _settings.Current.Behavior.PreserveClipboard, ForegroundPolicy.Reactivate).ConfigureAwait(false);
                         // Any outcome other than Injected is reported as text available in the
                         // clipboard.
-                        delivery = report.Outcome == DeliveryOutcome.Injected
+                        delivery = report.Outcome == InjectionOutcome.Injected
                             ? TextDelivery.Inserted : TextDelivery.ClipboardAvailable;
                         // Jamais sans avis (§6.6.4) : le texte est dans le presse-papiers.
                         if (report.UserNotice is not null)

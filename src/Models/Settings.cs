@@ -120,4 +120,6 @@ public sealed class BadgeSettings
     public double? Top { get; set; }
     /// <summary>« Petite », « Moyenne » ou « Grande ».</summary>
     public string TextSize { get; set; } = "Moyenne";
+    /// <summary>Opacité du verre du badge, de 0,6 à 1.</summary>
+    public double Opacity { get; set; } = 0.85;
 }

@@ -116,7 +116,7 @@ public sealed class AiRewriteService
 
     // Le système décrit comment le message est construit. C'est la moitié de
     // la défense contre l'injection de prompt, et elle ne vaut qu'avec l'autre.
-    internal const string SystemPrompt =
+    internal const string RewriteSystemPrompt =
         """
         Tu es un assistant d'édition intégré à une application de dictée vocale.
 

@@ -29,11 +29,11 @@ public sealed class AnthropicApiProvider : IAiProvider
     public const string ProviderDisplayName = "Claude (Anthropic)";
 
     public AiProviderCapabilities Capabilities { get; } = new(
-        SupportsVision: true,
-        SupportsThinking: true,
-        SupportsPrefill: false,
-        SupportsSchemaOutput: true,
-        RequiresLogin: false);
+        SupportsPowerScale: true,
+        GuaranteedStructuredOutput: true,
+        KeyOptional: false,
+        SupportsImages: true,
+        SupportsSpeech: false);
 
     private readonly Logger _log;
     private readonly SettingsService _settings;

@@ -696,7 +696,7 @@ public sealed class ClaudeCodeAgent
         // result event seen at all). Any subtype string other than "success" gives Failed.
         return Prop(root, "subtype") switch
         {
-            "success" => CliTerminal.Succeeded,
+            "success" => CliTerminal.Clean,
             null => CliTerminal.Unknown,
             _ => CliTerminal.Failed,
         };

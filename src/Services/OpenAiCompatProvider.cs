@@ -74,12 +74,12 @@ public sealed class OpenAiCompatProvider : IAiProvider
 
     public string Id => ProviderId;
     public string DisplayName => ProviderDisplayName;
-    // `Reasoning` suit le préréglage : le bouton « réflexion approfondie » alimente alors
+    // `SupportsPowerScale` suit le préréglage : le bouton « réflexion approfondie » alimente alors
     // `reasoning_effort`. `SupportsImages` (§7.18.14) dépend du préréglage ou de l'attestation.
     public AiProviderCapabilities Capabilities => new(
-        Reasoning: AiPower.HasCompatScale(_settings.Current.Ai.Compat.Preset),
-        StopSequences: false,
-        TemperatureZeroExact: true,
+        SupportsPowerScale: AiPower.HasCompatScale(_settings.Current.Ai.Compat.Preset),
+        GuaranteedStructuredOutput: false,
+        KeyOptional: IsLoopbackBase(_settings.Current.Ai.Compat.BaseUrl),
         SupportsImages: SupportsImagesFor(_settings.Current.Ai.Compat),
         SupportsSpeech: SettingsBounds.CompatPresetSupportsSpeech(_settings.Current.Ai.Compat.Preset));
 

@@ -18,7 +18,7 @@ public enum AgentStatus
     Ok, NotInstalled, NoServerList, Unreadable, Blocked, ToolFailed, ToolThrew, TimedOut, Cancelled, Failed,
 }
 
-public enum CliTerminal { Absent, Unknown, Clean, Succeeded, Failed }
+public enum CliTerminal { Absent, Unknown, Clean, Failed }
 
 public enum ExecutionEvidence { NotStarted, StartedOutcomeUnknown, CompletedSucceeded, CompletedFailed }
 

@@ -632,7 +632,7 @@ public partial class NoteBubbleWindow : Window
             SetStatus(Loc.T("Note_Etape_DitesModification"), "Glass.State.Listening");
             SetAura(GlassTheme.AuraActionListening, 0.85, 260);
             var dictation = await _broker.DictateAsync("instruction de retouche IA",
-                TimeSpan.FromSeconds(90), cts.Token, maxChars: 12000);
+                TimeSpan.FromSeconds(90), cts.Token, initialSilenceMs: 12000);
             // The bubble may have been dismissed during the await. Returning here skips UI
             // updates, and the finally block skips SetBusy because _closing is set.
             if (_closing || cts.IsCancellationRequested)
@@ -746,7 +746,7 @@ public partial class NoteBubbleWindow : Window
             SetStatus(Loc.T("Note_Etape_DitesAction"), "Glass.State.Listening");
             SetAura(GlassTheme.AuraActionListening, 0.85, 260);
             var dictation = await _broker.DictateAsync("instruction d'action",
-                TimeSpan.FromSeconds(90), cts.Token, maxChars: 12000);
+                TimeSpan.FromSeconds(90), cts.Token, initialSilenceMs: 12000);
             if (_closing || cts.IsCancellationRequested)
             {
                 return;

@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Runtime.InteropServices;
+using VoxLocal.Core;
 using VoxLocal.Native;
 using VoxLocal.Services;
 using VoxLocal.UI.Glass;

@@ -19,7 +19,7 @@ internal static class ConicWheel
     /// An empty palette is drawn as plain white. Palettes with the same colours in the same order
     /// share one cached bitmap.
     /// </summary>
-    internal static ImageSource Get(Color[] palette)
+    internal static ImageSource Get(params Color[] palette)
     {
         if (palette.Length == 0)
             palette = [Colors.White];

@@ -148,4 +148,10 @@ public sealed partial class DragLift(Window window, FrameworkElement plane, Scal
         _scale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
         _scale.ScaleX = _scale.ScaleY = value;
     }
+
+    /// <summary>
+    /// While held, the plane is drawn from a bitmap cache so the scale animation does not re-render
+    /// the glass layers each frame.
+    /// </summary>
+    private void Cache(bool on) => _plane.CacheMode = on ? new BitmapCache(VisualTreeHelper.GetDpi(_plane).DpiScaleX) : null;
 }

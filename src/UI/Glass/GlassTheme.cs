@@ -304,6 +304,7 @@ internal static class GlassTheme
         internal double Speed { get; }
         internal bool Waiting { get; init; }
         internal Color Primary => Colors[0];
+        internal Color Secondary => Colors.Length > 1 ? Colors[1] : Colors[0];
     }
 
     internal static readonly System.Windows.Media.Brush EnergyFill = CreateEnergyFill();

@@ -50,5 +50,18 @@ public class SquircleBorder : Decorator
             drawingContext.DrawGeometry(fill, null, Squircle.Get(RenderSize.Width, RenderSize.Height, CornerRadius));
     }
 
+    /// <summary>Strokes the outline inset by <paramref name="inset"/> on every side.</summary>
+    protected void StrokeInset(DrawingContext dc, Size size, Brush brush, double inset, double thickness)
+    {
+        if (size.Width - 2 * inset <= 0 || size.Height - 2 * inset <= 0) return;
+        dc.PushTransform(OffsetOf(inset));
+        dc.DrawGeometry(null, new Pen(brush, thickness),
+            Squircle.Get(size.Width - 2 * inset, size.Height - 2 * inset, Math.Max(0, CornerRadius - inset)));
+        dc.Pop();
+    }
+
+    /// <summary>Moves a geometry built at the origin to an inset of <paramref name="inset"/>.</summary>
+    protected static Transform OffsetOf(double inset) => new TranslateTransform(inset, inset);
+
     private static Brush Freeze(Brush brush) { brush.Freeze(); return brush; }
 }
