@@ -60,19 +60,6 @@ public interface IMicroDuParcours
 /// <summary>Un périphérique de capture tel que l'énumère <see cref="AudioDeviceManager"/>.</summary>
 public sealed record AudioDeviceInfo(string Id, string FriendlyName, bool IsDefault, bool IsActive);
 
-/// <summary>Ce que l'injection fait dans le système : fenêtres, presse-papiers, Ctrl+V.</summary>
-public interface IInjectionPlatform
-{
-    bool IsWindow(nint hwnd);
-    nint GetForegroundWindow();
-    void Reactivate(nint hwnd);
-    ClipboardSnapshot? ReadClipboard();
-    bool SetTranscribedText(string text);
-    bool RestoreUserText(string text);
-    void Pause(int ms);
-    void SendPaste();
-}
-
 /// <summary>Une image du presse-papiers, lue sans dépendre de WPF.</summary>
 public interface IClipboardImageSource
 {

@@ -22,6 +22,19 @@ public sealed record InjectionReport(InjectionOutcome Outcome, string? UserNotic
 /// </summary>
 public readonly record struct ClipboardSnapshot(bool HadText, bool HadNonText, string PreviousText);
 
+/// <summary>Ce que l'injection fait dans le système : fenêtres, presse-papiers, Ctrl+V.</summary>
+public interface IInjectionPlatform
+{
+    bool IsWindow(nint hwnd);
+    nint GetForegroundWindow();
+    void Reactivate(nint hwnd);
+    ClipboardSnapshot? ReadClipboard();
+    bool SetTranscribedText(string text);
+    bool RestoreUserText(string text);
+    void Pause(int ms);
+    void SendPaste();
+}
+
 /// <summary>
 /// Implémentation réelle de <see cref="IInjectionPlatform"/> : Win32 et presse-papiers WPF.
 /// </summary>
