@@ -780,8 +780,8 @@ public partial class App : System.Windows.Application
     private void ReconstruireLesPrerequis(OnboardingWindow fenetre, OnboardingDownload telechargement)
     {
         // Nothing happens unless the current screen assumes a started download, the model is not
-        // ready, and the download is still NonDemarre.
-        if (!OnboardingFlow.DepartARattraper(fenetre.EcranCourant, telechargement.ModelePret, telechargement.Etat != TelechargementEtat.NonDemarre))
+        // ready, and the download is still EnAttente.
+        if (!OnboardingFlow.DepartARattraper(fenetre.EcranCourant, telechargement.ModelePret, telechargement.Etat != TelechargementEtat.EnAttente))
             return;
         _log!.Info("Parcours repris à l'écran " + fenetre.EcranCourant + " : le téléchargement du " +
                    "modèle n'avait jamais démarré — départ maintenant (§17.10 point 13).");

@@ -104,7 +104,6 @@ public enum AppState
     Loading,
     Listening,
     Speaking,
-    Recording,
     Processing,
     Injecting,
     Error,

@@ -7,8 +7,6 @@ public enum TextDelivery
     None,
     Inserted,
     ClipboardOnly,
-    ClipboardAvailable,
-    NoTarget,
     Undelivered,
 }
 

@@ -42,7 +42,7 @@ public sealed class OnboardingDictee
     public static GesteDEssai Geste(AppState etat) => etat switch
     {
         AppState.Idle => GesteDEssai.Demarrer,
-        AppState.Recording or AppState.Processing => GesteDEssai.Arreter,
+        AppState.Listening or AppState.Speaking or AppState.Processing => GesteDEssai.Arreter,
         _ => GesteDEssai.Rien,
     };
 

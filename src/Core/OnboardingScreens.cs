@@ -23,7 +23,7 @@ public enum EssaiEtape { MoteurEnChargement, PretAAppuyer, Ecoute, Resultat }
 
 public enum GesteDEssai { Rien, Demarrer, Arreter }
 
-public enum TelechargementEtat { NonDemarre, EnAttente, EnCours, Reussi, Echoue }
+public enum TelechargementEtat { EnAttente, EnCours, Reussi, Echoue }
 
 /// <summary>Starts the trial dictation; false with a message when it cannot start.</summary>
 public delegate bool DemarrageDEssai(ArgumentsDEssai arguments, out string erreur);

@@ -925,10 +925,10 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                         _state.TryTransition(AppState.Injecting, "insertion du texte");
                         var report = await _injector.InjectAsync(text, _targetWindow,
                             _settings.Current.Behavior.PreserveClipboard, ForegroundPolicy.Reactivate).ConfigureAwait(false);
-                        // Any outcome other than Injected is reported as text available in the
-                        // clipboard.
+                        // Any outcome other than Injected is reported as undelivered (the text
+                        // stays in the clipboard).
                         delivery = report.Outcome == InjectionOutcome.Injected
-                            ? TextDelivery.Inserted : TextDelivery.ClipboardAvailable;
+                            ? TextDelivery.Inserted : TextDelivery.Undelivered;
                         // Jamais sans avis (§6.6.4) : le texte est dans le presse-papiers.
                         if (report.UserNotice is not null)
                             _endNotice = _endNotice is null ? report.UserNotice : $"{_endNotice} — {report.UserNotice}";
@@ -937,7 +937,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                     {
                         // §6.6.2 : texte dans le presse-papiers quand aucune cible ne le reçoit (§6.6.4)
                         await _injector.CopyToClipboardAsync(text).ConfigureAwait(false);
-                        delivery = TextDelivery.NoTarget;
+                        delivery = TextDelivery.ClipboardOnly;
                         var avis = Loc.T("Dictee_TexteCopieSansCible");
                         _endNotice = _endNotice is null ? avis : $"{_endNotice} — {avis}";
                     }

@@ -357,8 +357,8 @@ public sealed class AnthropicApiProvider : IAiProvider
     }
 
     /// <summary>
-    /// Same guard order as RewriteAsync, with the question in place of text and instruction. No
-    /// output schema is sent here. The system prompt comes from
+    /// Same guard order as RewriteAsync, with the question in place of text and instruction, and
+    /// AiRewriteService.AskSchemaJson as the output schema. The system prompt comes from
     /// AiRewriteService.AskSystemPromptFor, which receives the image, and the user content depends
     /// on whether an image is present.
     /// </summary>
@@ -380,13 +380,14 @@ public sealed class AnthropicApiProvider : IAiProvider
                   $"{question.Length} car.{(imageJpeg is { Length: > 0 } ? ", image incluse" : "")}).");
 
         ThinkingConfigParam? thinking = null;
-        // Nullable here, unlike in RewriteAsync, because no output format is imposed. In automatic
-        // mode the whole OutputConfig is left out of the request.
-        OutputConfig? output = null;
+        // As in RewriteAsync, the output config always carries the answer's schema
+        // (AiRewriteService.AskSchemaJson), which TryReadOutput reads back.
+        var schema = new JsonOutputFormat { Schema = ParseSchema(AiRewriteService.AskSchemaJson) };
+        OutputConfig output = new() { Format = schema };
         if (effort is not null)
         {
             thinking = new ThinkingConfigAdaptive();
-            output = new OutputConfig { Effort = ToEffort(effort) };
+            output = new OutputConfig { Effort = ToEffort(effort), Format = schema };
         }
 
         try

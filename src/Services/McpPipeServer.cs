@@ -55,12 +55,17 @@ public sealed class McpPipeServer : IDisposable
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)
     {
-        await using var _ = pipe;
+        await using var connection = pipe;
         try
         {
             using var reader = new StreamReader(pipe, Utf8, false, 1024, leaveOpen: true);
             var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-            var reply = await AnswerAsync(line, ct).ConfigureAwait(false);
+            // The client writes nothing after its line: a read that ends means it closed the pipe
+            // (§10.4), which cancels the dictation it asked for.
+            using var gone = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            _ = pipe.ReadAsync(new byte[1], gone.Token).AsTask().ContinueWith(
+                _ => { try { gone.Cancel(); } catch (ObjectDisposedException) { } }, TaskScheduler.Default);
+            var reply = await AnswerAsync(line, gone.Token).ConfigureAwait(false);
             var bytes = Utf8.GetBytes(reply.ToJsonString() + "\n");
             await pipe.WriteAsync(bytes, ct).ConfigureAwait(false);
             await pipe.FlushAsync(ct).ConfigureAwait(false);
@@ -87,7 +92,9 @@ public sealed class McpPipeServer : IDisposable
         if (string.IsNullOrWhiteSpace(reason) || timeoutMs <= 0)
             return new JsonObject { ["ok"] = false, ["reason"] = "bad_request" };
 
-        var outcome = await _broker.DictateAsync(reason, TimeSpan.FromMilliseconds(timeoutMs), ct).ConfigureAwait(false);
+        // §7.21 — a dictation for an agent does not enrich the history.
+        var outcome = await _broker.DictateAsync(reason, TimeSpan.FromMilliseconds(timeoutMs), ct,
+            addToHistory: false).ConfigureAwait(false);
         return outcome.Kind switch
         {
             DictationOutcomeKind.Ok => new JsonObject { ["ok"] = true, ["text"] = outcome.Text },

@@ -1,3 +1,4 @@
+using VoxLocal.Models;
 using VoxLocal.Services;
 using Xunit;
 
@@ -7,7 +8,7 @@ namespace VoxLocal.Tests;
 /// the agent looks for an npm install: ApplicationData/npm (XDG_CONFIG_HOME here).</summary>
 public class AgentTests
 {
-    private static async Task<ActionProposalResult> Propose(string model)
+    private static async Task<T> WithAgent<T>(string model, Func<ActionService, Task<T>> run, params string[] mailWriteTools)
     {
         using var dir = new TempDir();
         var npm = Directory.CreateDirectory(Path.Combine(dir.Path, "npm")).FullName;
@@ -22,12 +23,18 @@ public class AgentTests
             var settings = new SettingsService(log, dir.Path);
             settings.Current.Actions.Enabled = true;
             settings.Current.Actions.Model = model;
+            settings.Current.Actions.Servers.Add(new McpServerPermissions { Name = "mail", WriteTools = mailWriteTools.ToList() });
             var actions = new ActionService(log, settings, new ClaudeCodeAgent(log));
             Assert.True(actions.IsAvailable);
-            return await actions.ProposeAsync("envoie un mail à Marie", "Réunion demain à dix heures.", Guid.NewGuid().ToString(), CancellationToken.None);
+            return await run(actions);
         }
         finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous); }
     }
+
+    private static Task<ActionProposalResult> Propose(ActionService actions, string session) =>
+        actions.ProposeAsync("envoie un mail à Marie", "Réunion demain à dix heures.", session, CancellationToken.None);
+
+    private static Task<ActionProposalResult> Propose(string model) => WithAgent(model, a => Propose(a, Guid.NewGuid().ToString()));
 
     [Fact]
     public async Task TheAgentProposesAnActionFromTheInstruction()
@@ -36,6 +43,25 @@ public class AgentTests
         Assert.True(result.IsOk, result.Message);
         Assert.Contains("envoie un mail à Marie", result.Proposal!.Summary);
         Assert.False(result.Proposal.NeedsConfirmation);
+    }
+
+    /// <summary>Propose, then execute the confirmed proposal: the tool's own result says whether
+    /// the action ran.</summary>
+    [Theory]
+    [InlineData("send", AgentStatus.Ok)]
+    [InlineData("send_fail", AgentStatus.ToolFailed)]
+    public async Task AConfirmedProposalRunsItsWriteTool(string tool, AgentStatus expected)
+    {
+        var (proposal, run) = await WithAgent("sonnet", async actions =>
+        {
+            var session = Guid.NewGuid().ToString();
+            var proposed = (await Propose(actions, session)).Proposal!;
+            return (proposed, await actions.ExecuteAsync(proposed, session, CancellationToken.None));
+        }, tool);
+        Assert.Equal("mcp__mail__" + tool, proposal.Tool);
+        Assert.True(proposal.NeedsConfirmation);
+        Assert.Equal(expected, run.Status);
+        Assert.Equal("mcp__mail__" + tool, Assert.Single(run.ToolCalls).Name);
     }
 
     [Fact]

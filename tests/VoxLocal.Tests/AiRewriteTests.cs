@@ -80,10 +80,9 @@ public class AiRewriteTests
         Assert.Equal(AiRewriteStatus.TimedOut, result.Status);
     }
 
-    /// <summary>The power self test drives the Anthropic provider through each level; the
-    /// loopback server stands where the API would be (ANTHROPIC_BASE_URL).</summary>
-    [Fact]
-    public void ThePowerSelfTestRunsEachLevelAgainstTheServiceAndWritesItsReport()
+    /// <summary>Runs <paramref name="test"/> with the Anthropic API at a loopback server
+    /// (ANTHROPIC_BASE_URL) that answers every message with <paramref name="text"/>.</summary>
+    private static void WithAnthropic(string text, Action<TempDir, LoopbackServer, AiRewriteService, SettingsService, CredentialStore> test)
     {
         using var dir = new TempDir();
         using var server = new LoopbackServer((ctx, body) =>
@@ -92,7 +91,7 @@ public class AiRewriteTests
             LoopbackServer.Reply(ctx, 200, JsonSerializer.Serialize(new
             {
                 id = "msg_1", type = "message", role = "assistant", model,
-                content = new[] { new { type = "text", text = JsonSerializer.Serialize(new { text = "Texte retouché." }) } },
+                content = new[] { new { type = "text", text = JsonSerializer.Serialize(new { text }) } },
                 stop_reason = "end_turn", stop_sequence = (string?)null,
                 usage = new { input_tokens = 10, output_tokens = 5 },
             }));
@@ -103,7 +102,29 @@ public class AiRewriteTests
         {
             var (settings, credentials, log) = Setup(dir);
             credentials.Save("anthropic", "sk-test");
-            var service = new AiRewriteService(log, settings, credentials);
+            test(dir, server, new AiRewriteService(log, settings, credentials), settings, credentials);
+        }
+        finally { Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", previous); }
+    }
+
+    [Fact]
+    public void AQuestionAsksTheAnthropicProviderForTheAnswerSchemaAndReturnsTheAnswer() =>
+        WithAnthropic("Paris.", (_, server, service, _, _) =>
+        {
+            var result = service.AskAsync("Quelle est la capitale de la France ?", null, CancellationToken.None).GetAwaiter().GetResult();
+
+            Assert.Equal(AiRewriteStatus.Ok, result.Status);
+            Assert.Equal("Paris.", result.Text);
+            var sent = JsonDocument.Parse(Assert.Single(server.Requests).Body).RootElement;
+            var schema = sent.GetProperty("output_config").GetProperty("format").GetProperty("schema");
+            Assert.Equal("text", Assert.Single(schema.GetProperty("required").EnumerateArray()).GetString());
+        });
+
+    /// <summary>The power self test drives the Anthropic provider through each level.</summary>
+    [Fact]
+    public void ThePowerSelfTestRunsEachLevelAgainstTheServiceAndWritesItsReport() =>
+        WithAnthropic("Texte retouché.", (dir, server, service, settings, credentials) =>
+        {
             var report = dir.File("puissance.md");
 
             Assert.Equal(0, PowerSelfTest.Run(service, settings, credentials, report));
@@ -117,7 +138,5 @@ public class AiRewriteTests
             Assert.Contains("| 1 |", text);
             Assert.Contains("| Ok |", text);
             Assert.Equal(SettingsBounds.DefaultModel, settings.Current.Ai.Model);
-        }
-        finally { Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", previous); }
-    }
+        });
 }

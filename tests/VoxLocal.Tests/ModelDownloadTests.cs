@@ -65,10 +65,25 @@ public class ModelDownloadTests
         });
     }
 
+    private static ModelDownloader Downloader(TempDir dir, LoopbackServer server) =>
+        new(new Logger(dir.File("logs")), new ToLoopback(server.Url), dir.File("models"), null,
+            TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(10), hashes: new Dictionary<string, string>());
+
     private static Task<ModelInstallResult> Install(TempDir dir, LoopbackServer server) =>
-        new ModelDownloader(new Logger(dir.File("logs")), new ToLoopback(server.Url), dir.File("models"), null,
-                TimeSpan.FromMinutes(1), TimeSpan.FromSeconds(10), hashes: new Dictionary<string, string>())
-            .DownloadAndInstallAsync(new Progress<string>(), new Progress<double>(), CancellationToken.None);
+        Downloader(dir, server).DownloadAndInstallAsync(new Progress<string>(), new Progress<double>(), CancellationToken.None);
+
+    /// <summary>The onboarding's download screen starts its one attempt from its initial state.</summary>
+    [Fact]
+    public async Task TheOnboardingStartsTheDownloadFromItsInitialState()
+    {
+        using var dir = new TempDir();
+        using var server = Serve(Archive(complete: true));
+        using var download = new OnboardingDownload(new Logger(dir.File("logs")), Downloader(dir, server).DownloadAndInstallAsync);
+        Assert.True(download.Demarrer());
+        await download.Tentative!;
+        Assert.Equal(TelechargementEtat.Reussi, download.Etat);
+        Assert.NotEmpty(server.Requests);
+    }
 
     [Fact]
     public async Task ADownloadInstallsASetTheEngineAccepts()

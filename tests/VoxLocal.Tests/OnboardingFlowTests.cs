@@ -46,4 +46,11 @@ public class OnboardingFlowTests
     [InlineData(true, true, StartupRouteKind.Normal)]
     public void TheStartupRouteFollowsTheOnboardingAndTheModel(bool completed, bool model, StartupRouteKind route)
         => Assert.Equal(route, OnboardingFlow.StartupRoute(new OnboardingSettings { Completed = completed }, model));
+
+    [Theory]
+    [InlineData(AppState.Idle, GesteDEssai.Demarrer)]
+    [InlineData(AppState.Listening, GesteDEssai.Arreter)]
+    [InlineData(AppState.Injecting, GesteDEssai.Rien)]
+    public void TheTrialButtonStartsFromIdleAndStopsADictationUnderWay(AppState etat, GesteDEssai geste)
+        => Assert.Equal(geste, OnboardingDictee.Geste(etat));
 }
