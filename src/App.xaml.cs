@@ -1599,7 +1599,7 @@ public partial class App : System.Windows.Application
                 if (_dictateMenuItem is not null)
                     _dictateMenuItem.InputGestureText = _settings!.Current.Hotkey.Display;
             },
-            _favorites!, _updateService!);
+            _favorites!, _updateService!, AppliquerLaLangue);
         // Closing the window re-applies the clipboard watch and the continuous hotkey. Those two
         // settings take effect only at this point.
         _settingsWindow.Closed += (_, _) =>

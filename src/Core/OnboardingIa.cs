@@ -232,7 +232,7 @@ public sealed class OnboardingIa
     /// Applique un préréglage du prestataire « compatible »: l'URL du préréglage, s'il en a une, et ses
     /// modèles par défaut, s'il en a, avec l'effort <c>medium</c>.
     /// </summary>
-    private static void AppliquerLePrereglage(CompatProviderSettings compat, string preset)
+    internal static void AppliquerLePrereglage(CompatProviderSettings compat, string preset)
     {
         // The preset name is stored even when the lookups below find no URL or models for it.
         compat.Preset = preset;

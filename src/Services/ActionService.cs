@@ -28,6 +28,9 @@ public sealed class ActionService
         _agent = agent;
     }
 
+    /// <summary>The agent CLI, for the settings window's server list.</summary>
+    public ClaudeCodeAgent Agent => _agent;
+
     /// <summary>Actions enabled in the settings and the agent CLI found.</summary>
     public bool IsAvailable => _settings.Current.Actions.Enabled && _agent.IsInstalled;
 

@@ -1,4 +1,5 @@
 using VoxLocal.Core;
+using VoxLocal.Models;
 using Xunit;
 
 namespace VoxLocal.Tests;
@@ -36,5 +37,14 @@ public class DictationRulesTests
         Assert.True(MicCheck.PanneAAfficher(false, MicVerdict.Entendu, false));
         Assert.False(MicCheck.PanneAAfficher(true, MicVerdict.TropFaible, false));
         Assert.Equal("Parcours_Micro_Faible_Titre", MicCheck.CleDuTitreDePanne(true, MicVerdict.TropFaible));
+    }
+
+    /// <summary>The settings window's vocabulary rules: one « from → to » a line.</summary>
+    [Fact]
+    public void VocabularyRulesAreReadOneALineAroundTheArrow()
+    {
+        var rules = VocabularySettings.ParseRules("pitonne → Python\r\nvé esse code -> VS Code\r\nsans flèche\r\n → rien\r\n");
+        Assert.Equal(new[] { ("pitonne", "Python"), ("vé esse code", "VS Code") }, rules.Select(r => (r.From, r.To)));
+        Assert.Equal(2, VocabularySettings.ParseRules(VocabularySettings.FormatRules(rules)).Count);
     }
 }
