@@ -255,10 +255,11 @@ public static class AiPower
         => SanitizeEffort(effortEffectif) == "high" ? 16_384 : 8_192;
 
     /// <summary>
-    /// Ce cran fait-il réfléchir ? Vrai à partir du cran 3.
+    /// Ce cran fait-il réfléchir ? Vrai dès que son couple envoie un effort
+    /// (<see cref="AiRung.Thinking"/>), soit à partir du cran 2.
     /// </summary>
     public static bool ThinksAt(int level)
-        => Math.Clamp(level, MinLevel, MaxLevel) >= 3;
+        => Rung(level).Thinking;
 
     /// <summary>
     /// Délai minimal exigé par les crans élevés : 60 s au cran 4, 90 s au

@@ -72,13 +72,13 @@ public sealed class ClaudeCodeAgent
     /// </summary>
     public static string ServerToken(string server)
     {
-        // Each letter, digit, '-' or '_' is kept and every other character becomes '_', so
+        // Each ASCII letter, digit, '-' or '_' is kept and every other character becomes '_', so
         // "Wigle.net" yields "mcp__Wigle_net" with no trailing separator; ToolPrefix adds the
         // "__". BuildInvocation compares these tokens directly with the ones ServerTokenOfTool
         // cuts from full tool names, so both must have the same form.
         var sb = new StringBuilder("mcp__");
         foreach (var c in server)
-            sb.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');
+            sb.Append(char.IsAsciiLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');
         return sb.ToString();
     }
 
@@ -351,8 +351,14 @@ public sealed class ClaudeCodeAgent
             return AgentRunResult.Fail(AgentStatus.NotInstalled, "Claude Code n'est pas installé sur cette machine.");
 
         // Sans liste, aucun appel d'outil ne passe : ce cas doit rester exceptionnel.
+        // A list command that times out or fails to start leaves the list empty, which the check
+        // below refuses like every other failure.
         if (_knownServers.Count == 0)
-            await ListServersAsync(ct).ConfigureAwait(false);
+        {
+            try { await ListServersAsync(ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return AgentRunResult.Fail(AgentStatus.Cancelled, "Action annulée."); }
+            catch (Exception ex) { _log.Warn("Actions : relevé des serveurs impossible.", ex); }
+        }
 
         // The second check after the refresh makes the refusal fail-closed. With no server list,
         // servers not chosen for this call could not be denied by name.
@@ -764,6 +770,10 @@ public sealed class ClaudeCodeAgent
 
             // When the deadline fires, WaitAsync throws OperationCanceledException while the
             // caller's token is still uncancelled, which RunCoreAsync reports as a timeout.
+            // A stream that overflows first ends the wait at once: the other may stay open while
+            // the child, its output no longer drained, blocks.
+            var premier = await Task.WhenAny(outTask, errTask).WaitAsync(deadline.Token).ConfigureAwait(false);
+            if ((await premier.ConfigureAwait(false)).Deborde) return (-1, string.Empty, string.Empty, true);
             await Task.WhenAll(outTask, errTask).WaitAsync(deadline.Token).ConfigureAwait(false);
             var (stdout, debordeOut) = await outTask.ConfigureAwait(false);
             var (stderr, debordeErr) = await errTask.ConfigureAwait(false);

@@ -199,7 +199,9 @@ public static class McpStdioBridge
                     cancelledId = cid.GetRawText();
             }
         }
-        catch (JsonException)
+        // Valid JSON that is not an object (a batch array, a bare number) makes TryGetProperty
+        // throw InvalidOperationException; it is answered like a parse failure.
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             parseFailed = true;
         }

@@ -311,8 +311,11 @@ public sealed class SpeechService : IDisposable
             // On attend que le tampon soit entièrement joué.
             while (tampon.BufferedBytes > 0)
             await Task.Delay(100, diffusion.Token).ConfigureAwait(false);
-            // Reached once the buffer has drained after the stream ended; the finally then closes
-            // the output.
+            // The device still holds its own queued buffers, up to its latency, so they play out
+            // before the finally closes the output.
+            int latence;
+            lock (_playGate) latence = _sortie?.DesiredLatency ?? 0;
+            await Task.Delay(latence, diffusion.Token).ConfigureAwait(false);
             return total;
         }
         catch (OperationCanceledException)
@@ -328,8 +331,18 @@ public sealed class SpeechService : IDisposable
         }
         finally
         {
-            // Chemin unique de libération.
-            Stop();
+            // Chemin unique de libération, pour le flux qui tient encore la main : un flux plus
+            // récent l'a déjà libéré et ne doit pas être coupé ici.
+            bool ouvert = false;
+            lock (_playGate)
+            {
+                if (ReferenceEquals(_lectureCts, propre))
+                {
+                    ouvert = _sortie != null;
+                    LibererSousVerrou();
+                }
+            }
+            if (ouvert) SpeakingChanged?.Invoke(false);
             propre.Dispose();
         }
     }
@@ -366,16 +379,18 @@ public sealed class SpeechService : IDisposable
                 return false;
             }
 
+            WaveOutEvent? sortie = null;
             try
             {
-                var sortie = new WaveOutEvent();
+                sortie = new WaveOutEvent();
                 sortie.Init(source);
                 sortie.Play();
                 _sortie = sortie;
             }
             catch (Exception e)
             {
-                // Ouverture impossible : on livre le silence.
+                // Ouverture impossible : on livre le silence, et la sortie créée est libérée.
+                sortie?.Dispose();
                 _log.Warn("§7.20.4 : ouverture de la sortie audio impossible — silence.", e);
                 return false;
             }

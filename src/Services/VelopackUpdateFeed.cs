@@ -1,5 +1,6 @@
 /*
- * Adapts Velopack's UpdateManager, built once from the configured feed address, to IUpdateFeed.
+ * Adapts Velopack's UpdateManager, built once from the configured feed address and channel, to
+ * IUpdateFeed.
  * CheckAsync hides the UpdateInfo inside UpdateCandidate.Payload, and DownloadAsync and
  * ApplyOnExit cast it back, so a candidate passed to them must come from this class's CheckAsync.
  */
@@ -18,7 +19,9 @@ internal sealed class VelopackUpdateFeed : IUpdateFeed
     public VelopackUpdateFeed(UpdateFeedConfiguration configuration)
     {
         ArgumentNullException.ThrowIfNull(configuration);
-        _manager = new UpdateManager(configuration.FeedUrl);
+        // The configured channel is asked for explicitly, so a feed set to another channel than
+        // the installed one is the one checked and downloaded.
+        _manager = new UpdateManager(configuration.FeedUrl, new UpdateOptions { ExplicitChannel = configuration.Channel });
     }
 
     public bool IsInstalled => _manager.IsInstalled;

@@ -72,6 +72,18 @@ public class AgentTests
         Assert.Null(result.Proposal);
     }
 
+    /// <summary>An agent CLI that cannot be started gives no server list: a refusal, not an exception.</summary>
+    [Fact]
+    public async Task AnAgentThatCannotStartIsRefusedWithoutServerList()
+    {
+        var result = await WithAgent("sonnet", actions =>
+        {
+            File.SetUnixFileMode(actions.Agent.Executable!, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            return Propose(actions, Guid.NewGuid().ToString());
+        });
+        Assert.Equal(AgentStatus.NoServerList, result.Status);
+    }
+
     [Theory]
     [InlineData("Voici : {\"summary\":\"Créer un brouillon\",\"tool\":\"mcp__mail__draft\",\"arguments\":{\"to\":\"x\"}}", "mcp__mail__draft")]
     [InlineData("{\"summary\":\"Ouvrir\",\"tool\":\"\"}", null)]
