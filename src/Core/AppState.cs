@@ -73,9 +73,14 @@ public sealed class StateMachine : IDisposable
             _errorTimer = null;
             if (to == AppState.Error)
             {
-                _errorTimer = new Timer(_ =>
+                // A callback already queued when a later move disposed its timer finds another
+                // timer, or none, in _errorTimer and does nothing.
+                Timer? arme = null;
+                arme = _errorTimer = new Timer(_ =>
                 {
-                    TryTransition(AppState.Idle, "retour automatique après erreur (3 s)");
+                    lock (_gate)
+                        if (ReferenceEquals(_errorTimer, arme))
+                            TryTransition(AppState.Idle, "retour automatique après erreur (3 s)");
                 }, null, TimeSpan.FromSeconds(3), Timeout.InfiniteTimeSpan);
             }
 

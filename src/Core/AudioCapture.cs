@@ -94,11 +94,21 @@ public sealed class AudioCapture : IDisposable
         // Construit le flux complet AVANT de s'inscrire aux événements : toute
         // exception à mi-chaîne doit libérer la capture et le device, sinon chaque
         // bascule de micro échouée fuit un MMDevice.
-        var capture = new WasapiCapture(device, false, CaptureBufferMs)
+        WasapiCapture capture;
+        try
         {
-            // Shared : coexiste avec les autres applications utilisant le micro.
-            ShareMode = AudioClientShareMode.Shared,
-        };
+            capture = new WasapiCapture(device, false, CaptureBufferMs)
+            {
+                // Shared : coexiste avec les autres applications utilisant le micro.
+                ShareMode = AudioClientShareMode.Shared,
+            };
+        }
+        catch
+        {
+            // A capture that cannot even be created still releases the device it was given.
+            try { device.Dispose(); } catch { }
+            throw;
+        }
         try
         {
             WaveFormat native = capture.WaveFormat;
