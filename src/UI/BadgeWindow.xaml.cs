@@ -156,7 +156,8 @@ public partial class BadgeWindow : Window
         _hideTimer.Tick += (_, _) => HideBadge();
         // The interval is set by FlashActivity for each message.
         _flashTimer = new DispatcherTimer();
-        _flashTimer.Tick += (_, _) => ClearActivity();
+        // A flash posted during dictation is shown at Idle, so the timer clears it only from then.
+        _flashTimer.Tick += (_, _) => { if (!IsDictationLive) ClearActivity(); };
 
         // These four handlers are removed again in OnClosed.
         _state.StateChanged += OnStateChanged;
@@ -403,9 +404,9 @@ public partial class BadgeWindow : Window
         // MinWidth 0 lets the standby pill shrink to its label.
         MinWidth = standby ? 0 : 204;
         Root.Padding = standby ? new Thickness(14, 7, 14, 7) : new Thickness(18, 11, 18, 11);
-        // These fixed sizes replace the size that ApplyAppearanceSettings took from settings, on
-        // every state change.
-        BadgeText.FontSize = standby ? 12.5 : 14.0;   // galon en retrait, mots en avant
+        // The size comes from settings, as in ApplyAppearanceSettings, and standby shows it 1.5
+        // smaller, so each state change keeps the chosen text size.
+        BadgeText.FontSize = SettingsBounds.BadgeFontSize(_settings.Current.Badge.TextSize) - (standby ? 1.5 : 0);   // galon en retrait, mots en avant
         Root.Tint = standby ? Color.FromArgb(22, 0xF5, 0xA6, 0x24) : Colors.Transparent;
         // A running animation would override the local Glow value, so any glow animation is
         // removed before the assignment.
@@ -508,8 +509,8 @@ public partial class BadgeWindow : Window
     {
         ShowActivity(label, colorKey);
         // Stops the dots and aura pulsing that RenderActivity started, so the message stays still
-        // while it is read.
-        StopWaiting();
+        // while it is read; during dictation those belong to the dictation and stay.
+        if (!IsDictationLive) StopWaiting();
         // Restarting gives each message its full duration, even when it replaces another.
         _flashTimer.Stop();
         _flashTimer.Interval = TimeSpan.FromMilliseconds(milliseconds);

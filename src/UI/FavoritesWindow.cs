@@ -96,7 +96,7 @@ public partial class FavoritesWindow : Window
     /// </summary>
     private BoardSlot? _dragged;
     /// <summary>
-    /// Offset from the top-left of the element found by SlotElementFrom to the press point, in
+    /// Offset from the top-left of the pressed card (CardElementOf) to the press point, in
     /// window coordinates. A press at (300,220) on an element at (260,200) gives (40,20), so a
     /// pointer at (500,400) puts the ghost at (460,380).
     /// </summary>
@@ -485,7 +485,9 @@ public partial class FavoritesWindow : Window
         _pressedAt = e.GetPosition(this);
         // Both the press point and the offset are in window coordinates, matching
         // e.GetPosition(this) in the move and drag-over handlers.
-        _grabOffset = _pressedAt - carte.TranslatePoint(new System.Windows.Point(0, 0), this);
+        // The offset is taken from the whole card, the element the ghost is drawn from, even when
+        // the press lands on its text.
+        _grabOffset = _pressedAt - (CardElementOf(slot) ?? carte).TranslatePoint(new System.Windows.Point(0, 0), this);
     }
 
     /// <summary>Au-delà du seuil système, lance le glisser-déposer de la carte saisie, avec son fantôme.</summary>

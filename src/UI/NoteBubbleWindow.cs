@@ -599,8 +599,9 @@ public partial class NoteBubbleWindow : Window
             _powerRefusalLogged = false;
         }
 
-        AiButton.IsEnabled = !busy;
-        ActButton.IsEnabled = !busy;
+        // A pending proposal keeps both disabled, as ShowProposal left them, until EndProposal.
+        AiButton.IsEnabled = !busy && _pendingProposal == null;
+        ActButton.IsEnabled = !busy && _pendingProposal == null;
         ConfirmButton.IsEnabled = !busy;
         CancelActionButton.IsEnabled = !busy;
         UndoButton.IsEnabled = !busy;

@@ -560,9 +560,9 @@ namespace VoxLocal.UI
         private void OnMesureDuMicro(object? sender, EventArgs e)
         {
             if (Micro is null || Micros is null) return;
-            // A capture that stopped between ticks is handled exactly like the watcher's Arretee
-            // event.
-            if (!Micros.EnCours) { TraiterLaCaptureInterrompue(); return; }
+            // A capture of this window's test that stopped between ticks is handled exactly like the
+            // watcher's Arretee event; one that never opened, or was already handled, is left alone.
+            if (!Micros.EnCours) { if (_captureDuTest) TraiterLaCaptureInterrompue(); return; }
 
             var niveau = Micros.Niveau;
             Micro.Mesurer(niveau);

@@ -96,6 +96,8 @@ public partial class PowerHudWindow : Window
         else
         {
             UpdateLayout();
+            // A fade-out begun by Dismiss gives way to a fade-in, so the new level stays on screen.
+            BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(120)));
         }
         Rearm();
     }

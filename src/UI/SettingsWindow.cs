@@ -27,6 +27,7 @@ public sealed class SettingsWindow : Window
     private readonly AudioDeviceManager _devices;
     private readonly HotkeyManager _hotkeys;
     private readonly HistoryService _history;
+    private readonly BadgeWindow _badge;
     private readonly CredentialStore _credentials;
     private readonly AiRewriteService _ai;
     private readonly ActionService _actions;
@@ -52,6 +53,7 @@ public sealed class SettingsWindow : Window
         _devices = devices;
         _hotkeys = hotkeys;
         _history = history;
+        _badge = badge;
         _credentials = credentials;
         _ai = ai;
         _actions = actions;
@@ -65,6 +67,8 @@ public sealed class SettingsWindow : Window
         Closing += (_, e) =>
         {
             var result = _settings.Save();
+            // The badge takes its saved text size and opacity at once.
+            if (result.Succeeded) _badge.RefreshAppearance();
             if (result.Succeeded || _saveFailureShown) return;
             // The window stays open once, so the failure is seen where the window shows the others.
             _saveFailureShown = true;
@@ -212,7 +216,9 @@ public sealed class SettingsWindow : Window
         {
             refresh.IsEnabled = false;
             _actions.Agent.Rescan();
-            _seen = await _actions.Agent.ListServersAsync(CancellationToken.None);
+            // A list command that times out or fails to start shows as no server.
+            try { _seen = await _actions.Agent.ListServersAsync(CancellationToken.None); }
+            catch (Exception ex) { _log.Warn("Actions : relevé des serveurs impossible.", ex); _seen = []; }
             refresh.IsEnabled = true;
             _status.Text = !_actions.Agent.IsInstalled ? Loc.T("App_Reglages_Actions_AgentAbsent")
                 : _seen.Count == 0 ? Loc.T("App_Reglages_Actions_AucunServeur") : "";
@@ -243,6 +249,7 @@ public sealed class SettingsWindow : Window
         save.Click += (_, _) =>
         {
             var result = _settings.Save();
+            if (result.Succeeded) _badge.RefreshAppearance();
             _status.Text = result.Succeeded ? Loc.T("App_Reglages_Enregistres") : Loc.F("App_Reglages_EchecEnregistrement_Format", result.Label);
         };
         _panel.Children.Add(save);

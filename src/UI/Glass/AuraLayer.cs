@@ -114,7 +114,13 @@ public sealed class AuraLayer : FrameworkElement
         IsHitTestVisible = false;
         Focusable = false;
         UpdateGeometry();
-        Loaded += (_, _) => GlassEnvironment.Changed += OnEnvironmentChanged;
+        Loaded += (_, _) =>
+        {
+            GlassEnvironment.Changed += OnEnvironmentChanged;
+            // A clock stopped by Unloaded restarts while something is still visible or fading.
+            if (Energy > 0.005 || _smoothLevel > 0.01)
+                StartClock();
+        };
         Unloaded += (_, _) =>
         {
             GlassEnvironment.Changed -= OnEnvironmentChanged;

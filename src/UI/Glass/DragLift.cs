@@ -130,7 +130,11 @@ public sealed partial class DragLift(Window window, FrameworkElement plane, Scal
         {
             settle.Stop();
             if (IsAlive?.Invoke() == false || !_window.IsVisible)
+            {
+                // A window hidden during the wait gets its opacity back, so it shows when shown again.
+                _window.Opacity = 1;
                 return;
+            }
             _surface.RefreshBackdrop();
             _window.BeginAnimation(UIElement.OpacityProperty,
                 new DoubleAnimation(1, TimeSpan.FromMilliseconds(FadeMs)));

@@ -60,6 +60,8 @@ public sealed class SpringEase : EasingFunctionBase
         // The 0.05 floors keep the time scale nonzero and keep Response away from zero as a
         // divisor, and Damping is held to 0.05–2.0. Example: Response 0.35 gives omega = 2π/0.35 ≈
         // 17.95 rad/s, and with Damping 0.8 the damped frequency is wd = 17.95·√(1−0.64) ≈ 10.77.
+        // The end of the animation lands on 1 exactly, so a held end value is the target itself.
+        if (normalizedTime >= 1) return 1;
         var t = normalizedTime * Math.Max(0.05, DurationSeconds);
         var zeta = Math.Clamp(Damping, 0.05, 2.0);
         var omega = 2 * Math.PI / Math.Max(0.05, Response);
