@@ -161,7 +161,7 @@ public sealed class AiPowerController
         string cran = $"{AiPower.CurrentLevel(ai)} "
             + $"({model}, effort {effort ?? "omis"}), "
             + $"origine {_origine} — {PersistResult.Describe(result.Issue)}";
-        _log.Info($"§7.16 : puissance IA → cran {cran}.");
+        _log.Info($"Puissance IA → cran {cran}.");
 
         // The log line is written whatever the outcome; only the raised event differs.
         if (result.Succeeded)

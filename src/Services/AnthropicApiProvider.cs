@@ -654,7 +654,7 @@ public sealed class AnthropicApiProvider : IAiProvider
             {
                 // The log records only the two lengths, never the texts themselves.
                 _log.Warn($"Correction IA écartée : {text.Length} → {corrected.Length} caractères, " +
-                          "ce n'est plus une correction (§7.15.3).");
+                          "ce n'est plus une correction.");
                 return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_CorrectionEcartee"));
             }
 

@@ -20,9 +20,9 @@ namespace VoxLocal.Services;
 
 /// <summary>
 /// Exécution de l'agent : <c>claude -p</c> en sous-processus, sortie stream-json,
-/// allowlist par appel. §7.14, piège 3, p.55-57/§13.1-13.2.
+/// allowlist par appel.
 ///
-/// Flags (§13.1) : -p --output-format stream-json --verbose [--model] [--effort]
+/// Flags : -p --output-format stream-json --verbose [--model] [--effort]
 /// [--json-schema] --allowedTools &lt;chargeur + autorisés&gt;
 /// --disallowedTools &lt;outils natifs + serveurs et outils non retenus&gt; [--resume | --session-id]
 /// </summary>
@@ -37,7 +37,7 @@ public sealed class ClaudeCodeAgent
     private bool _searched;
     private bool? _loggedFound;
 
-    /// <summary>Outils natifs de Claude Code toujours refusés à l'agent (§13.2).</summary>
+    /// <summary>Outils natifs de Claude Code toujours refusés à l'agent.</summary>
     private static readonly string[] DeniedTools =
     [
         // Exécution et filesystem
@@ -105,7 +105,7 @@ public sealed class ClaudeCodeAgent
 
     /// <summary>
     /// Outil MCP admissible dans l'allowlist : format <c>mcp__&lt;serveur&gt;__&lt;outil&gt;</c>,
-    /// jamais un outil du serveur VoxLocal propre (§7.14.6).
+    /// jamais un outil du serveur VoxLocal propre.
     /// </summary>
     public static bool IsAllowableMcpTool(string name)
     {
@@ -135,7 +135,7 @@ public sealed class ClaudeCodeAgent
 
     /// <summary>
     /// Plafond cumulé des caractères lus sur stdout et stderr d'un appel — 16 Mi caractères
-    /// UTF-16 (§7.14.4, p.159).
+    /// UTF-16.
     /// </summary>
     internal const int MaxOutputChars = 16 * 1024 * 1024;
 
@@ -156,7 +156,7 @@ public sealed class ClaudeCodeAgent
         /// </summary>
         public bool TryConsume(int compte) => Interlocked.Add(ref _restant, -compte) >= 0;
     }
-    /// <summary>Processus agent en cours, par identifiant — tués à la fermeture (§7.14.4).</summary>
+    /// <summary>Processus agent en cours, par identifiant — tués à la fermeture.</summary>
     internal static readonly ConcurrentDictionary<int, Process> LiveProcesses = new();
 
     public ClaudeCodeAgent(Logger log) => _log = log;
@@ -203,7 +203,7 @@ public sealed class ClaudeCodeAgent
 
     private static string? Locate()
     {
-        // Installation npm globale de Claude Code d'abord, puis le PATH du processus (p.52).
+        // Installation npm globale de Claude Code d'abord, puis le PATH du processus.
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var path = Environment.GetEnvironmentVariable("PATH");
         // Returns the first candidate that exists on disk, so the npm global folder wins over any
@@ -215,7 +215,7 @@ public sealed class ClaudeCodeAgent
         return null;
     }
 
-    /// <summary>Candidats de la localisation, dans l'ordre de recherche (§7.14.6, piège 15).</summary>
+    /// <summary>Candidats de la localisation, dans l'ordre de recherche.</summary>
     internal static IReadOnlyList<string> LocateCandidates(string? appData, string? path)
     {
         // With appData "A" and PATH "C:\bin; ;D:\tools" the list is A\npm\claude.cmd,
@@ -239,7 +239,7 @@ public sealed class ClaudeCodeAgent
         return candidates;
     }
 
-    /// <summary>Répertoire de travail neutre de l'agent (piège 13) — jamais le répertoire courant.</summary>
+    /// <summary>Répertoire de travail neutre de l'agent — jamais le répertoire courant.</summary>
     public static string WorkingDirectory
     {
         get
@@ -256,7 +256,7 @@ public sealed class ClaudeCodeAgent
     /// <summary>
     /// <c>claude mcp list</c> : état effectif des connecteurs. Claude Code vérifie chaque
     /// serveur (poignée de main + liste d'outils) avant de répondre. Timeout explicable,
-    /// jamais gelé (p.53).
+    /// jamais gelé.
     /// </summary>
     public async Task<IReadOnlyList<McpServerStatus>> ListServersAsync(CancellationToken ct)
     {
@@ -285,7 +285,7 @@ public sealed class ClaudeCodeAgent
             var colon = line.IndexOf(": ", StringComparison.Ordinal);
             if (idx <= 0 || colon <= 0 || colon > idx) continue;
             var name = line[..colon].Trim();
-            // « voxlocal » est notre propre serveur, hors périmètre (§7.14.7).
+            // « voxlocal » est notre propre serveur, hors périmètre.
             if (name.Length == 0 || name.Equals("voxlocal", StringComparison.OrdinalIgnoreCase)) continue;
             // idx + 3 skips the " - " separator itself.
             var state = line[(idx + 3)..].Trim();
@@ -331,9 +331,9 @@ public sealed class ClaudeCodeAgent
     }
 
     /// <summary>
-    /// Appel agent interne (§7.14.5). <c>Task.WhenAll</c> sur stdout et stderr impose leur
-    /// lecture parallèle ; le rapatriement séquentiel peut bloquer tous les processus
-    /// (p.56-57, piège 17). Validation d'intégrité (§7.14.4) :
+    /// Appel agent interne. <c>Task.WhenAll</c> sur stdout et stderr impose leur
+    /// lecture parallèle ; le rapatriement séquentiel peut bloquer tous les processus.
+    /// Validation d'intégrité :
     /// - message init : tout outil Claude natif ou non attendu ⇒ fail-closed ;
     /// - chaque appel d'outil d'un tour d'assistant hors allowlist du tour ⇒ fail-closed.
     /// </summary>
@@ -365,8 +365,8 @@ public sealed class ClaudeCodeAgent
         if (_knownServers.Count == 0)
         {
             // Sans liste, un outil MCP natif inconnu ne pourrait pas être interdit par nom :
-            // on refuse l'appel (p.55, §7.14.7 « liste manquante ⇒ refus »).
-            _log.Warn("Actions : relevé des serveurs indisponible — appel refusé (§7.14.7, piège 14).");
+            // on refuse l'appel (« liste manquante ⇒ refus »).
+            _log.Warn("Actions : relevé des serveurs indisponible — appel refusé.");
             return AgentRunResult.Fail(AgentStatus.NoServerList,
                 "Impossible de lire la liste des connecteurs de Claude Code. Réessayez, ou cliquez sur « Actualiser » dans les paramètres.");
         }
@@ -392,7 +392,7 @@ public sealed class ClaudeCodeAgent
             if (overflow)
             {
                 // MaxOutputChars / 1048576 prints 16.
-                _log.Warn($"Actions : sortie de l'agent trop volumineuse (plafond {MaxOutputChars/1048576} Mo cumulés) — arbre tué (§7.14.4).");
+                _log.Warn($"Actions : sortie de l'agent trop volumineuse (plafond {MaxOutputChars/1048576} Mo cumulés) — arbre tué.");
                 return AgentRunResult.Fail(AgentStatus.Unreadable, "Sortie de l'agent trop volumineuse.");
             }
             var elapsed = (DateTime.UtcNow - started).TotalSeconds;
@@ -403,13 +403,13 @@ public sealed class ClaudeCodeAgent
             // A block discards all text and calls, whatever the exit code.
             if (parsed.Blocked is not null)
             {
-                _log.Warn("Actions : appel ABANDONNÉ — " + parsed.Blocked + " (§7.14.4).");
+                _log.Warn("Actions : appel ABANDONNÉ — " + parsed.Blocked + ".");
                 return AgentRunResult.Fail(AgentStatus.Blocked, BlockedMessage(parsed.BlockedBy));
             }
             // Ignored results are only logged and do not change the status.
             if (parsed.IgnoredResults > 0)
                 _log.Warn($"Actions : {parsed.IgnoredResults} résultat(s) d'outil écarté(s) " +
-                          "— identifiant inconnu ou appel déjà résolu (§7.14.9).");
+                          "— identifiant inconnu ou appel déjà résolu.");
 
             // A run is Ok only with a non-failed terminal, exit code 0 and some text; the rules
             // are in TerminalStatus.
@@ -448,13 +448,13 @@ public sealed class ClaudeCodeAgent
     }
 
     /// <summary>
-    /// Construction des arguments d'appel (piège 3, p.55-57) : outils MCP autorisés par leur
+    /// Construction des arguments d'appel : outils MCP autorisés par leur
     /// nom exact, outils natifs refusés, serveurs connus non retenus et leurs outils nommés
     /// refusés, puis reprise ou identifiant de session.
     /// </summary>
     public static AgentInvocation BuildInvocation(AgentCall call, IReadOnlyList<string> serverNames)
     {
-        // L'outil VoxLocal natif ne passe jamais, même nommé par l'analyse (§7.14.6).
+        // L'outil VoxLocal natif ne passe jamais, même nommé par l'analyse.
         var allowed = call.AllowedMcpTools.Where(IsAllowableMcpTool).Distinct(StringComparer.Ordinal).ToList();
         // Example: allowed tools ["mcp__Brave_API__search", "mcp__voxlocal__x",
         // "mcp__Brave_API__search"] are filtered and de-duplicated to ["mcp__Brave_API__search"],
@@ -465,16 +465,16 @@ public sealed class ClaudeCodeAgent
         // tool, and the discovery server, therefore never lands in the server deny list.
         var usedServers = allowed.Select(ServerTokenOfTool).Where(t => t is not null).ToHashSet()!;
         // Le serveur de la découverte appartient à l'allowlist : il reste accessible même
-        // si ses outils n'ont pas (encore) de descriptif sémantique (§7.14.26).
+        // si ses outils n'ont pas (encore) de descriptif sémantique.
         if (!string.IsNullOrEmpty(call.DiscoveryServer))
             usedServers.Add(ServerToken(call.DiscoveryServer));
         // Un serveur découvert dynamiquement ne peut pas être deviné au lancement : tous les
-        // serveurs connus non retenus sont exclus de manière fermée (§7.14.26). Le sélecteur
+        // serveurs connus non retenus sont exclus de manière fermée. Le sélecteur
         // ToolSearch peut charger leurs schémas, mais l'agent ne peut pas exécuter d'outil
-        // hors allowlist (p.55).
+        // hors allowlist.
         var deniedServers = serverNames.Select(ServerToken).Where(t => !usedServers.Contains(t)).Distinct(StringComparer.Ordinal).ToList();
         // Les outils des serveurs non retenus sont aussi interdits par leur nom
-        // complet : même schéma rechargé après eviction, jamais d'exécution (p.55).
+        // complet : même schéma rechargé après eviction, jamais d'exécution.
         var deniedSet = new HashSet<string>(deniedServers, StringComparer.Ordinal);
         // Known tools that pass IsAllowableMcpTool but were not allowed are denied one by one,
         // except those whose whole server is already denied. Continuing the example,
@@ -558,11 +558,11 @@ public sealed class ClaudeCodeAgent
     public enum BlockOrigin { None, Receipt, Invocation }
 
     /// <summary>
-    /// Dépouillement du flux envoyé par Claude Code (§13.2). Seuls les évènements utiles
+    /// Dépouillement du flux envoyé par Claude Code. Seuls les évènements utiles
     /// sont lus : message init, appels et retours d'outil, résultat final. Toute autre
-    /// forme est ignorée sans erreur. §7.14.3.
+    /// forme est ignorée sans erreur.
     /// </summary>
-    /// <param name="Blocked">Non nul ⇒ appel abandonné (intégrité compromise, §7.14.4).</param>
+    /// <param name="Blocked">Non nul ⇒ appel abandonné (intégrité compromise).</param>
     /// <param name="SawInit">Le message init de contrôle de plateforme a été lu.</param>
     public sealed record StreamResult(string Text, int Turns, string? Blocked, IReadOnlyList<AgentToolCall> Calls,
         BlockOrigin BlockedBy = BlockOrigin.None, CliTerminal Terminal = CliTerminal.Absent,
@@ -601,7 +601,7 @@ public sealed class ClaudeCodeAgent
             if (type == "system" && Prop(root, "subtype") == "init")
             {
                 sawInit = true;
-                // Contrôle de plateforme (§7.14.3-4) : tout outil exposé par le reçu init hors
+                // Contrôle de plateforme : tout outil exposé par le reçu init hors
                 // allowlist du tour suffit à refuser l'appel.
                 var fake = VerifyReceipt(root, expected);
                 // Any init tool outside expected blocks the run, including built-in tools and MCP
@@ -615,7 +615,7 @@ public sealed class ClaudeCodeAgent
             if (type == "assistant")
             {
                 // Preuve de non-réencapsulation : chaque tour d'assistant ne peut porter que
-                // des appels dont tous les noms sont attendus (p.55). Chaque appel porte son
+                // des appels dont tous les noms sont attendus. Chaque appel porte son
                 // propre identifiant, même au sein d'un message, pour apparier les retours.
                 foreach (var call in ToolCalls(root))
                 {
@@ -635,7 +635,7 @@ public sealed class ClaudeCodeAgent
 
             if (type == "user")
             {
-                // Retours d'outil, appariés par identifiant d'appel (§7.14.9, pièges 14-15).
+                // Retours d'outil, appariés par identifiant d'appel.
                 foreach (var (id, isError) in ToolResults(root))
                 {
                     // A result is counted as ignored when its id was never seen or its call is
@@ -662,16 +662,16 @@ public sealed class ClaudeCodeAgent
             }
         }
 
-        // §7.14.5 / piège 20 : jamais d'arrêt au premier « result », uniquement après le flux
+        // Jamais d'arrêt au premier « result », uniquement après le flux
         // complet — la fermeture du flux a déjà été attendue par ReadBoundedAsync.
         return new StreamResult(text.ToString().Trim(), turns, null, calls, Terminal: terminal,
             IgnoredResults: ignoredResults, SawInit: sawInit);
     }
 
     /// <summary>
-    /// Outil du message init absent de l'allowlist du tour ; null si rien à signaler (§13.2).
+    /// Outil du message init absent de l'allowlist du tour ; null si rien à signaler.
     /// Même liste blanche que les appels d'outil plus le chargeur et, avec un schéma de sortie,
-    /// le gabarit structuré (p.55).
+    /// le gabarit structuré.
     /// </summary>
     private static string? VerifyReceipt(JsonElement init, HashSet<string> expected)
     {
@@ -691,7 +691,7 @@ public sealed class ClaudeCodeAgent
     }
 
     /// <summary>Terminal du tour : success/error, ou is_error positif — absent et
-    /// inconnu restent distincts (§7.14.3-4).</summary>
+    /// inconnu restent distincts.</summary>
     private static CliTerminal ReadTerminal(JsonElement root)
     {
         // is_error true takes precedence over subtype, so a "success" subtype with is_error true
@@ -747,7 +747,7 @@ public sealed class ClaudeCodeAgent
         try
         {
             // Le TextWriter doit libérer son buffer encodeur AVANT la lecture de la
-            // sortie : using en bloc (pas de using-déclaration, piège 12).
+            // sortie : using en bloc (pas de using-déclaration).
             await using (var input = new StreamWriter(proc.StandardInput.BaseStream, new UTF8Encoding(false)))
             {
                 // The write uses the caller's token but not the deadline. Ending this block closes
@@ -755,8 +755,8 @@ public sealed class ClaudeCodeAgent
                 if (stdin is not null) await input.WriteAsync(stdin.AsMemory(), ct).ConfigureAwait(false);
             }
 
-            // Plafond 16 Mi caractères cumulés, budget partagé créé AVANT la lecture parallèle
-            // (p.56, §7.14.4) : dépassement ⇒ arbre de processus tué, fail-closed, résultat
+            // Plafond 16 Mi caractères cumulés, budget partagé créé AVANT la lecture parallèle :
+            // dépassement ⇒ arbre de processus tué, fail-closed, résultat
             // rejeté = Unreadable. Chaque lecteur accumule dans un StringBuilder unique.
             var budget = new OutputBudget(MaxOutputChars);
             // Both readers start before either is awaited, so neither pipe can fill up and stall
@@ -799,7 +799,7 @@ public sealed class ClaudeCodeAgent
 
     /// <summary>
     /// Lit un flux jusqu'à sa fermeture, en s'arrêtant net avec un signal de déclassement dès
-    /// que le plafond est franchi (§7.14.4). <see cref="OutputBudget.TryConsume"/> sert de point
+    /// que le plafond est franchi. <see cref="OutputBudget.TryConsume"/> sert de point
     /// de passage unique aux deux voies : aucun code de test de plafond ne peut être doublé par
     /// une autre approximation.
     /// </summary>
@@ -824,7 +824,7 @@ public sealed class ClaudeCodeAgent
         }
     }
 
-    /// <summary>Arrêt complet d'un processus agent et de ses descendants — jamais orphelin (§7.14.4).</summary>
+    /// <summary>Arrêt complet d'un processus agent et de ses descendants — jamais orphelin.</summary>
     internal static void TryKillTree(Process proc)
     {
         // Kills the process and all of its descendants. Errors from a process that has already
@@ -833,7 +833,7 @@ public sealed class ClaudeCodeAgent
         catch { /* déjà sorti ou jamais démarré */ }
     }
 
-    /// <summary>Arrêt des appels agent encore en cours — fermeture du poste (§7.14.4).</summary>
+    /// <summary>Arrêt des appels agent encore en cours — fermeture du poste.</summary>
     internal static void KillLiveProcesses()
     {
         // Kills every tracked child, then clears the map. Calls still running later find their
@@ -849,7 +849,7 @@ public sealed class ClaudeCodeAgent
     internal static string? Prop(JsonElement e, string name) =>
         e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
 
-    /// <summary>Blocs du message d'un événement assistant/user (content est un tableau, §18.8).</summary>
+    /// <summary>Blocs du message d'un événement assistant/user (content est un tableau).</summary>
     internal static IEnumerable<JsonElement> Blocks(JsonElement root)
     {
         // Yields nothing unless message is an object whose content is an array. Non-object entries

@@ -16,15 +16,15 @@ using VoxLocal.Models;
 namespace VoxLocal.Services;
 
 /// <summary>
-/// Favoris persistants (§7.17) : textes conservés à l'identique, réinsérables à la demande.
+/// Favoris persistants : textes conservés à l'identique, réinsérables à la demande.
 /// Fichier séparé favorites.json à plafond indépendant (MaxEntries) : ce contenu-là ne dépend ni de
 /// la compaction de l'historique ni des réinitialisations de réglages. Écriture AtomicWrite, vie
-/// privée §2.1 (texte local, jamais de log du contenu), accès concurrents sérialisés (même patron
+/// privée (texte local, jamais de log du contenu), accès concurrents sérialisés (même patron
 /// que HistoryService).
 /// </summary>
 public sealed class FavoritesService
 {
-    /// <summary>Plafond des favoris (§7.17).</summary>
+    /// <summary>Plafond des favoris.</summary>
     public const int MaxEntries = 200;
 
     /// <summary>
@@ -61,11 +61,11 @@ public sealed class FavoritesService
     /// </summary>
     private List<FavoriteEntry> _entries = new();
 
-    /// <summary>Résultat de la dernière écriture (pour l'indicateur d'état §6.7 — un changement ne
+    /// <summary>Résultat de la dernière écriture (pour l'indicateur d'état — un changement ne
     /// survit à un redémarrage que s'il a pu être écrit).</summary>
     public PersistResult LastSave { get; private set; } = PersistResult.Ok;
 
-    /// <summary>Un favori a changé (ajout, retrait, lecture, déplacement de case, §4.1).</summary>
+    /// <summary>Un favori a changé (ajout, retrait, lecture, déplacement de case).</summary>
     public event Action? Changed;
 
     /// <summary>
@@ -73,7 +73,7 @@ public sealed class FavoritesService
     /// favorites.
     /// </summary>
     public FavoritesService(Logger log, string? directory = null, IPersistentStore? store = null)
-    {     // Injectables pour les tests (§12.5) : banc temporaire + magasin en mémoire à écrasements.
+    {     // Injectables pour les tests : banc temporaire + magasin en mémoire à écrasements.
         _log = log;
         _store = store ?? FileSystemStore.Instance;
         var dir = directory ?? System.IO.Path.Combine(
@@ -90,7 +90,7 @@ public sealed class FavoritesService
     public IReadOnlyList<FavoriteEntry> All { get { lock (_gate) return _entries.ToList(); } }
 
     /// <summary>
-    /// Épingle un texte (§7.17). Refuse le vide, le doublon exact (même texte → refusé) et le
+    /// Épingle un texte. Refuse le vide, le doublon exact (même texte → refusé) et le
     /// dépassement du plafond. Le libellé est dérivé du texte (première ligne nettoyée, coupée à
     /// LabelMaxChars). Le texte est conservé tel quel, espaces de bord retirés.
     /// </summary>
@@ -123,7 +123,7 @@ public sealed class FavoritesService
             save = SaveLocked(_entries);
         }
         // Only the text length goes to the log, never the pinned text itself.
-        _log.Info($"§7.17 : favori épinglé ({trimmed.Length} caractères) — {PersistResult.Describe(save.Issue)}.");
+        _log.Info($"Favori épinglé ({trimmed.Length} caractères) — {PersistResult.Describe(save.Issue)}.");
         // Raised after the lock is released, so handlers run without holding _gate.
         Changed?.Invoke();
         return save.Succeeded ? PinOutcome.Pinned : PinOutcome.PinnedNotSaved;
@@ -145,15 +145,15 @@ public sealed class FavoritesService
             save = SaveLocked(kept);
             if (!save.Succeeded)
             {
-                // §6.7 : la suppression n'a pas été écrite — le favori doit ressusciter au
+                // La suppression n'a pas été écrite — le favori doit ressusciter au
                 // prochain démarrage, donc on ne le retire pas du contenu affiché (patron
                 // d'AddFolder).
-                _log.Info("§7.17 : retrait de favori abandonné — " + PersistResult.Describe(save.Issue) + ".");
+                _log.Info("Retrait de favori abandonné — " + PersistResult.Describe(save.Issue) + ".");
                 return RemoveOutcome.NotRemoved;
             }
             _entries = kept;
         }
-        _log.Info("§7.17 : favori retiré.");
+        _log.Info("Favori retiré.");
         Changed?.Invoke();
         return RemoveOutcome.Removed;
     }
@@ -177,7 +177,7 @@ public sealed class FavoritesService
     }
 
     /// <summary>
-    /// Déplace un favori vers une case (§7.17). Le favori déjà présent à cette case prend
+    /// Déplace un favori vers une case. Le favori déjà présent à cette case prend
     /// l'ancienne place du déplacé (échange, pas d'écrasement).
     /// </summary>
     public void Move(string id, int toSlot)
@@ -231,7 +231,7 @@ public sealed class FavoritesService
     }
 
     /// <summary>Libellé d'un favori : première ligne nettoyée, espaces repliés, coupée à 60 caractères
-    /// (« … » si coupée) — sert d'aperçu dans l'affichage compact (§7.17.1).</summary>
+    /// (« … » si coupée) — sert d'aperçu dans l'affichage compact.</summary>
     public static string MakeLabel(string text)
     {
         // Trimming first keeps leading blank lines from producing an empty label.
@@ -247,7 +247,7 @@ public sealed class FavoritesService
     }
 
     /// <summary>
-    /// Filtre de §4.1 : tous les termes de la recherche (séparés par des blancs) doivent apparaître
+    /// Filtre : tous les termes de la recherche (séparés par des blancs) doivent apparaître
     /// dans le texte ou le titre, insensible à la casse ET aux accents (razinha = razinhà), le texte
     /// restant présenté à l'identique. Requête vide → tout correspond.
     /// </summary>
@@ -271,7 +271,7 @@ public sealed class FavoritesService
     }
 
     /// <summary>
-    /// Ordre du tri « récents » de §4.1 : fréquence de lecture d'abord, récence de la dernière
+    /// Ordre du tri « récents » : fréquence de lecture d'abord, récence de la dernière
     /// lecture ensuite. La date de création sert de dernier départage. Tri stable : ordre de la
     /// liste préservé à égalité complète.
     /// </summary>
@@ -283,7 +283,7 @@ public sealed class FavoritesService
                   .ToList();
 
     /// <summary>
-    /// Garde le plafond au chargement (§7.17) : retire les favoris au-delà de <paramref name="max"/>
+    /// Garde le plafond au chargement : retire les favoris au-delà de <paramref name="max"/>
     /// (en fin de liste), retourne combien ont sauté. Un <paramref name="max"/> ≤ 0 est rehaussé
     /// à 1. Sans effet sous le plafond.
     /// </summary>
@@ -313,12 +313,12 @@ public sealed class FavoritesService
                 // The cap runs before the id and slot repair, so only kept entries get numbered.
                 var skipped = CapLoaded(_entries, MaxEntries);
                 if (skipped > 0)
-                    _log.Info($"§7.17 : {skipped} favori(s) au-delà du plafond écarté(s) au chargement.");
+                    _log.Info($"{skipped} favori(s) au-delà du plafond écarté(s) au chargement.");
                 foreach (var e in _entries.Where(e => string.IsNullOrWhiteSpace(e.Id)))
                     e.Id = Guid.NewGuid().ToString("N");    // ids garantis non vides (cibles Remove/Move)
                 // After this call, every entry has a slot of 0 or more, with no two sharing one.
                 AssignMissingSlots(_entries);
-                _log.Info($"§7.17 : {_entries.Count} favori(s) chargé(s).");
+                _log.Info($"{_entries.Count} favori(s) chargé(s).");
             }
             catch (Exception ex)
             {

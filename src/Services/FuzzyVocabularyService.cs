@@ -13,14 +13,14 @@ using System.Text.RegularExpressions;
 namespace VoxLocal.Services;
 
 /// <summary>
-/// Rattrapage du vocabulaire technique par distance d'édition (§6.2) : normalisation sans casse
+/// Rattrapage du vocabulaire technique par distance d'édition : normalisation sans casse
 /// ni accents (RAZINHA ≘ RAZINHÀ) + Levenshtein borné.
 /// </summary>
 public static class FuzzyVocabularyService
 {
     /// <summary>
-    /// Termes dont la forme normalisée fait moins de 4 caractères exclus du rattrapage
-    /// (§6.2) : un mot court ressemble trop facilement à un autre.
+    /// Termes dont la forme normalisée fait moins de 4 caractères exclus du rattrapage :
+    /// un mot court ressemble trop facilement à un autre.
     /// </summary>
     private const int MinLength = 4;
 
@@ -35,7 +35,7 @@ public static class FuzzyVocabularyService
     /// d'origine est reportée sur un canon commençant en minuscule (MatchCase).
     /// Termes exclus : contenant une espace ou une tabulation, forme normalisée &lt; MinLength.
     /// </summary>
-    /// <param name="corrections">Nombre de substitutions posées (statistiques §10.2).</param>
+    /// <param name="corrections">Nombre de substitutions posées (statistiques).</param>
     public static string Apply(string text, IReadOnlyList<string> technicalTerms, out int corrections)
     {
         // Termes retenus (forme canonique, forme normalisée), sans doublon normalisé.

@@ -30,7 +30,7 @@ public sealed class HistoryService
     private List<HistoryEntry> _entries = new();
 
     public HistoryService(Logger log, SettingsService settings, string? directory = null, IPersistentStore? store = null)
-    {     // Injectables pour les tests (§12.5) : banc temporaire + magasin en mémoire à écrasements.
+    {     // Injectables pour les tests : banc temporaire + magasin en mémoire à écrasements.
         _log = log;
         _settings = settings;
         _store = store ?? FileSystemStore.Instance;
@@ -51,7 +51,7 @@ public sealed class HistoryService
 
     /// <summary>
     /// Ajoute une dictée en tête (ordre chronologique décroissant) et borne la liste
-    /// à History.MaxEntries (§10.2).
+    /// à History.MaxEntries.
     /// </summary>
     public PersistResult Add(string text, double durationSeconds)
     {
@@ -85,7 +85,7 @@ public sealed class HistoryService
             // history in place.
             var vide = new List<HistoryEntry>();
             var result = SaveLocked(vide);
-            // §6.7 : la suppression n'a pas été écrite — l'historique doit ressusciter au
+            // La suppression n'a pas été écrite — l'historique doit ressusciter au
             // prochain démarrage, donc on ne le vide pas en mémoire (patron d'AddFolder).
             if (!result.Succeeded) return result;
             _entries = vide;
@@ -94,7 +94,7 @@ public sealed class HistoryService
     }
 
     /// <summary>
-    /// Garde le plafond au chargement (§10.2) : retire les entrées au-delà de <paramref name="max"/>
+    /// Garde le plafond au chargement : retire les entrées au-delà de <paramref name="max"/>
     /// (les plus anciennes en fin de liste — l'ordre de la liste est l'ordre d'ancienneté), retourne
     /// combien ont sauté. Un <paramref name="max"/> ≤ 0 est rehaussé à 1. Sans effet sous le plafond.
     /// </summary>
@@ -121,7 +121,7 @@ public sealed class HistoryService
                 // to 1.
                 var skipped = CapLoaded(_entries, _settings.Current.History.MaxEntries);
                 if (skipped > 0)
-                    _log.Info($"§10.2 : {skipped} entrée(s) d'historique au-delà du plafond écartée(s) au chargement.");
+                    _log.Info($"{skipped} entrée(s) d'historique au-delà du plafond écartée(s) au chargement.");
             }
             catch (Exception ex)
             {

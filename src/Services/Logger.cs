@@ -16,7 +16,7 @@ using System.Globalization;
 namespace VoxLocal.Services;
 
 /// <summary>
-/// Logger asynchrone en fichier UTF-8 (App.md §7). Les WriteLine ne bloquent jamais :
+/// Logger asynchrone en fichier UTF-8. Les WriteLine ne bloquent jamais :
 /// ils passent par une file consommée par un thread d'écriture dédié.
 /// Rotation : suppression des fichiers de plus de 7 jours au démarrage.
 /// Fichier du jour partagé ; s'il est verrouillé par une autre instance, fichier propre
@@ -54,7 +54,7 @@ public sealed class Logger : IDisposable
     public string LogDirectory => _dir;
 
     /// <summary>
-    /// Chemins candidats pour un jour donné (§16.5) : le fichier partagé ; ou, s'il est
+    /// Chemins candidats pour un jour donné : le fichier partagé ; ou, s'il est
     /// verrouillé par une autre instance, un fichier dédié à ce processus. Exposé pour
     /// les tests de concurrence.
     /// </summary>
@@ -73,7 +73,7 @@ public sealed class Logger : IDisposable
 
     public void Info(string message) => Enqueue("INFO ", message);
     public void Warn(string message) => Enqueue("WARN ", message);
-    /// <summary>Avertissement exceptionnel sans trace — détail réduit par SafeDetail (§2.1, §10.1).</summary>
+    /// <summary>Avertissement exceptionnel sans trace — détail réduit par SafeDetail.</summary>
     public void Warn(string message, Exception? ex) => Enqueue("WARN ", ex is null ? message : $"{message} — {SafeDetail(ex)}");
     /// <summary>
     /// Error appends the stack trace, whereas Warn with an exception logs only SafeDetail.
@@ -90,8 +90,8 @@ public sealed class Logger : IDisposable
 
     /// <summary>
     /// Type toujours ; message seulement pour les exceptions de système de fichiers et
-    /// d'interopérabilité (§2.1, §5.4).
-    /// Exposé pour les tests de politique de log (§12.19).
+    /// d'interopérabilité.
+    /// Exposé pour les tests de politique de log.
     /// </summary>
     internal static string SafeDetail(Exception ex)
         => ex is IOException or UnauthorizedAccessException

@@ -13,7 +13,7 @@ using VoxLocal.Core;
 
 namespace VoxLocal.Services;
 
-/// <summary>Serveur du pipe local relayant les questions d'un agent (§10.3).</summary>
+/// <summary>Serveur du pipe local relayant les questions d'un agent.</summary>
 public sealed class McpPipeServer : IDisposable
 {
     public const string PipeName = "VoxLocal.Mcp";
@@ -60,8 +60,8 @@ public sealed class McpPipeServer : IDisposable
         {
             using var reader = new StreamReader(pipe, Utf8, false, 1024, leaveOpen: true);
             var line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-            // The client writes nothing after its line: a read that ends means it closed the pipe
-            // (§10.4), which cancels the dictation it asked for.
+            // The client writes nothing after its line: a read that ends means it closed the pipe,
+            // which cancels the dictation it asked for.
             using var gone = CancellationTokenSource.CreateLinkedTokenSource(ct);
             _ = pipe.ReadAsync(new byte[1], gone.Token).AsTask().ContinueWith(
                 _ => { try { gone.Cancel(); } catch (ObjectDisposedException) { } }, TaskScheduler.Default);
@@ -92,7 +92,7 @@ public sealed class McpPipeServer : IDisposable
         if (string.IsNullOrWhiteSpace(reason) || timeoutMs <= 0)
             return new JsonObject { ["ok"] = false, ["reason"] = "bad_request" };
 
-        // §7.21 — a dictation for an agent does not enrich the history.
+        // A dictation for an agent does not enrich the history.
         var outcome = await _broker.DictateAsync(reason, TimeSpan.FromMilliseconds(timeoutMs), ct,
             addToHistory: false).ConfigureAwait(false);
         return outcome.Kind switch

@@ -92,7 +92,7 @@ public sealed class ModelDownloader
         _hashes = hashes ?? ModelIntegrity.ReferenceHashes;
     }
 
-    /// <summary>Message bref affiché au lieu d'une exception brute (§3.4).</summary>
+    /// <summary>Message bref affiché au lieu d'une exception brute.</summary>
     public static string Describe(ModelInstallIssue issue) => issue switch
     {
         ModelInstallIssue.None => Loc.T("Modele_Cause_None"),
@@ -166,12 +166,12 @@ public sealed class ModelDownloader
         // Creating the folder first lets the lock be taken even on a first install.
         string modelsDir = _modelsDir ?? SpeechEngine.ModelsRoot;
         Directory.CreateDirectory(modelsDir);
-        // §3.4 : une seule installation à la fois, de quelque source qu'elle vienne.
+        // Une seule installation à la fois, de quelque source qu'elle vienne.
         using FileStream? verrou = ModelSetLayout.TryLock(modelsDir);
         // Null means the lock is held elsewhere; nothing is downloaded or removed in that case.
         if (verrou is null)
         {
-            _log.Info("Installation du modèle : une autre tentative tient déjà le verrou (§3.4).");
+            _log.Info("Installation du modèle : une autre tentative tient déjà le verrou.");
             return new(ModelInstallIssue.AlreadyRunning, Describe(ModelInstallIssue.AlreadyRunning));
         }
 
@@ -192,7 +192,7 @@ public sealed class ModelDownloader
                 await InstallCoreAsync(modelsDir, staging, progressText, progressPercent, deadline.Token);
             if (issue == ModelInstallIssue.None)
             {
-                // Seuls l'intégrité + validation moteur décident du succès (§3.4) :
+                // Seuls l'intégrité + validation moteur décident du succès :
                 // jamais l'absence d'exception.
                 ModelSetLayout.Activate(modelsDir, staging, _log);
                 progressText.Report(Describe(ModelInstallIssue.None));
@@ -269,7 +269,7 @@ public sealed class ModelDownloader
         if (_hashes.Count == 0)
         {
             _log.Info("Intégrité NON vérifiée : aucune empreinte de référence n'est "
-                + "renseignée (§3.4).");
+                + "renseignée.");
         }
         else
         {
@@ -336,7 +336,7 @@ public sealed class ModelDownloader
     }
 
     /// <summary>
-    /// Reprise d'échec réseau par <c>Range</c> (§3.4). Le fragment en cours vit dans
+    /// Reprise d'échec réseau par <c>Range</c>. Le fragment en cours vit dans
     /// le cache partiel dédié, à l'écart de l'installation en place — jamais dans le
     /// staging, supprimé après chaque tentative. La reprise n'a lieu que si le
     /// validateur enregistré est accepté face à l'ETag/Last-Modified de la réponse ;
@@ -372,7 +372,7 @@ public sealed class ModelDownloader
         if (reprise && response.StatusCode == System.Net.HttpStatusCode.OK)
         {
             // Serveur incapable de reprise : le corps complet remplace le partiel.
-            _log.Info("Reprise refusée par le serveur (200) : le téléchargement repart de zéro (§3.4).");
+            _log.Info("Reprise refusée par le serveur (200) : le téléchargement repart de zéro.");
             reprise = false;
             depart = 0;
         }
@@ -389,7 +389,7 @@ public sealed class ModelDownloader
             if (d == ModelPartialCache.VerdictDeReprise.PartielCondamne)
             {
                 // Incohérence : le partiel est condamné, on repart proprement en
-                // abandonnant la réponse précédente (§3.4).
+                // abandonnant la réponse précédente.
                 response.Dispose();
                 ModelPartialCache.Remove(modelsDir, ParakeetArchive, _log);
                 reprise = false;
@@ -400,9 +400,9 @@ public sealed class ModelDownloader
             else if (d == ModelPartialCache.VerdictDeReprise.IndisponibilitePassagere)
             {
                 // Indisponibilité passagère : le partiel est conservé pour que la
-                // prochaine installation reprenne là où le réseau a flanché (§3.4).
+                // prochaine installation reprenne là où le réseau a flanché.
                 _log.Info($"Reprise : réponse {(int)response.StatusCode}"
-                    + $" — partiel de {depart / 1024} Ko CONSERVÉ pour la prochaine tentative (§3.4).");
+                    + $" — partiel de {depart / 1024} Ko CONSERVÉ pour la prochaine tentative.");
                 // depart stays unchanged and the fragment is not removed; the error status then
                 // makes EnsureSuccessStatusCode throw just below.
                 reprise = false;
@@ -449,10 +449,10 @@ public sealed class ModelDownloader
 
             // Reached only after the body has been fully received and written.
             if (reprise)
-                _log.Info($"Téléchargement de l'archive repris à {depart / 1024} Ko (§3.4).");
+                _log.Info($"Téléchargement de l'archive repris à {depart / 1024} Ko.");
 
             // Confiée à l'extraction uniquement une fois complète ; l'archive est
-            // ensuite supprimée, que l'extraction réussisse ou non (§3.4).
+            // ensuite supprimée, que l'extraction réussisse ou non.
             File.Move(partiel, destination, overwrite: true);
             // Plus de partiel : rien à reprendre, ni validateur résiduel à confondre.
             ModelPartialCache.SaveValidator(modelsDir, ParakeetArchive, null);
@@ -553,7 +553,7 @@ public sealed class ModelDownloader
             // that rejection to InvalidArchive.
             string target = Path.GetFullPath(Path.Combine(fullBase, name));
             // Chemin canonique sous la destination, séparateur compris : « Models-x »
-            // ressemble à « Models » par préfixe mais n'en est pas un (§3.4).
+            // ressemble à « Models » par préfixe mais n'en est pas un.
             if (!target.StartsWith(baseWithSep, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Entrée d'archive hors du dossier de destination.");
 

@@ -53,7 +53,7 @@ public static class ModelPartialCache
         {
             File.Delete(FilePath(modelsDir, name));
             File.Delete(ValidatorPath(modelsDir, name));
-            log.Info("Téléchargement partiel supprimé (§3.4).");
+            log.Info("Téléchargement partiel supprimé.");
         }
         catch (IOException ex) { log.Warn("Téléchargement partiel non supprimé", ex); }
     }

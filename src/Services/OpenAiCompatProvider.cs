@@ -19,14 +19,14 @@ using VoxLocal.Resources;
 namespace VoxLocal.Services;
 
 /// <summary>
-/// Prestataire d'un service exposant l'API <c>chat/completions</c> du standard OpenAI (§7.18) —
+/// Prestataire d'un service exposant l'API <c>chat/completions</c> du standard OpenAI —
 /// illustré d'abord par Mistral et OpenAI, valant aussi pour tout service compatible (Groq, Ollama,
 /// LM Studio, un proxy d'entreprise…), avec la même adresse saisissable.
 ///
-/// Le protocole se distingue nettement d'Anthropic (§7.17) : le point de terminaison est
+/// Le protocole se distingue nettement d'Anthropic : le point de terminaison est
 /// <c>{base}/chat/completions</c>, l'authentification est <b>optionnelle</b> (bearer si une clé est
 /// enregistrée — un service local n'en exige pas), le flux est <c>choices[0].message.content</c>, et
-/// la température n'est <b>jamais</b> envoyée (défaut du fournisseur — §7.14.3).
+/// la température n'est <b>jamais</b> envoyée (défaut du fournisseur).
 /// </summary>
 public sealed class OpenAiCompatProvider : IAiProvider
 {
@@ -39,7 +39,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     /// <summary>Budget de sortie par défaut demandé au service.</summary>
     private const int MaxTokensParDefaut = 4096;
     /// <summary>
-    /// Plafond de la réponse lue (4 Mio) : au-delà, la lecture est interrompue (§7.18.4.2).
+    /// Plafond de la réponse lue (4 Mio) : au-delà, la lecture est interrompue.
     /// </summary>
     internal const int MaxReponseOctets = 4 * 1024 * 1024;
 
@@ -75,7 +75,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     public string Id => ProviderId;
     public string DisplayName => ProviderDisplayName;
     // `SupportsPowerScale` suit le préréglage : le bouton « réflexion approfondie » alimente alors
-    // `reasoning_effort`. `SupportsImages` (§7.18.14) dépend du préréglage ou de l'attestation.
+    // `reasoning_effort`. `SupportsImages` dépend du préréglage ou de l'attestation.
     public AiProviderCapabilities Capabilities => new(
         SupportsPowerScale: AiPower.HasCompatScale(_settings.Current.Ai.Compat.Preset),
         GuaranteedStructuredOutput: false,
@@ -92,7 +92,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
 
     /// <summary>
     /// Disponible si le service est activé, un modèle saisi — et soit une clé enregistrée, soit une
-    /// adresse de boucle locale (§7.18.1 : un service local n'en exige pas). Jamais d'appel réseau.
+    /// adresse de boucle locale (un service local n'en exige pas). Jamais d'appel réseau.
     /// </summary>
     public bool IsAvailable => IsUsable(_settings.Current.Ai, _credentials.HasKey(ProviderId));
 
@@ -103,7 +103,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
            && (hasKey || IsLoopbackBase(ai.Compat.BaseUrl));
 
     /// <summary>
-    /// Adresse de boucle locale (§7.18.1) : seul cas où ce prestataire fonctionne sans clé.
+    /// Adresse de boucle locale : seul cas où ce prestataire fonctionne sans clé.
     /// </summary>
     internal static bool IsLoopbackBase(string? baseUrl)
         => !string.IsNullOrWhiteSpace(baseUrl)
@@ -111,7 +111,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
            && uri.IsLoopback;
 
     /// <summary>
-    /// Le modèle qui fait la correction vocale (§7.15.3) — le modèle rapide du service s'il est
+    /// Le modèle qui fait la correction vocale — le modèle rapide du service s'il est
     /// renseigné, sinon le principal. Jamais un modèle fabriqué.
     /// </summary>
     internal static string ModelForCorrection(CompatProviderSettings compat)
@@ -125,14 +125,14 @@ public sealed class OpenAiCompatProvider : IAiProvider
 
     /// <summary>
     /// L'ordre de la correction automatique : faible dès que le service a de quoi réfléchir,
-    /// absent sinon (§7.15.3).
+    /// absent sinon.
     /// </summary>
     internal static string? CorrectionEffortFor(CompatProviderSettings compat)
         => AiPower.HasCompatScale(compat.Preset) ? "low" : null;
 
     /// <summary>
     /// Le budget de sortie : celui de l'ordre de réflexion, ou le plancher historique quand l'ordre
-    /// est absent (§7.18.4.2).
+    /// est absent.
     /// </summary>
     internal static int BudgetFor(string? effort)
         => effort is null ? MaxTokensParDefaut : AiPower.MaxTokensFor(effort);
@@ -161,7 +161,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     /// </summary>
     internal static HttpClientHandler CreateTransportHandler()
         // Pas de suivi automatique des redirections : l'en-tête d'authentification s'y copierait
-        // d'une origine à l'autre — un service légitime n'en a pas besoin (§7.18.4.1).
+        // d'une origine à l'autre — un service légitime n'en a pas besoin.
         => new() { AllowAutoRedirect = false };
 
     /// <summary>Libère le transport courant ; un nouveau sera créé à la demande suivante.</summary>
@@ -185,7 +185,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
             // Fast path: every request after the first reuses the same instance and its connection
             // pool.
             if (_client is not null) return _client;
-            // Le délai porte sur la requête entière via le jeton résolu par appel (§7.13.4) :
+            // Le délai porte sur la requête entière via le jeton résolu par appel :
             // plafonner `Timeout` aussi figerait le réglage à la création du client.
             var c = _handler is null
                 ? new HttpClient(CreateTransportHandler(), disposeHandler: true)
@@ -193,7 +193,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
             // An infinite client timeout leaves the per-call CancelAfter in PostAsync as the only
             // deadline, so each request can use the timeout setting current at that moment.
             c.Timeout = Timeout.InfiniteTimeSpan;
-            // Plafond de la lecture (§7.18.4.2).
+            // Plafond de la lecture.
             c.MaxResponseContentBufferSize = MaxReponseOctets;
             // Published only after configuration, so no caller ever sees a client whose limits are
             // not yet set.
@@ -211,7 +211,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
         // Null, empty or blank input yields an empty endpoint. PostAsync rejects a blank base
         // before this is reached.
         if (string.IsNullOrWhiteSpace(baseUrl))
-            return "";  // refus au <c>PostAsync</c> (§7.18.4.1)
+            return "";  // refus au <c>PostAsync</c>
         // Example: a base ending in "/v1//" with spaces around becomes ".../v1", then gets
         // "/chat/completions" appended, so one slash separates the two parts whatever the user
         // typed.
@@ -227,7 +227,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     /// </summary>
     /// <param name="completionTokens">
     /// Nomme le plafond de sortie <c>max_completion_tokens</c> au lieu de <c>max_tokens</c> : familles
-    /// O-/GPT-5 d'OpenAI (§7.18.4.1). Paramètre, jamais détection par nom de modèle.
+    /// O-/GPT-5 d'OpenAI. Paramètre, jamais détection par nom de modèle.
     /// </param>
     internal static string BuildChatBody(string model, string system, string user,
         int maxTokens, bool completionTokens = false, string? reasoningEffort = null, byte[]? imageJpeg = null)
@@ -252,7 +252,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
             // zero-length array keeps the plain-string form.
             if (imageJpeg is { Length: > 0 })
             {
-                // Texte et image dans un même tour (§7.18.14).
+                // Texte et image dans un même tour.
                 w.WriteStartArray("content");
                 // The text part comes first, then the image part.
                 w.WriteStartObject(); w.WriteString("type", "text"); w.WriteString("text", user); w.WriteEndObject();
@@ -275,7 +275,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
             // A null effort omits the field entirely instead of sending null, for services that do
             // not know it.
             if (reasoningEffort is not null)
-                w.WriteString("reasoning_effort", reasoningEffort);  // le niveau choisi — §7.14.4
+                w.WriteString("reasoning_effort", reasoningEffort);  // le niveau choisi
             // Pas de température (défaut du fournisseur).
             w.WriteEndObject();
         }
@@ -285,7 +285,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     }
 
     /// <summary>
-    /// Nomme le format attendu (§7.18.3) : <c>json_object</c> ne porte aucun schéma, le rappel est
+    /// Nomme le format attendu : <c>json_object</c> ne porte aucun schéma, le rappel est
     /// le seul endroit où <c>required</c> est lu.
     /// </summary>
     internal static string WithJsonInstruction(string systemPrompt, string schemaJson)
@@ -296,7 +296,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
            + schemaJson.Trim();
 
     /// <summary>
-    /// Extrait le premier objet JSON complet et valide de la réponse (§7.18.3), en tolérant une
+    /// Extrait le premier objet JSON complet et valide de la réponse, en tolérant une
     /// clôture de bloc de code autour.
     /// </summary>
     internal static bool ExtractJsonObject(string? raw, out string json)
@@ -364,7 +364,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
 
     /// <summary>
     /// <c>choices[0].message.content</c>, et <c>finish_reason</c> pour détecter la truncation
-    /// (<c>length</c> chez OpenAI-compatible, ≠ Anthropic <c>max_tokens</c> — §7.17.2 piège 2).
+    /// (<c>length</c> chez OpenAI-compatible, ≠ Anthropic <c>max_tokens</c>).
     /// </summary>
     internal static bool TryReadChatOutput(string? json, out string text, out string finishReason)
     {
@@ -409,7 +409,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     /// </summary>
     internal static (AiRewriteStatus Status, string Error) MapStatus(HttpStatusCode code) => (int)code switch
     {
-        // 5xx : atteint, mais en panne → `Failed`, jamais `Offline` — §7.18.4.2.
+        // 5xx : atteint, mais en panne → `Failed`, jamais `Offline`.
         >= 500 and <= 599 => (AiRewriteStatus.Failed, Loc.T("Ia_Compat_ServiceIndisponible")),
         >= 300 and <= 399 => (AiRewriteStatus.Failed, Loc.T("Ia_Compat_Redirection")),
         (int)System.Net.HttpStatusCode.Unauthorized
@@ -426,7 +426,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
 
     /// <summary>
     /// Interprète le <c>finish_reason</c> : <c>length</c> signifie une sortie tronquée en plein texte,
-    /// jamais une valeur corrigée — remplacerait le champ avec une phrase coupée (§7.18.7).
+    /// jamais une valeur corrigée — remplacerait le champ avec une phrase coupée.
     /// </summary>
     internal static (AiRewriteStatus Status, string Error)? MapFinishReason(string? finishReason)
         => string.Equals(finishReason, "length", StringComparison.OrdinalIgnoreCase)
@@ -445,7 +445,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
         if (string.IsNullOrWhiteSpace(text))
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_RienARetoucher"), AiOutputKind.Rewrite, false);
         if (string.IsNullOrWhiteSpace(instruction))
-            // Distinct du cas « rien à retoucher » (§7.15.2).
+            // Distinct du cas « rien à retoucher ».
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_AucuneInstruction"), AiOutputKind.Rewrite, false);
 
         var compat = ai.Compat;
@@ -530,7 +530,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_ReponseInattendue"), AiOutputKind.Rewrite, false);
         }
         var draft = AiRewriteResult.Ok(output, AiOutputKind.Draft);
-        // Propagé : le service n'a peut-être pas lu l'image jointe (§13).
+        // Propagé : le service n'a peut-être pas lu l'image jointe.
         _log.Info($"Question IA terminée en {(DateTime.UtcNow - debut).TotalSeconds:F1} s — " +
                   $"réponse {output.Length} car.");
         // TryReadStructured builds a new result, so the ImageOmitted flag set by PostAsync's retry
@@ -540,7 +540,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
 
     public async Task<AiRewriteResult> CorrectAsync(string text, CancellationToken ct)
     {
-        // La correction automatique exige les deux réglages (`Enabled` && `AutoCorrect`, §7.15.3).
+        // La correction automatique exige les deux réglages (`Enabled` && `AutoCorrect`).
         var supporte = _settings.Current.Ai;
         // Both flags are required. Example: Enabled true with AutoCorrect false returns Disabled
         // without a request.
@@ -555,7 +555,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
         // The effort here is fixed at "low" when the preset has a reasoning scale, ignoring the
         // user's chosen effort.
         var effort = CorrectionEffortFor(compat);
-        // Délai court — la correction ne doit pas figer la frappe (§7.15.3).
+        // Délai court — la correction ne doit pas figer la frappe.
         var delai = Math.Clamp(supporte.AutoCorrectTimeoutSeconds, 5, 30);
         // Vocabulary terms from the current settings go into the user message next to the
         // transcription.
@@ -563,7 +563,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
         var debut = DateTime.UtcNow;
 
         // La transcription et les termes sont des données — délimitation aléatoire du bloc
-        // utilisateur, jamais de séparateur fixe (§11).
+        // utilisateur, jamais de séparateur fixe.
         var result = await PostAsync("Correction IA", Snapshot(model, _credentials.Load(ProviderId)),
             WithJsonInstruction(AiRewriteService.CorrectorSystemPrompt, """
             {
@@ -574,7 +574,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
             }
             """),
             AiRewriteService.BuildCorrectorMessage(text, termes, AiRewriteService.NewNonce()),
-            // Borne élevée : un texte long corrigé dans sa totalité, pas seulement un mot (§7.14.2).
+            // Borne élevée : un texte long corrigé dans sa totalité, pas seulement un mot.
             MaxTokensParDefaut, delai, effort, null, ct).ConfigureAwait(false);
         if (result.Status != AiRewriteStatus.Ok) return result;
 
@@ -586,11 +586,11 @@ public sealed class OpenAiCompatProvider : IAiProvider
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_ReponseInattendue"), AiOutputKind.Rewrite, false);
         }
 
-        // Le même filet que celui d'Anthropic (§7.18.3) : le texte source est connu exactement (`text`).
+        // Le même filet que celui d'Anthropic : le texte source est connu exactement (`text`).
         if (!AiRewriteService.IsPlausibleCorrection(text, output))
         {
             _log.Warn($"Correction IA écartée : {text.Length} → {output.Length} caractères, " +
-                      $"ce n'est plus une correction (§7.15.3).");
+                      $"ce n'est plus une correction.");
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_CorrectionEcartee"), AiOutputKind.Rewrite, false);
         }
 
@@ -603,7 +603,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     }
 
     /// <summary>
-    /// Test isolé (§7.18.17) : clé du champ avant enregistrement, modèle saisi, service activé ou non.
+    /// Test isolé : clé du champ avant enregistrement, modèle saisi, service activé ou non.
     /// </summary>
     public async Task<AiRewriteResult> TestKeyAsync(string? apiKey, string? model, CancellationToken ct)
     {
@@ -621,11 +621,11 @@ public sealed class OpenAiCompatProvider : IAiProvider
     }
 
     /// <param name="reasoningEffort">
-    /// Niveau de réflexion (§7.14.4), omis s'il est absent.
+    /// Niveau de réflexion, omis s'il est absent.
     /// </param>
     /// <param name="dejaRepris">
     /// Une reprise ne se reprend pas : un refus avec image déclenche au plus un second essai, sans
-    /// image (§7.13.9).
+    /// image.
     /// </param>
     private async Task<AiRewriteResult> PostAsync(string quoi, CompatCall appel,
         string system, string user, int maxTokens, int timeoutSeconds, string? reasoningEffort, byte[]? imageJpeg,
@@ -639,17 +639,17 @@ public sealed class OpenAiCompatProvider : IAiProvider
             _log.Warn($"{quoi} : aucune adresse de service configurée.");
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_Compat_AdresseAbsente"), AiOutputKind.Rewrite, false);
         }
-        // Le même garde qu'à l'enregistrement — une configuration éditée à la main ne le contourne pas (§7.18.4.1).
+        // Le même garde qu'à l'enregistrement — une configuration éditée à la main ne le contourne pas.
         if (!SettingsBounds.IsSafeCompatBaseUrl(appel.BaseUrl))
         {
-            _log.Warn($"{quoi} : adresse du service refusée (§7.18.4.1) — HTTPS exigé hors boucle locale.");
+            _log.Warn($"{quoi} : adresse du service refusée — HTTPS exigé hors boucle locale.");
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_Compat_AdresseRefusee"), AiOutputKind.Rewrite, false);
         }
 
         // BuildEndpoint only runs once the base is known not to be blank, so the endpoint is never
         // empty from here on.
         var endpoint = BuildEndpoint(appel.BaseUrl);
-        // Indispensable en saisie libre, contrairement aux services connus (§7.18.1).
+        // Indispensable en saisie libre, contrairement aux services connus.
         if (string.IsNullOrWhiteSpace(model))
         {
             _log.Warn($"{quoi} : aucun modèle saisi.");
@@ -672,7 +672,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
                         SettingsBounds.CompatPresetUsesCompletionTokens(appel.Preset), reasoningEffort, imageJpeg),
                     Encoding.UTF8, "application/json")
             };
-            // Bearer facultatif : un service local n'en exige pas (§7.18.1).
+            // Bearer facultatif : un service local n'en exige pas.
             if (!string.IsNullOrWhiteSpace(appel.ApiKey))
                 http.Headers.Authorization = new AuthenticationHeaderValue("Bearer", appel.ApiKey.Trim());
             // ResponseContentRead buffers the whole body inside SendAsync, so the 4 MiB buffer cap
@@ -682,17 +682,17 @@ public sealed class OpenAiCompatProvider : IAiProvider
             // followed, so 3xx codes also arrive here and map to Failed.
             if (!resp.IsSuccessStatusCode)
             {
-                // §7.13.9 : jamais avant la réponse du service — aucun avertissement inutile.
+                // Jamais avant la réponse du service — aucun avertissement inutile.
                 if (AiRewriteService.ShouldRetryWithoutImage((int)resp.StatusCode, imageJpeg is { Length: > 0 }, dejaRepris))
                 {
                     _log.Warn($"{quoi} : refus du service (code 400) avec une image jointe " +
-                              $"({imageJpeg!.Length / 1024} Ko) — une reprise, sans image (§7.13.9).");
+                              $"({imageJpeg!.Length / 1024} Ko) — une reprise, sans image.");
                     // The retry gets a fresh linked token with the full timeout again, because it
                     // is passed the caller's token rather than this call's linked token.
                     // dejaRepris true stops a second retry.
                     var sansImage = await PostAsync(quoi, appel, system, user, maxTokens, timeoutSeconds,
                         reasoningEffort, null, ct, dejaRepris: true).ConfigureAwait(false);
-                    // Distingué d'un succès normal pour avertir (§7.13.9).
+                    // Distingué d'un succès normal pour avertir.
                     return sansImage.Status == AiRewriteStatus.Ok ? sansImage with { ImageOmitted = true } : sansImage;
                 }
                 // Example: 503 gives Failed, 401 gives NoKey, 429 gives RateLimited, and 400 falls
@@ -730,7 +730,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
         catch (HttpRequestException ex) when (IsResponseTooLarge(ex))
         {
             // MaxReponseOctets / (1024 * 1024) gives 4 for the log.
-            _log.Warn($"{quoi} : réponse du service au-delà du plafond de {MaxReponseOctets / (1024 * 1024)} Mio (§7.18.4.2).");
+            _log.Warn($"{quoi} : réponse du service au-delà du plafond de {MaxReponseOctets / (1024 * 1024)} Mio.");
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_Compat_ReponseVolumineuse"),
                 AiOutputKind.Rewrite, false);
         }
@@ -770,7 +770,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
     }
 
     /// <summary>
-    /// Extrait le texte et la nature de sortie d'une réponse structurée <c>{ "text": … }</c> ou <c>{ "text", "kind" }</c> (§5.5).
+    /// Extrait le texte et la nature de sortie d'une réponse structurée <c>{ "text": … }</c> ou <c>{ "text", "kind" }</c>.
     /// Délègue à <see cref="AiRewriteService.TryReadOutput"/> ; aucun repli si l'objet attendu est absent.
     /// </summary>
     private static bool TryReadStructured(string raw, out string text, out AiOutputKind kind)

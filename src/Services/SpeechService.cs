@@ -18,7 +18,7 @@ using VoxLocal.Models;
 namespace VoxLocal.Services;
 
 /// <summary>
-/// Lecture vocale de la réponse de l'assistant (architecture §7.20).
+/// Lecture vocale de la réponse de l'assistant.
 ///
 /// Disponible uniquement sur le fournisseur <c>openai-compat</c>, avec un préréglage qui annonce
 /// un service de synthèse, et activable séparément.
@@ -26,7 +26,7 @@ namespace VoxLocal.Services;
 /// Le transport est celui du fournisseur texte : même modèle d'adresses, mêmes garde-fous.
 /// Les flux ne sont jamais remontés dans les journaux.
 ///
-/// Deux comportements sont des invariants et non des options (§7.20.4) :
+/// Deux comportements sont des invariants et non des options :
 /// lecture interrompue sur toute dictée, et jamais de lecture à l'aveugle.
 /// </summary>
 public sealed class SpeechService : IDisposable
@@ -86,7 +86,7 @@ public sealed class SpeechService : IDisposable
     /// </summary>
     private CancellationTokenSource? _lectureCts;
 
-    // §7.20.5 : gestion de la superposition. Aucun état persistant — la superposition est un état d'exécution.
+    // Gestion de la superposition. Aucun état persistant — la superposition est un état d'exécution.
     private volatile bool _suspendu;
 
     /// <param name="handler">
@@ -103,7 +103,7 @@ public sealed class SpeechService : IDisposable
     }
 
     /// <summary>
-    /// Condition entière, sans E/S. Les cinq conjoints sont §7.20.2 ; l'adresse connue dangereuse (§7.18.4.1) est
+    /// Condition entière, sans E/S, en cinq conjoints ; l'adresse connue dangereuse est
     /// vérifiée ensuite par <c>SpeakAsync</c>.
     /// </summary>
     internal static bool ShouldSpeak(AiSettings ai, bool hasKey) =>
@@ -128,7 +128,7 @@ public sealed class SpeechService : IDisposable
     }
 
     /// <summary>
-    /// Corps de la demande. Pur, pour les tests de sérialisation (§24.18.8).
+    /// Corps de la demande. Pur, pour les tests de sérialisation.
     /// Le modèle, la voix et le format sont des constantes éditoriales ; le texte passe par l’écrivain JSON,
     /// jamais par interpolation.
     /// </summary>
@@ -151,7 +151,7 @@ public sealed class SpeechService : IDisposable
         return Encoding.UTF8.GetString(flux.ToArray());
     }
 
-    /// <summary>Requête HTTP. §7.20.2 : le secret passe par AuthenticationHeaderValue, jamais par concaténation brute.</summary>
+    /// <summary>Requête HTTP. Le secret passe par AuthenticationHeaderValue, jamais par concaténation brute.</summary>
     internal static HttpRequestMessage BuildRequest(string text, string adresse, string cle)
     {
         var message = new HttpRequestMessage(HttpMethod.Post, adresse)
@@ -185,7 +185,7 @@ public sealed class SpeechService : IDisposable
         {
             // Only the length is logged, never the answer text. Example: a 4001-character answer
             // is skipped, while exactly 4000 is sent.
-            _log.Info($"§7.20.4 : réponse de {text.Length} caractères — trop longue pour être " +
+            _log.Info($"Réponse de {text.Length} caractères — trop longue pour être " +
                       $"lue (plafond {MaxCharacters}), lecture ignorée.");
             return;
         }
@@ -196,9 +196,9 @@ public sealed class SpeechService : IDisposable
         // Adresse non sûre : on ne prépare pas un canal d'exfiltration.
         if (!SettingsBounds.IsSafeCompatBaseUrl(basePath))
         {
-            // §7.20.2 : on n'écrit pas l'adresse dans le journal non plus.
+            // On n'écrit pas l'adresse dans le journal non plus.
             if (!string.IsNullOrWhiteSpace(basePath))
-                _log.Warn("§7.20.4 : adresse du service refusée (§7.18.4.1) — lecture ignorée.");
+                _log.Warn("Adresse du service refusée — lecture ignorée.");
             // An empty address is refused without a log line; only a non-blank rejected one
             // produces a warning.
             return;
@@ -220,7 +220,7 @@ public sealed class SpeechService : IDisposable
     /// <summary>Reçoit, met en tampon, joue, et tout remet à zéro en sortant.</summary>
     internal async Task<long> StreamAsync(string text, string adresse, string cle, CancellationToken ct)
     {
-        // Nouvelle coupure à chaque lecture — §7.20.4 : sur toute dictée.
+        // Nouvelle coupure à chaque lecture : sur toute dictée.
         var propre = new CancellationTokenSource();
         // Releasing the previous playback and registering the new source under one lock leaves one
         // stream owning _lectureCts: an answer still playing is cancelled and its output stopped
@@ -248,7 +248,7 @@ public sealed class SpeechService : IDisposable
             using var diffusion = CancellationTokenSource.CreateLinkedTokenSource(ct, propre.Token);
 
             using var requete = BuildRequest(text, adresse, cle);
-            _log.Info($"§7.20 : lecture de la réponse demandée ({text.Length} caractères).");
+            _log.Info($"Lecture de la réponse demandée ({text.Length} caractères).");
 
             // ResponseHeadersRead returns as soon as the headers arrive, so audio can start before
             // the whole body is downloaded.
@@ -257,7 +257,7 @@ public sealed class SpeechService : IDisposable
             // On a refusal only the status code is logged and no audio object is created.
             if (!http.IsSuccessStatusCode)
             {
-                _log.Warn($"§7.20.4 : synthèse refusée (code {(int)http.StatusCode}) — silence.");
+                _log.Warn($"Synthèse refusée (code {(int)http.StatusCode}) — silence.");
                 return 0;
             }
 
@@ -306,7 +306,7 @@ public sealed class SpeechService : IDisposable
             if (!demarree) return total;
 
             // Size is logged in whole kilobytes, for example 100,000 bytes shows as 97.
-            _log.Info($"§7.20 : {total / 1024} Ko de synthèse reçus, lecture en cours.");
+            _log.Info($"{total / 1024} Ko de synthèse reçus, lecture en cours.");
 
             // On attend que le tampon soit entièrement joué.
             while (tampon.BufferedBytes > 0)
@@ -321,12 +321,12 @@ public sealed class SpeechService : IDisposable
         catch (OperationCanceledException)
         {
             // Covers both the header timeout and a Stop, Suspend or caller cancellation.
-            _log.Info("§7.20.4 : lecture interrompue (annulation ou délai) — silence.");
+            _log.Info("Lecture interrompue (annulation ou délai) — silence.");
             return total;
         }
         catch (Exception e)
         {
-            _log.Warn("§7.20.4 : lecture impossible — silence.", e);
+            _log.Warn("Lecture impossible — silence.", e);
             return total;
         }
         finally
@@ -347,7 +347,7 @@ public sealed class SpeechService : IDisposable
         }
     }
 
-    /// <summary>Coupe tout et empêche les synthèses en vol de rejouer — §7.20.5. Appelé en premier par l’enregistrement.</summary>
+    /// <summary>Coupe tout et empêche les synthèses en vol de rejouer. Appelé en premier par l’enregistrement.</summary>
     public void Suspend()
     {
         // Set before Stop so that Demarrer, which reads it under the same lock, refuses to open
@@ -372,10 +372,10 @@ public sealed class SpeechService : IDisposable
         // up.
         lock (_playGate)
         {
-            // §7.20.5 : on ne crée pas la sortie après avoir suspendu la synthèse.
+            // On ne crée pas la sortie après avoir suspendu la synthèse.
             if (_suspendu || _disposed)
             {
-                _log.Info("§7.20.5 : dictée démarrée pendant la synthèse — lecture abandonnée.");
+                _log.Info("Dictée démarrée pendant la synthèse — lecture abandonnée.");
                 return false;
             }
 
@@ -391,7 +391,7 @@ public sealed class SpeechService : IDisposable
             {
                 // Ouverture impossible : on livre le silence, et la sortie créée est libérée.
                 sortie?.Dispose();
-                _log.Warn("§7.20.4 : ouverture de la sortie audio impossible — silence.", e);
+                _log.Warn("Ouverture de la sortie audio impossible — silence.", e);
                 return false;
             }
         }
@@ -401,7 +401,7 @@ public sealed class SpeechService : IDisposable
         return true;
     }
 
-    /// <summary>Coupe la lecture si une quelconque est en cours — §7.20.4 : sur toute dictée. Sans effet si rien.</summary>
+    /// <summary>Coupe la lecture si une quelconque est en cours : sur toute dictée. Sans effet si rien.</summary>
     public void Stop()
     {
         bool ouvert;
@@ -437,7 +437,7 @@ public sealed class SpeechService : IDisposable
         {
             // Catch-all : WaveOutEvent.Stop peut propager un handle WinMM invalide.
             try { sortie.Stop(); }
-            catch (Exception x) { _log.Warn("§7.20.5 : arrêt audio", x); }
+            catch (Exception x) { _log.Warn("Arrêt audio", x); }
             // Dispose runs even when Stop failed, so the device is released either way.
             sortie.Dispose();
         }
