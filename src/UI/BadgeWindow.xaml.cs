@@ -26,7 +26,7 @@ using VoxLocal.UI.Glass;
 namespace VoxLocal.UI;
 
 /// <summary>
-/// §7.4–§7.5 — Le badge : une petite pillule de verre, ancrée en bas au centre de l'écran. Il
+/// Le badge : une petite pillule de verre, ancrée en bas au centre de l'écran. Il
 /// n'existe pas tant qu'on ne dicte pas ; il affirme son état sans jamais le déclarer — le point qui
 /// palpite à l'écoute, un galon « Veille » discret en veille continue, le transcript qui pousse les
 /// mots. Glissable, conscient du mouvement réduit : chaque animation a son équivalent statique.
@@ -165,7 +165,7 @@ public partial class BadgeWindow : Window
         _session.AccumulatedTextChanged += OnAccumulatedText;
         _session.SessionEnded += OnSessionEnded;
 
-        // Loaded, jamais le constructeur : la position est validée contre l'écran (§7.4).
+        // Loaded, jamais le constructeur : la position est validée contre l'écran.
         Loaded += (_, _) => ApplyPositionOnce();
     }
 
@@ -179,7 +179,7 @@ public partial class BadgeWindow : Window
         StandbyClose.ToolTip = Loc.T("Badge_Continue_Arreter_Infobulle");
     }
 
-    /// <summary>§7.4 — appelé une fois la fenêtre réellement créée : outil, non posant.</summary>
+    /// <summary>Appelé une fois la fenêtre réellement créée : outil, non posant.</summary>
     protected override void OnSourceInitialized(EventArgs e)
     {
         // The native handle exists only from this point, so the tool-window styles cannot be
@@ -189,7 +189,7 @@ public partial class BadgeWindow : Window
         Win32.MakeNoActivateToolWindow(new WindowInteropHelper(this).Handle);
     }
 
-    /// <summary>§7.5 — la page d'apparence appelle ceci après avoir sauvegardé.</summary>
+    /// <summary>La page d'apparence appelle ceci après avoir sauvegardé.</summary>
     public void RefreshAppearance()
     {
         // A disabled badge that is on screen fades out at once, and ShowBadge keeps it hidden
@@ -199,7 +199,7 @@ public partial class BadgeWindow : Window
             HideBadge();
     }
 
-    /// <summary>§7.5 — « Réinitialiser la position » ; le badge revient au bas-centre.</summary>
+    /// <summary>« Réinitialiser la position » ; le badge revient au bas-centre.</summary>
     public void ResetPosition()
     {
         // Null coordinates make ApplyPositionOnce fall back to the default spot.
@@ -220,7 +220,7 @@ public partial class BadgeWindow : Window
         BadgeText.FontSize = SettingsBounds.BadgeFontSize(badge.TextSize);
     }
 
-    /// <summary>§7.4 — mémorise la position du badge sur l'écran où il apparaît réellement ;
+    /// <summary>Mémorise la position du badge sur l'écran où il apparaît réellement ;
     /// retombe au bas-centre de l'écran principal si elle sort de tout écran (par ex. seul un
     /// portable restant, l'écran de bureau débranché).</summary>
     void ApplyPositionOnce()
@@ -245,7 +245,7 @@ public partial class BadgeWindow : Window
                 Top = top;
                 return;
             }
-            _log.Info("Position du badge hors de tout écran — repositionnement par défaut (§7.4).");
+            _log.Info("Position du badge hors de tout écran — repositionnement par défaut.");
         }
         // The default spot is centred in the primary work area and 120 units above its bottom; a
         // 1920×1040 work area and a 204×66 badge give Left 858 and Top 854.
@@ -305,7 +305,7 @@ public partial class BadgeWindow : Window
                 _meterTimer.Stop();
                 Meter.Visibility = Visibility.Collapsed;
                 StopWaiting();
-                EndLiveWidth();      // §7.4 : la pilule se tarit comme elle était venue
+                EndLiveWidth();      // La pilule se tarit comme elle était venue
                 // Idle after Injecting or Processing keeps the badge up for 900 ms through
                 // _hideTimer; Loading, or Idle from any other state, hides it at once.
                 if (state == AppState.Idle && _lastState is AppState.Injecting or AppState.Processing)
@@ -374,7 +374,7 @@ public partial class BadgeWindow : Window
                 break;
             case AppState.Error:
                 StopListeningPulse();
-                SetDot(ErrorToken);                   // §7.4 : état "Error"
+                SetDot(ErrorToken);                   // État "Error"
                 SetAura(GlassTheme.AuraError);
                 _meterTimer.Stop();
                 Meter.Visibility = Visibility.Collapsed;
@@ -395,7 +395,7 @@ public partial class BadgeWindow : Window
         if (state == AppState.Idle && _activityLabel != null) RenderActivity();   // l'activité survit à l'état Idle
     }
 
-    // ----- §7.3 — la Veille continue se tient au bord, elle ne réclame pas la page --------------
+    // ----- La Veille continue se tient au bord, elle ne réclame pas la page --------------
 
     /// <summary>La pilule de veille continue, hors du chemin des mots : plus basse, plus douce,
     /// teintée d'ambre, un halo au bord.</summary>
@@ -447,8 +447,8 @@ public partial class BadgeWindow : Window
         e.Handled = true;
         if (IsDictationLive)
         {
-            // §7.16 : le bon moment est entre deux dictées.
-            _log.Info("§7.16 : réglage de puissance refusé — dictée en cours.");
+            // Le bon moment est entre deux dictées.
+            _log.Info("Réglage de puissance refusé — dictée en cours.");
             return;
         }
         // Timestamps are in milliseconds; a gap of more than 500 ms since the last wheel event
@@ -478,7 +478,7 @@ public partial class BadgeWindow : Window
     bool IsDictationLive => _state.State is AppState.Listening or AppState.Speaking
                                          or AppState.Processing or AppState.Injecting;
 
-    /// <summary>Galon d'état hors dictée (§7.12/§7.14) : affiché aussitôt hors dictée, sinon repris
+    /// <summary>Galon d'état hors dictée : affiché aussitôt hors dictée, sinon repris
     /// au retour à l'état Idle.</summary>
     public void ShowActivity(string label, string colorKey = "Glass.State.Processing")
     {
@@ -530,7 +530,7 @@ public partial class BadgeWindow : Window
         HideBadge();
     }
 
-    internal bool IsFlashTimerRunning => _flashTimer.IsEnabled;   // test système §9.1 #5 (§7.14)
+    internal bool IsFlashTimerRunning => _flashTimer.IsEnabled;
 
     void RenderActivity()
     {
@@ -568,7 +568,7 @@ public partial class BadgeWindow : Window
     void OnAccumulatedText(string accumulated) =>
         Dispatcher.BeginInvoke(() => SetLiveText(accumulated, ""));
 
-    /// <summary>§7.4 — texte en direct sur deux lignes maximum : s'il est trop long, on montre la
+    /// <summary>Texte en direct sur deux lignes maximum : s'il est trop long, on montre la
     /// queue, coupée à un début de mot.</summary>
     void SetLiveText(string accumulated, string partial)
     {
@@ -629,7 +629,7 @@ public partial class BadgeWindow : Window
 
     void ShowBadge()
     {
-        if (!_settings.Current.Badge.Enabled) return;   // §7.4 : le badge peut être désactivé — jamais montré
+        if (!_settings.Current.Badge.Enabled) return;   // Le badge peut être désactivé — jamais montré
         _hideTimer.Stop();
         // Surge covers both a hidden window and one still fading out, so the entrance replays when
         // a fade is cut short.
@@ -643,18 +643,18 @@ public partial class BadgeWindow : Window
         }
         // Without a From value the animation starts at the current opacity, so a fade-out in
         // progress turns back smoothly.
-        BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(110)));  // §7.4 : 110 ms
+        BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(110)));  // 110 ms
         if (!surge) return;                 // déjà visible : on ne rejoue pas chaque transition d'état
-        Root.Materialize(380);                         // §7.4 : la pillule monte en se faisant givrée
-        Root.Ripple(2.0, 1400);                        // §7.4 : le clin de la pillule en arrivant
-        GlassScale.Animate(RootScale, 0.94, 1, 380);   // §7.4 : la mousse de la pillule en arrivant
+        Root.Materialize(380);                         // La pillule monte en se faisant givrée
+        Root.Ripple(2.0, 1400);                        // Le clin de la pillule en arrivant
+        GlassScale.Animate(RootScale, 0.94, 1, 380);   // La mousse de la pillule en arrivant
     }
 
     void HideBadge()
     {
         _hideTimer.Stop();
         StopAura();
-        var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(220));    // §7.4 : 220 ms
+        var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(220));    // 220 ms
         fade.Completed += (_, _) =>
         {
             // Checking opacity first keeps the window visible if ShowBadge raised it again during
@@ -662,11 +662,11 @@ public partial class BadgeWindow : Window
             if (Opacity < 0.05) Visibility = Visibility.Hidden;
         };
         BeginAnimation(OpacityProperty, fade);
-        // Fondu 220 ms (§7.4) avec une pointe de retrait : on referme le verre, on ne disparaît pas.
+        // Fondu 220 ms avec une pointe de retrait : on referme le verre, on ne disparaît pas.
         GlassScale.Animate(RootScale, null, 0.97, 220);
     }
 
-    /// <summary>§7.4 — la pillule s'adapte au texte qui grandit : mesurée par le rendu, arrondie
+    /// <summary>La pillule s'adapte au texte qui grandit : mesurée par le rendu, arrondie
     /// par paliers de 20 px, bornée entre 96 et 268 px.</summary>
     void UpdateTextWidth(string text)
     {
@@ -771,7 +771,7 @@ public partial class BadgeWindow : Window
     void StartListeningPulse()
     {
         // 500 ms each way with AutoReverse makes a one-second cycle between full and 35 % opacity.
-        var pulse = new DoubleAnimation(1, 0.35, TimeSpan.FromMilliseconds(500))  // 1 s/cycle (§7.4)
+        var pulse = new DoubleAnimation(1, 0.35, TimeSpan.FromMilliseconds(500))  // 1 s/cycle
         {
             AutoReverse = true,
             RepeatBehavior = RepeatBehavior.Forever,
@@ -832,7 +832,7 @@ public partial class BadgeWindow : Window
         Caret.Visibility = Visibility.Visible;
         // Reduced motion shows a steady caret.
         if (!GlassEnvironment.AllowMotion) { Caret.Opacity = 1; return; }
-        // Clignote à 1,06 s (§7.4) : allumé, éteint un cycle, allumé ; le dernier pas ouvre le cycle
+        // Clignote à 1,06 s : allumé, éteint un cycle, allumé ; le dernier pas ouvre le cycle
         // suivant, reboucle sans à-coup.
         var blink = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
         // The animation lasts as long as its last keyframe time, 1060 ms, so each repeat begins
@@ -896,7 +896,7 @@ public partial class BadgeWindow : Window
     bool _attachmentAttached;
     readonly object _attachmentGate = new();
 
-    /// <summary>§7.6.8 — l'image jointe accompagne-t-elle la prochaine requête ? Lue hors du fil de
+    /// <summary>L'image jointe accompagne-t-elle la prochaine requête ? Lue hors du fil de
     /// l'interface, d'où le verrou.</summary>
     internal bool IsAttachmentAttached
     {
@@ -909,7 +909,7 @@ public partial class BadgeWindow : Window
     /// </summary>
     bool _attachmentShowsPixels;
 
-    /// <summary>§7.6.8 — montre l'aperçu de l'image : la miniature sauf en simple avertissement,
+    /// <summary>Montre l'aperçu de l'image : la miniature sauf en simple avertissement,
     /// pleine si elle est jointe, atténuée sinon, et l'avertissement éventuel.</summary>
     internal void ShowAttachment(BitmapSource? thumbnail, AttachmentPreviewMode mode, string? warning)
     {
@@ -926,7 +926,7 @@ public partial class BadgeWindow : Window
         AttachmentSlot.Visibility = Visibility.Visible;
     }
 
-    /// <summary>§7.6.8 — retire l'aperçu : plus d'image, plus d'avertissement, rien de joint.</summary>
+    /// <summary>Retire l'aperçu : plus d'image, plus d'avertissement, rien de joint.</summary>
     internal void ClearAttachment()
     {
         AttachmentSlot.Visibility = Visibility.Collapsed;
@@ -958,7 +958,7 @@ public partial class BadgeWindow : Window
         e.Handled = true;
     }
 
-    /// <summary>§7.10 — Le croisillon : l'image n'accompagne pas ce tour-ci.</summary>
+    /// <summary>Le croisillon : l'image n'accompagne pas ce tour-ci.</summary>
     void OnRemoveClick(object sender, RoutedEventArgs e)
     {
         // Removal clears the whole preview rather than just detaching, so the thumbnail cannot be

@@ -25,9 +25,9 @@ using VoxLocal.UI.Glass;
 namespace VoxLocal.UI;
 
 /// <summary>
-/// Grille des favoris épinglés (§ 7.17) — « Rivière & lueur » : réorganiser un favori, c'est
+/// Grille des favoris épinglés — « Rivière & lueur » : réorganiser un favori, c'est
 /// déplacer une carte. La recherche laisse chaque carte à sa place, celles hors filtre à 24 %.
-/// § 7.17.3 : la fenêtre pose le flou d'arrière-plan Windows, sinon un fond opaque.
+/// La fenêtre pose le flou d'arrière-plan Windows, sinon un fond opaque.
 /// </summary>
 public partial class FavoritesWindow : Window
 {
@@ -163,7 +163,7 @@ public partial class FavoritesWindow : Window
         Root.Background = blurred ? ScrimBoard() : OpaqueBoard();
         if (!blurred)
         {
-            _log.Info("§7.17.3 : flou d'arrière-plan refusé — plateau sur fond opaque (règle 11.7).");
+            _log.Info("Flou d'arrière-plan refusé — plateau sur fond opaque.");
         }
     }
 
@@ -660,7 +660,7 @@ public partial class FavoritesWindow : Window
         // The use is recorded and the window closed before anything is typed; the log keeps only
         // the length of the text.
         _favorites.MarkUsed(entry.Id);
-        _log.Info($"§7.17 : favori inséré ({entry.Text.Length} caractères).");
+        _log.Info($"Favori inséré ({entry.Text.Length} caractères).");
         Close();
         // With no target, the text is only copied, and the notice goes through _notify because the
         // window is already closed.
@@ -678,7 +678,7 @@ public partial class FavoritesWindow : Window
         }
     }
 
-    // ─── § 7.17.5 — actions locales de la carte.
+    // ─── Actions locales de la carte.
     private async void OnCopyClick(object sender, System.Windows.RoutedEventArgs e)
     {
         var entry = Find(sender);

@@ -29,13 +29,13 @@ using VoxLocal.UI.Glass;
 namespace VoxLocal.UI;
 
 /// <summary>
-/// Fenêtre «bulle de note» qui affiche le texte d'une dictée instantanée (mode <i>note</i>,
-/// messages.md §6.4.3). Volontairement sans la capsule ni les écrans animés : c'est une petite
+/// Fenêtre «bulle de note» qui affiche le texte d'une dictée instantanée (mode <i>note</i>).
+/// Volontairement sans la capsule ni les écrans animés : c'est une petite
 /// fenêtre flottante <i>non activable</i>.
 /// </summary>
 public partial class NoteBubbleWindow : Window
 {
-    // ── Action agentique (messages.md §7.13) ───────────────────────────────────
+    // ── Action agentique ───────────────────────────────────
     // Une action agentique vit dans cette bulle, comme la retouche : proposition → confirmation
     // → exécution. Le texte source, lui, n'est jamais remplacé avant l'exécution confirmée.
     /// <summary>Proposition agentique en attente de confirmation, s'il y en a une.</summary>
@@ -47,7 +47,7 @@ public partial class NoteBubbleWindow : Window
     /// <summary>Texte affiché avant la proposition — restauré si on refuse.</summary>
     private string? _textBeforeProposal;
 
-    // ── Mode édition manuelle (messages.md §7.9.3) ─────────────────────────────
+    // ── Mode édition manuelle ─────────────────────────────
     // Un double-clic sur le texte transforme la bulle en zone éditable ; Ctrl+Entrée ou la perte
     // du focus valide, Échap annule (l'état d'avant est rendu tel quel). La bulle n'est PAS
     // activable hors édition, mais devient légitimement propriétaire du clavier pendant ce temps.
@@ -106,7 +106,7 @@ public partial class NoteBubbleWindow : Window
 
     /// <summary>
     /// true une fois le refus «busy» journalisé pour le geste en cours — un seul refus par geste
-    /// (overlay.md §12.13 : trace bornée). Réinitialisé quand la bulle redevient libre.
+    /// (trace bornée). Réinitialisé quand la bulle redevient libre.
     /// </summary>
     private bool _powerRefusalLogged;
 
@@ -149,7 +149,7 @@ public partial class NoteBubbleWindow : Window
     private int _naturalActionsKey = -1;
 
     /// <summary>Jeton d'annulation de l'opération IA en cours (dictée d'instruction, requête ou
-    /// action) : fermer la bulle l'annule (§7.13.7).</summary>
+    /// action) : fermer la bulle l'annule.</summary>
     private CancellationTokenSource? _aiCts;
 
     /// <summary>Horloge de l'étape de travail en cours.</summary>
@@ -161,11 +161,10 @@ public partial class NoteBubbleWindow : Window
     /// <summary>Énergie de l'aura d'une note au repos.</summary>
     private const double RestingAura = 0.44;
 
-    /// <summary>true si la bulle est la plus récente — seule elle reste pleinement vivante
-    /// (§7.9.2.2). Posé par le conteneur.</summary>
+    /// <summary>true si la bulle est la plus récente — seule elle reste pleinement vivante. Posé par le conteneur.</summary>
     public bool IsNewest { get; set; } = true;
 
-    // ── Éclairage (§7.9.2 / §7.15) ─────────────────────────────────────────────
+    // ── Éclairage ─────────────────────────────────────────────
 
     /// <summary>Vrai dès qu'un DragMove a eu lieu : la bulle a quitté son point d'ancrage.</summary>
     public bool IsDetached { get; private set; }
@@ -173,12 +172,12 @@ public partial class NoteBubbleWindow : Window
     /// <summary>Le libellé logique du bandeau au repos.</summary>
     private string RestingLabel => _rewritten ? Loc.T("Note_Bandeau_Retouche") : _aiOrigin ?? Loc.T("Note_Bandeau_Pret");
 
-    /// <summary>Clé de la couleur d'accent du bandeau au repos (mêmes couleurs que la capsule §7.15.4).</summary>
+    /// <summary>Clé de la couleur d'accent du bandeau au repos (mêmes couleurs que la capsule).</summary>
     private string RestingColorKey =>
         !_rewritten && _aiOrigin == null ? "Glass.State.Success" : "Glass.State.Processing";
 
     /// <summary>
-    /// Changement de hauteur : le conteneur flottant remet sa disposition à jour (build.md §7.9.1.6).
+    /// Changement de hauteur : le conteneur flottant remet sa disposition à jour.
     /// </summary>
     public event Action<NoteBubbleWindow>? LayoutChanged;
 
@@ -220,7 +219,7 @@ public partial class NoteBubbleWindow : Window
                 return;
             }
 
-            // Aucun compteur avant 3 s ; ensuite l'utilisateur voit que le modèle travaille (§7.13.7).
+            // Aucun compteur avant 3 s ; ensuite l'utilisateur voit que le modèle travaille.
             int elapsed = (int)(DateTime.UtcNow - _stageStarted).TotalSeconds;
             // With label L and badge B, the ticks at 1 and 2 seconds leave the plain L set by
             // SetStage; at 5 seconds the status reads "L 5 s" and the container gets "B 5 s".
@@ -337,8 +336,7 @@ public partial class NoteBubbleWindow : Window
     }
 
     /// <summary>
-    /// L'âme de la note : vivante pour la note la plus récente, assoupie sinon
-    /// (build.md §7.16.3, overlay.md §12.11.6).
+    /// L'âme de la note : vivante pour la note la plus récente, assoupie sinon.
     /// </summary>
     public void SetLiving(bool living)
     {
@@ -354,7 +352,7 @@ public partial class NoteBubbleWindow : Window
     }
 
     /// <summary>
-    /// Âme au repos, avec la palette de note (§7.9.2.3). Mouvement et lumière naissent ensemble.
+    /// Âme au repos, avec la palette de note. Mouvement et lumière naissent ensemble.
     /// </summary>
     private void SetAura(double energy, double milliseconds)
     {
@@ -374,7 +372,7 @@ public partial class NoteBubbleWindow : Window
     /// <summary>
     /// Seuil sous lequel l'âme n'a plus de raison d'animer les pixels : une note ancienne posée au
     /// fond devient un matériau immobile, remis en mouvement si elle remonte ou s'éclaire
-    /// (overlay.md §10 — aucune animation invisible hors interaction).
+    /// (aucune animation invisible hors interaction).
     /// </summary>
     private const double MotionRestThreshold = 0.3;
 
@@ -465,7 +463,7 @@ public partial class NoteBubbleWindow : Window
         NoteText.ToolTip = text.Length > DisplayMaxChars ? text : null;
     }
 
-    /// <summary>Les boutons IA, Agir et Épingler n'apparaissent que si leur service existe (§7.13).</summary>
+    /// <summary>Les boutons IA, Agir et Épingler n'apparaissent que si leur service existe.</summary>
     private void RefreshAiButton()
     {
         // AI and Act both start by dictating an instruction, so they need the broker as well as an
@@ -478,12 +476,12 @@ public partial class NoteBubbleWindow : Window
         PinButton.Visibility = _favorites != null ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    // ── Molette de réglage de puissance (overlay.md §12.13, messages.md §7.16) ──
+    // ── Molette de réglage de puissance ──
 
     /// <summary>
     /// Molette Ctrl+Alt sur la bulle : descend/monte d'un cran le curseur unique. Sans attente,
     /// sans bascule de scène — la bulle reste utilisable. Bulle occupée = un seul refus
-    /// journalisé tant que le geste dure (§7.16.2).
+    /// journalisé tant que le geste dure.
     /// </summary>
     private void OnSurfaceWheel(object sender, MouseWheelEventArgs e)
     {
@@ -517,7 +515,7 @@ public partial class NoteBubbleWindow : Window
             if (!_powerRefusalLogged)
             {
                 _powerRefusalLogged = true;
-                _log.Info("§7.16 : réglage de puissance refusé — la bulle est occupée.");
+                _log.Info("Réglage de puissance refusé — la bulle est occupée.");
             }
 
             ShowStatus(Loc.T("Note_Statut_OperationEnCours"));
@@ -560,7 +558,7 @@ public partial class NoteBubbleWindow : Window
         Root.SetAura(p.Primary, p.Secondary, energy, p.Speed, milliseconds);
     }
 
-    /// <summary>Côté média vivant (§7.15.2.5) — avec ou sans logo.</summary>
+    /// <summary>Côté média vivant — avec ou sans logo.</summary>
     private void ShowBrand(ProviderBrand? brand)
     {
         // The badge and the status dot share the first grid column, so exactly one of them is
@@ -610,7 +608,7 @@ public partial class NoteBubbleWindow : Window
         NoteText.IsHitTestVisible = !busy;
     }
 
-    // ── Retouche IA (messages.md §7.13) ────────────────────────────────────────
+    // ── Retouche IA ────────────────────────────────────────
 
     private async void OnAiClick(object sender, RoutedEventArgs e)
     {
@@ -622,7 +620,7 @@ public partial class NoteBubbleWindow : Window
             return;
         }
 
-        // Annulable : fermer la bulle coupe aussi l'attente (§7.13.7).
+        // Annulable : fermer la bulle coupe aussi l'attente.
         var cts = new CancellationTokenSource();
         // If another handler later replaces _aiCts, the finally block below clears the field only
         // while it still holds this source.
@@ -738,7 +736,7 @@ public partial class NoteBubbleWindow : Window
         }
 
         // Dictée de l'instruction + proposition forment UNE annulation continue : fermer la bulle
-        // coupe aussi la requête (§7.13.7).
+        // coupe aussi la requête.
         var cts = new CancellationTokenSource();
         _aiCts = cts;
         SetBusy(true);
@@ -802,7 +800,7 @@ public partial class NoteBubbleWindow : Window
             }
             else
             {
-                // Lecture seule (§7.13.4) : pas de confirmation, résultat immédiat.
+                // Lecture seule : pas de confirmation, résultat immédiat.
                 ApplyActionResult(proposal.Proposal!.Summary, Loc.T("Note_Bandeau_Reponse"), proposal.Message);
             }
         }
@@ -833,8 +831,8 @@ public partial class NoteBubbleWindow : Window
 
     /// <summary>
     /// Affiche la proposition dans la bulle elle-même (résumé + cible), et bascule ses
-    /// boutons en Confirmer / Annuler. La bulle n'est volontairement PAS activable : §7.13.2.4
-    /// est respecté par les clics sur ces boutons — pas par la fenêtre elle-même.
+    /// boutons en Confirmer / Annuler. La bulle n'est volontairement PAS activable : la confirmation
+    /// passe par les clics sur ces boutons — pas par la fenêtre elle-même.
     /// </summary>
     private void ShowProposal(ActionProposal proposal, string sessionId)
     {
@@ -855,7 +853,7 @@ public partial class NoteBubbleWindow : Window
             lines.Add("→ " + target);
         }
 
-        // Arguments de l'appel (§7.13.4.2) : le nom seul ne dit rien sur ce qui partirait.
+        // Arguments de l'appel : le nom seul ne dit rien sur ce qui partirait.
         string? arguments = proposal.DescribeArguments();
         if (arguments is { Length: > 0 })
         {
@@ -1043,7 +1041,7 @@ public partial class NoteBubbleWindow : Window
     }
 
     /// <summary>
-    /// Re-cadrage + notification du conteneur + recalage du fond en un seul geste (build.md §7.9.1.6).
+    /// Re-cadrage + notification du conteneur + recalage du fond en un seul geste.
     /// </summary>
     private void NotifyLayoutChanged()
     {
@@ -1343,7 +1341,7 @@ public partial class NoteBubbleWindow : Window
         ShowStatus(ok ? Loc.T("Note_Statut_TexteCopie") : Loc.T("Note_Statut_PressePapiersInaccessible"));
     }
 
-    // ── Favoris (§7.18.3.4) ────────────────────────────────────────────────────
+    // ── Favoris ────────────────────────────────────────────────────
 
     /// <summary>
     /// Épingle le texte affiché dans les favoris.
@@ -1409,12 +1407,12 @@ public partial class NoteBubbleWindow : Window
         Toast.BeginAnimation(OpacityProperty, fade);
     }
 
-    // ── Mode édition manuelle (§7.9.3) ─────────────────────────────────────────
+    // ── Mode édition manuelle ─────────────────────────────────────────
 
     /// <summary>
     /// Double-clic sur le texte : la bulle devient éditable. Le point du double-clic place le
     /// curseur. Garde-fou : on n'ouvre rien pendant une opération IA, une proposition en
-    /// attente ou une fermeture (§7.9.3).
+    /// attente ou une fermeture.
     /// </summary>
     private void BeginEdit(Point clickPoint)
     {
@@ -1424,7 +1422,7 @@ public partial class NoteBubbleWindow : Window
         {
             if (!_closing)
             {
-                _log.Info("§7.9.3 : édition refusée — la bulle est occupée.");
+                _log.Info("Édition refusée — la bulle est occupée.");
             }
 
             return;
@@ -1436,7 +1434,7 @@ public partial class NoteBubbleWindow : Window
         _editing = true;
         _textBeforeEdit = _text;
 
-        // Seule cette fenêtre-là prend le clavier pendant l'édition (§7.9.3.3).
+        // Seule cette fenêtre-là prend le clavier pendant l'édition.
         SetWindowActivatable(true);
 
         NoteEditor.Text = _text;
@@ -1456,14 +1454,14 @@ public partial class NoteBubbleWindow : Window
         NoteEditor.CaretIndex = index >= 0 ? index : NoteEditor.Text.Length;
 
         SetStatus(Loc.T("Note_Etape_Modification"), "Glass.State.Listening");
-        _log.Info($"§7.9.3 : édition ouverte ({_text.Length} caractères, " +
+        _log.Info($"Édition ouverte ({_text.Length} caractères, " +
                   $"fenêtre active={IsActive}).");
         NotifyLayoutChanged();
     }
 
     /// <summary>
     /// Valide (Ctrl+Entrée, perte du focus) ou annule (Échap) l'édition. Le résultat remplace
-    /// intégralement la valeur affichée (§7.9.3.8).
+    /// intégralement la valeur affichée.
     /// </summary>
     private void EndEdit(bool commit)
     {
@@ -1493,24 +1491,24 @@ public partial class NoteBubbleWindow : Window
         if (!string.IsNullOrWhiteSpace(edited) && edited != _text)
         {
             SetText(edited);
-            _log.Info($"§7.9.3 : édition validée — {previous} → {edited.Length} caractères.");
+            _log.Info($"Édition validée — {previous} → {edited.Length} caractères.");
             ShowStatus(Loc.T("Note_Statut_ModificationEnregistree"));
         }
         else if (!commit)
         {
-            _log.Info("§7.9.3 : édition annulée (Échap) — texte inchangé.");
+            _log.Info("Édition annulée (Échap) — texte inchangé.");
             ShowStatus(Loc.T("Note_Statut_ModificationAnnulee"));
         }
         else
         {
-            _log.Info("§7.9.3 : édition fermée — texte inchangé.");
+            _log.Info("Édition fermée — texte inchangé.");
         }
 
         // Puts the banner back to rest, which also re-evaluates the actions row now that _editing
         // is false.
         SetStatus(RestingLabel, RestingColorKey);
 
-        // Retour à la cible d'origine si la bulle est encore au premier plan (§7.7.10.11) et si
+        // Retour à la cible d'origine si la bulle est encore au premier plan et si
         // ce n'est pas le bureau.
         var self = new WindowInteropHelper(this).Handle;
         // Focus goes back only while the bubble still holds the foreground; if the user clicked
@@ -1556,7 +1554,7 @@ public partial class NoteBubbleWindow : Window
         }
         else if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
-            // Ctrl+Entrée = valider explicitement (§7.9.3.7) — même résultat que la perte du focus.
+            // Ctrl+Entrée = valider explicitement — même résultat que la perte du focus.
             EndEdit(commit: true);
             e.Handled = true;
         }
@@ -1564,7 +1562,7 @@ public partial class NoteBubbleWindow : Window
 
     private void OnEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e)
     {
-        // Clic ailleurs = valider (§7.9.3.7).
+        // Clic ailleurs = valider.
         EndEdit(commit: true);
     }
 
@@ -1576,8 +1574,7 @@ public partial class NoteBubbleWindow : Window
         IsBusy || _editing || _pendingProposal != null || Toast.Visibility == Visibility.Visible;
 
     /// <summary>
-    /// Affiche ou replie la rangée d'actions selon l'état de la bulle et le survol de la surface
-    /// (refs/ux-panels.md §11).
+    /// Affiche ou replie la rangée d'actions selon l'état de la bulle et le survol de la surface.
     /// </summary>
     private void RefreshActions()
     {
@@ -1769,7 +1766,7 @@ public partial class NoteBubbleWindow : Window
     public bool IsBusy { get; private set; }
 
     /// <summary>
-    /// Ferme la bulle avec le MÊME rituel que sa sortie normale (build.md §7.9.1.4 via §7.9.3.9) :
+    /// Ferme la bulle avec le MÊME rituel que sa sortie normale :
     /// dissolution de l'âme + fondu + léger rétrécissement, 190 ms — jamais de coupure sèche.
     /// </summary>
     public void Dismiss()
@@ -1780,7 +1777,7 @@ public partial class NoteBubbleWindow : Window
             return;
         }
 
-        // Une fermeture alors qu'on édite valide le texte : aucune perte silencieuse (§7.9.3.9).
+        // Une fermeture alors qu'on édite valide le texte : aucune perte silencieuse.
         if (_editing)
         {
             // The edit is committed before _closing is set, because helpers that EndEdit calls,
