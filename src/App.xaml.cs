@@ -30,7 +30,7 @@ using VoxLocal.UI.Glass;
 namespace VoxLocal;
 
 /// <summary>
-/// Application entry point (cf. Spec.md §14.2). Owns the tray icon, the hotkey window, the
+/// Application entry point. Owns the tray icon, the hotkey window, the
 /// single-instance mutex and the global exception handlers, and wires the services together.
 /// </summary>
 public partial class App : System.Windows.Application
@@ -72,7 +72,7 @@ public partial class App : System.Windows.Application
     private CtrlTapHook? _ctrlTapHook;
     private PowerMonitor? _powerMonitor;
 
-    // Reliquat de molette du crochet GLOBAL (§7.21) et instant du dernier cran : un geste
+    // Reliquat de molette du crochet GLOBAL et instant du dernier cran : un geste
     // repris après une pause repart d'un reliquat neuf. Thread UI (WH_MOUSE_LL est posté là).
     private int _wheelResidu;
     /// <summary>
@@ -115,7 +115,7 @@ public partial class App : System.Windows.Application
     // UpdateFeedResolver.FromAssembly.
     private const string FallbackUpdateFeedUrl = "https://github.com/SoltaLio/SpeachToText/releases/latest/download";
     // Conflit de raccourci repéré au démarrage, avant que l'écran ⑤ du parcours ne soit là
-    // pour l'afficher (§17.3.4).
+    // pour l'afficher.
     private string? _conflitDeRaccourciAuDemarrage;
     // Pris par le premier signal qui voit le moteur disponible — modèle déjà présent au
     // démarrage ou installation d'à côté qui finit — pour ne chauffer qu'une fois. Interlocked
@@ -123,16 +123,16 @@ public partial class App : System.Windows.Application
     private int _chargementDuMoteurDemarre;
     // Le parcours, quand il est ouvert : il reçoit les appuis des raccourcis et l'état du moteur.
     private OnboardingWindow? _parcours;
-    // The tray "Dicter" item — its hint follows the shortcut (§17.3.4).
+    // The tray "Dicter" item — its hint follows the shortcut.
     private MenuItem? _dictateMenuItem;
 
-    // Continuous mode (§7.19.2) — one flag: does a finishing session rearm. Armed AND disarmed
+    // Continuous mode — one flag: does a finishing session rearm. Armed AND disarmed
     // on the UI thread; read by the delivery hop back on the UI thread. No lock, same reasoning
-    // as the activity flag (§7.13.10): a stale read costs one keypress of latency.
+    // as the activity flag: a stale read costs one keypress of latency.
     private bool _continuousArmed;
-    // A read-aloud is playing (§7.13.3) — keeps the Escape hook installed past its session.
+    // A read-aloud is playing — keeps the Escape hook installed past its session.
     private bool _speechSpeaking;
-    // One selection rewrite at a time (§7.13.2).
+    // One selection rewrite at a time.
     private bool _selectionRewriteBusy;
 
     /// <summary>
@@ -165,7 +165,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        // Single instance (cf. Spec.md §12.10).
+        // Single instance.
         _singleInstanceMutex = new System.Threading.Mutex(true, @"Local\VoxLocal.SingleInstance", out _createdMutex);
         // A second launch finds the named mutex already held and quits before any service or tray
         // icon exists. Its _createdMutex stays false, so its teardown does not try to release a
@@ -188,7 +188,7 @@ public partial class App : System.Windows.Application
         // SettingsService instance.
         _settings.Load();
 
-        // Langue de l'interface (§16.2) — avant la construction des fenêtres : la base de
+        // Langue de l'interface — avant la construction des fenêtres : la base de
         // chaînes est lue au prochain accès.
         var culture = Loc.Appliquer(_settings.Current.Appearance.Language);
         // Loc.Appliquer returns the culture it actually applied, which can differ from the raw
@@ -229,7 +229,7 @@ public partial class App : System.Windows.Application
             if (args.To == AppState.Idle) TryShowUpdatePrompt();
         });
 
-        // IA servie par un adaptateur OpenAI-compatible (§7.13.2, §8.2) — aucune connexion
+        // IA servie par un adaptateur OpenAI-compatible — aucune connexion
         // réseau à la création.
         _credentials = new CredentialStore(_log);
         // The provider list holds a single OpenAI-compatible adapter. Creating it opens no
@@ -239,10 +239,10 @@ public partial class App : System.Windows.Application
             new OpenAiCompatProvider(_log, _settings, _credentials),
         });
 
-        // Speech read-aloud (§7.13.0) — read inside the bubbles.
+        // Speech read-aloud — read inside the bubbles.
         _speech = new SpeechService(_log, _settings, _credentials);
 
-        // Power-up (§7.21) — renforçateur de l'IA.
+        // Power-up — renforçateur de l'IA.
         _aiPower = new AiPowerController(_log, _settings, _aiRewrite);
         // Attached once for the app's lifetime. TeardownOnce closes the shared HUD through
         // CloseShared.
@@ -259,7 +259,7 @@ public partial class App : System.Windows.Application
         _session.SessionEnded += result => Dispatcher.BeginInvoke(() => { OnSessionDelivered(result); ContinuousRearm(result); });
         _sounds = new SoundService(_log, _settings);
         // In continuous mode the tones mark the start and end of speech; otherwise the start and
-        // end of listening (§7.19.5).
+        // end of listening.
         _state.StateChanged += (_, args) => Dispatcher.BeginInvoke(() =>
         {
             // Trace for continuous mode: a standby at Listening makes no sound, Listening→Speaking
@@ -274,21 +274,21 @@ public partial class App : System.Windows.Application
             else if (args is { From: AppState.Idle, To: AppState.Listening }) _sounds.PlayStart();
             else if (args is { From: AppState.Listening or AppState.Speaking, To: AppState.Idle or AppState.Processing or AppState.Error })
                 _sounds.PlayEnd();
-            // Reads pause during a session and resume at its end (§7.13.3).
+            // Reads pause during a session and resume at its end.
             if (args.To == AppState.Listening) _speech.Suspend();
             else if (args.To == AppState.Idle) _speech.Resume();
         });
-        // The floating badge (§7.9).
+        // The floating badge.
         _badge = new BadgeWindow(_log, _settings, _state, _capture, _session, _aiPower);
         // EnsureHandle creates the badge's Win32 handle now without showing the window.
         new System.Windows.Interop.WindowInteropHelper(_badge).EnsureHandle();
         _badge.StandbyCloseRequested += () =>
         {
-            // Continuous mode armed, cross pressed (§7.19.10) — back to the simple state.
+            // Continuous mode armed, cross pressed — back to the simple state.
             if (_continuousArmed) ToggleContinuous();
         };
 
-        // Activity channel (§7.13.10): claim on the FIRST label (fade-in), later labels are
+        // Activity channel: claim on the FIRST label (fade-in), later labels are
         // freezes, null releases. The flag lives on this main thread, like the gesture handlers.
         var activityLit = false;
         // Trace: labels A, then B, then null. A calls ShowActivity and sets the flag, B only calls
@@ -313,7 +313,7 @@ public partial class App : System.Windows.Application
         _hotkeys.HotkeyPressed += id =>
         {
             // Onboarding in progress: its screens take the chord, dictation and retouch must
-            // wait their turn (§17.2.4).
+            // wait their turn.
             if (_parcours is not null) { _parcours.SignalerAppui(id); return; }
             // The ids map to actions here: 40961 to dictation, 40962 to selection rewrite, 40963
             // to continuous mode. Registration below, the onboarding screens and the settings
@@ -338,8 +338,8 @@ public partial class App : System.Windows.Application
             }
         }
 
-        // Raccourci de retouche de sélection (§7.13.2) — enregistré seulement si le
-        // module est activé ; un refus de l'OS est signalé, l'application vit quand même (§7.13.8).
+        // Raccourci de retouche de sélection — enregistré seulement si le
+        // module est activé ; un refus de l'OS est signalé, l'application vit quand même.
         if (_settings.Current.SelectionRewrite.Enabled)
         {
             var srHotkey = _settings.Current.SelectionRewrite.Hotkey;
@@ -347,9 +347,9 @@ public partial class App : System.Windows.Application
             // refusal is only notified, and the rest of startup continues.
             if (!_hotkeys.TryRegister(40962,
                     srHotkey.Modifiers, srHotkey.VirtualKey, out var srError))
-                ShowTrayNotification(Loc.F("App_Notif_RetoucheSelection_Format", srError)); // §16.6
+                ShowTrayNotification(Loc.F("App_Notif_RetoucheSelection_Format", srError));
         }
-        // Continuous-dictation hotkey (§7.19.2) — registered only when the mode is enabled.
+        // Continuous-dictation hotkey — registered only when the mode is enabled.
         if (_settings.Current.Transcription.ContinuousEnabled)
         {
             var contHotkey = _settings.Current.Transcription.ContinuousHotkey;
@@ -357,7 +357,7 @@ public partial class App : System.Windows.Application
             // same id again whenever the continuous setting changes.
             if (!_hotkeys.TryRegister(40963,
                     contHotkey.Modifiers, contHotkey.VirtualKey, out var contError))
-                ShowTrayNotification(Loc.F("App_Notif_DicteeContinue_Format", contError)); // §16.6
+                ShowTrayNotification(Loc.F("App_Notif_DicteeContinue_Format", contError));
         }
         // Starts or stops clipboard watching from the current image-attachment settings. It runs
         // again each time the settings window closes.
@@ -371,7 +371,7 @@ public partial class App : System.Windows.Application
         // prompt at once; otherwise it waits for the next Idle.
         _updateService.UpdateAvailable += version => Dispatcher.BeginInvoke(() => OnUpdateAvailable(version));
 
-        // Global wheel capture (§7.21.1) — WH_MOUSE_LL on the hotkey window's message loop;
+        // Global wheel capture — WH_MOUSE_LL on the hotkey window's message loop;
         // the notches come back through the hotkey manager.
         _wheelHook = new WheelHook(_log, _hotkeys.Handle,
             () => AiPowerController.WheelApplies(_settings.Current, _aiRewrite?.CurrentProvider));
@@ -380,7 +380,7 @@ public partial class App : System.Windows.Application
         // reinstalling the hook. Notches come back as WheelNotched on the hotkey window.
         _hotkeys.WheelNotched += OnGlobalWheelNotch;
         _wheelHook.Install();
-        // Favorites palette (§10.11.2) — double Ctrl tap, gated by the palette setting.
+        // Favorites palette — double Ctrl tap, gated by the palette setting.
         _ctrlTapHook = new CtrlTapHook(_log, _hotkeys.Handle, () => _settings.Current.Favorites.PaletteEnabled);
         // The double-Ctrl gate also reads _settings.Current at call time. Turning the palette
         // setting off takes effect without removing the hook.
@@ -395,14 +395,14 @@ public partial class App : System.Windows.Application
             // Escape first stops speech, then disarms continuous mode, then cancels the session.
             // Disarming before the cancel means the ending session's ContinuousRearm sees the flag
             // false and does not start a new standby.
-            _speech.Stop();                   // Escape during a speech read-aloud (§7.13.3)
-            // Panic close (§7.19.8): continuous mode disarmed and the session cancelled at once.
+            _speech.Stop();                   // Escape during a speech read-aloud
+            // Panic close: continuous mode disarmed and the session cancelled at once.
             _continuousArmed = false;
             _session.Cancel("");
         };
 
-        // Escape hook lifecycle (§7.13.11) — reads play with no session running, and the
-        // dictée continue (§7.19.3) has a LISTENING window of its own: Escape there would
+        // Escape hook lifecycle — reads play with no session running, and the
+        // dictée continue has a LISTENING window of its own: Escape there would
         // kill the loop.
         _state.StateChanged += (_, args) => Dispatcher.BeginInvoke(() =>
         {
@@ -422,7 +422,7 @@ public partial class App : System.Windows.Application
             if (speaking)
             {
                 _escapeHook.Install();
-                // Speak-back signal (§9.8).
+                // Speak-back signal.
                 _badge?.ShowActivity(Loc.T("App_Badge_Lecture"), "Glass.State.Processing");
             }
             else
@@ -434,7 +434,7 @@ public partial class App : System.Windows.Application
             }
         });
 
-        // Retarget the standby cycle to the foreground app (§7.19.9) when the user starts
+        // Retarget the standby cycle to the foreground app when the user starts
         // speaking after a continuous rearm.
         _state.StateChanged += (_, args) => Dispatcher.BeginInvoke(() =>
         {
@@ -453,24 +453,24 @@ public partial class App : System.Windows.Application
             _session.Retarget(target, hasInputProbe);
         });
 
-        // Suspension (§7.19.7): neither the standby loop nor a live session survive it.
+        // Suspension: neither the standby loop nor a live session survive it.
         _powerMonitor = new PowerMonitor(_log, _hotkeys.Handle);
         _hotkeys.SystemSuspending += (_, _) =>
         {
             if (_continuousArmed)
             {
                 _continuousArmed = false;
-                _log.Info("Suspension du système — dictée continue désarmée (§7.19.7).");
+                _log.Info("Suspension du système — dictée continue désarmée.");
             }
             if (_session is not null && _session.IsActive)
             {
-                _log.Info("Suspension du système — dictée en cours ANNULÉE, audio jeté (§5.1.8).");
+                _log.Info("Suspension du système — dictée en cours ANNULÉE, audio jeté.");
                 // Disarming first means the cancelled session's end does not rearm continuous mode
                 // through ContinuousRearm.
                 _session.Cancel(""); // aborts start/stop awaits, rewrite, injection — nothing lands
             }
         };
-        // Unknown hardware state after resume (§5.1.8): nothing re-opens without a gesture.
+        // Unknown hardware state after resume: nothing re-opens without a gesture.
         _hotkeys.SystemResumed += async (_, _) =>
         {
             // This is an async void handler. An exception escaping it would be rethrown on the
@@ -478,7 +478,7 @@ public partial class App : System.Windows.Application
             // the catch keeps it to a log line.
             try
             {
-                _log.Info("Reprise du système — réénumération des périphériques dans 2 s (§5.1.8).");
+                _log.Info("Reprise du système — réénumération des périphériques dans 2 s.");
                 await Task.Delay(TimeSpan.FromSeconds(2)); // hardware / USB stack settle
                 // After the 2 s wait the session is checked again. This covers a suspend whose
                 // notification never arrived, so a live session would still be running.
@@ -492,7 +492,7 @@ public partial class App : System.Windows.Application
                 var after = _devices!.EnumerateCaptureDevices().Count;
                 _log.Info($"Reprise : {after} périphérique(s) de capture actif(s).");
             }
-            catch (Exception ex) { _log?.Error("Échec du traitement de la reprise après veille (§5.1.8)", ex); }
+            catch (Exception ex) { _log?.Error("Échec du traitement de la reprise après veille", ex); }
         };
 
         var resolution = _devices!.Resolve(_settings.Current.Audio);
@@ -500,7 +500,7 @@ public partial class App : System.Windows.Application
         // kind that triggers a save.
         if (resolution.Kind == DeviceResolutionKind.ByNameIdUpdated)
         {
-            _settings.Save(); // device id rebound to its name (§5.1.7)
+            _settings.Save(); // device id rebound to its name
         }
         // A notice from device resolution is shown whatever the resolution kind is.
         if (resolution.UserNotice is not null) ShowTrayNotification(resolution.UserNotice);
@@ -512,8 +512,7 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// Looks for the model where the settings point (migrating a legacy one first), then picks
-    /// the startup route: the onboarding, the repair download, or a straight engine load
-    /// (cf. Spec.md §17.8).
+    /// the startup route: the onboarding, the repair download, or a straight engine load.
     /// </summary>
     private void EnsureModelThenLoad()
     {
@@ -538,11 +537,11 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// Parcours terminé mais modèle absent (§17.8) : l'écran de téléchargement, en réparation.
+    /// Parcours terminé mais modèle absent : l'écran de téléchargement, en réparation.
     /// </summary>
     private void ReparerLeModeleManquant()
     {
-        _log!.Info("Modèle absent alors que le parcours est terminé — écran de téléchargement, réparation (§17.8).");
+        _log!.Info("Modèle absent alors que le parcours est terminé — écran de téléchargement, réparation.");
         var fenetre = new ModelDownloadWindow(_log, _downloader!);
         // ShowDialog blocks this dispatcher callback until the window closes. Succeeded is
         // therefore read only after the download finished or was abandoned.
@@ -643,15 +642,15 @@ public partial class App : System.Windows.Application
         finally { log?.Dispose(); }
     }
 
-    /// <summary>Premier lancement (§17.2) : le parcours d'accueil, repris à l'étape persistée.</summary>
+    /// <summary>Premier lancement : le parcours d'accueil, repris à l'étape persistée.</summary>
     private void LancerLeParcours(bool modelePresent)
     {
         // The step comes from saved settings, so reopening the app resumes where the last run left
         // off.
         var etape = _settings!.Current.Onboarding.Step;
         _log!.Info($"Premier lancement — parcours d'accueil, reprise à l'étape {etape} " +
-                   $"(§17.7) ; modèle déjà présent : {modelePresent}.");
-        // L'écran ⑦ n'est qu'une vue sur la tâche d'installation — le fermer ne l'arrête pas (§17.6).
+                   $" ; modèle déjà présent : {modelePresent}.");
+        // L'écran ⑦ n'est qu'une vue sur la tâche d'installation — le fermer ne l'arrête pas.
         var telechargement = new OnboardingDownload(_log, (phase, pourcentage, jeton) =>
                 _downloader!.DownloadAndInstallAsync(phase, pourcentage, jeton),
             modelePresent);
@@ -684,7 +683,7 @@ public partial class App : System.Windows.Application
             Accueil = new OnboardingWelcome(_settings, _log, AppliquerLaLangue,
                 () => telechargement.Demarrer()),
             Micro = new OnboardingMicro(_settings, _log,
-                // Réglages Windows > Confidentialité > Microphone (§17.5.2).
+                // Réglages Windows > Confidentialité > Microphone.
                 () => Process.Start(MicCheck.ReglagesDeConfidentialite())),
             Touche = new OnboardingHotkey(_settings, _log,
                 EssayerDEnregistrerLeRaccourci, _conflitDeRaccourciAuDemarrage),
@@ -695,7 +694,7 @@ public partial class App : System.Windows.Application
             Fin = new OnboardingFin(_settings, _log),
 
             // Chaque écran avance l'étape persistée dès sa sortie — fermer l'application
-            // dessus et rouvrir reprend au bon endroit (§17.7).
+            // dessus et rouvrir reprend au bon endroit.
             SurChangementDEcran = PersisterLEtapeDuParcours,
             BasculerLEssai = BasculerLaDicteeDEssai,
             TerminerLEssaiEnCours = TerminerLaDicteeDEssai,
@@ -739,16 +738,16 @@ public partial class App : System.Windows.Application
         // downloading (conclude later), or completed with the download settled (conclude now).
         if (!_settings.Current.Onboarding.Completed)
         {
-            // Abandon (§17.7.5) : le travail s'arrête.
-            _log.Info("Parcours abandonné avant la fin — la tentative d'installation est annulée (§5.3 du plan 31).");
+            // Abandon : le travail s'arrête.
+            _log.Info("Parcours abandonné avant la fin — la tentative d'installation est annulée.");
             telechargement.Annuler();
             telechargement.Dispose();
         }
         else if (telechargement.Etat == TelechargementEtat.EnCours)
         {
             // L'utilisateur a fini pendant le téléchargement : il continue, et l'installation
-            // est conclue quand il a fini (§17.6).
-            _log.Info("Parcours terminé, installation encore en cours — elle continue (§17.6).");
+            // est conclue quand il a fini.
+            _log.Info("Parcours terminé, installation encore en cours — elle continue.");
             // The return skips the Dispose below, so the download object stays alive while it
             // finishes. The conclusion is posted to the dispatcher when Fini fires.
             telechargement.Fini += (_, _) => Dispatcher.BeginInvoke(new Action(ConclureLInstallation));
@@ -775,7 +774,7 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// Un parcours repris sur un écran qui suppose le téléchargement lancé, alors qu'il n'a
-    /// jamais démarré, rattrape ce départ (§17.10 point 13).
+    /// jamais démarré, rattrape ce départ.
     /// </summary>
     private void ReconstruireLesPrerequis(OnboardingWindow fenetre, OnboardingDownload telechargement)
     {
@@ -784,14 +783,14 @@ public partial class App : System.Windows.Application
         if (!OnboardingFlow.DepartARattraper(fenetre.EcranCourant, telechargement.ModelePret, telechargement.Etat != TelechargementEtat.EnAttente))
             return;
         _log!.Info("Parcours repris à l'écran " + fenetre.EcranCourant + " : le téléchargement du " +
-                   "modèle n'avait jamais démarré — départ maintenant (§17.10 point 13).");
+                   "modèle n'avait jamais démarré — départ maintenant.");
         // Calls the welcome screen's Quitter, the path used here to replay the missed download
         // start.
         fenetre.Accueil?.Quitter();
     }
 
     /// <summary>
-    /// Ecran ⑤ (§17.6) : active le raccourci de retouche de sélection ; false quand Windows le refuse.
+    /// Ecran ⑤ : active le raccourci de retouche de sélection ; false quand Windows le refuse.
     /// </summary>
     private bool ActiverLaRetoucheDeSelection()
     {
@@ -802,7 +801,7 @@ public partial class App : System.Windows.Application
                 modeRetouche.Modifiers, modeRetouche.VirtualKey, out var retoucheError))
             return true;
 
-        _log!.Warn($"Parcours, écran ⑤ : raccourci de retouche refusé par Windows — {retoucheError} (§6.2, §17.10).");
+        _log!.Warn($"Parcours, écran ⑤ : raccourci de retouche refusé par Windows — {retoucheError}.");
         return false;
     }
 
@@ -832,7 +831,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// Persiste l'étape du parcours à chaque changement d'écran (§17.7).
+    /// Persiste l'étape du parcours à chaque changement d'écran.
     /// </summary>
     private void PersisterLEtapeDuParcours(OnboardingScreen ecran)
     {
@@ -842,11 +841,11 @@ public partial class App : System.Windows.Application
         var resultat = _settings.Save();
         // A failed save is only logged. The onboarding goes on with the step held in memory only.
         if (!resultat.Succeeded)
-            _log!.Info("Parcours : étape non retenue — " + PersistResult.Describe(resultat.Issue) + " (§17.7).");
+            _log!.Info("Parcours : étape non retenue — " + PersistResult.Describe(resultat.Issue) + ".");
     }
 
     /// <summary>
-    /// Essaie d'enregistrer le raccourci de dictée ; refusé = false et l'écran dit pourquoi (§17.3.4).
+    /// Essaie d'enregistrer le raccourci de dictée ; refusé = false et l'écran dit pourquoi.
     /// </summary>
     private bool EssayerDEnregistrerLeRaccourci(uint modificateurs, uint toucheVirtuelle, out string erreur)
         => _hotkeys!.TryRegister(40961, modificateurs, toucheVirtuelle, out erreur);
@@ -861,7 +860,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// The engine never loads on the UI thread: the load is blocking work (cf. §9.2.1). Once it is
+    /// The engine never loads on the UI thread: the load is blocking work. Once it is
     /// loaded, the MCP server starts and the update check runs when allowed.
     /// </summary>
     private void StartModelLoad()
@@ -952,7 +951,7 @@ public partial class App : System.Windows.Application
         };
     }
 
-    // Global wheel notch (§7.21): a pause over 500 ms starts a fresh gesture; every full step
+    // Global wheel notch: a pause over 500 ms starts a fresh gesture; every full step
     // moves the power-up and shows the HUD.
     private void OnGlobalWheelNotch(int delta)
     {
@@ -1042,7 +1041,7 @@ public partial class App : System.Windows.Application
         return menu;
     }
 
-    // Langue changée depuis le parcours (§16.2) : le menu et les libellés sont reconstruits.
+    // Langue changée depuis le parcours : le menu et les libellés sont reconstruits.
     private void AppliquerLaLangue(string langue)
     {
         // Only the tray menu, its tooltip and the badge labels are rebuilt; any other window open
@@ -1123,7 +1122,7 @@ public partial class App : System.Windows.Application
         // Only Idle can arm. A simple dictation in progress is not converted into continuous mode.
         if (_state.State != AppState.Idle)
         {
-            _log!.Info("§7.19.2 : armement de la dictée continue ignoré — une dictée simple est en cours.");
+            _log!.Info("Armement de la dictée continue ignoré — une dictée simple est en cours.");
             return;
         }
         // The flag is set before TryStart so the state handlers already read continuous mode when
@@ -1141,7 +1140,7 @@ public partial class App : System.Windows.Application
     private bool StartContinuousStandby(out string error)
         => _session!.TryStart(IntPtr.Zero, true, out error, null, false, null, null, true, true);
 
-    // Rearms the continuous loop after a delivered session (§7.19.2); a session still winding
+    // Rearms the continuous loop after a delivered session; a session still winding
     // down is waited for, 50 ms at a time, up to 40 attempts.
     private void ContinuousRearm(SessionResult result, int attempt = 0)
     {
@@ -1204,9 +1203,9 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
-    /// Retouche de la sélection (§7.13.2) : capture de la sélection, instruction dictée, réponse
+    /// Retouche de la sélection : capture de la sélection, instruction dictée, réponse
     /// de l'IA remise à la place de la sélection ou en bulle. Sans sélection, le raccourci peut
-    /// poser une question à l'IA (§7.13.7), image du presse-papiers jointe (§7.13.9).
+    /// poser une question à l'IA, image du presse-papiers jointe.
     /// </summary>
     private async void StartSelectionRewrite()
     {
@@ -1257,7 +1256,7 @@ public partial class App : System.Windows.Application
             var hasInputProbe = FocusProbe.HasTextInputAsync(target, _log);
             var badgeEnabled = settings.Badge.Enabled;
             if (settings.Ai.AttachImages && !badgeEnabled)
-                _log!.Info("§7.13.9 : badge désactivé — aucune image ne sera jointe (pas de surface).");
+                _log!.Info("Badge désactivé — aucune image ne sera jointe (pas de surface).");
             // Image reading needs the badge, because the badge is the surface for the attachment
             // preview.
             var imageContext = new ImageAttachmentContext(settings.Ai.AttachImages && badgeEnabled, settings.Ai.ImagesConsentGiven,
@@ -1275,7 +1274,7 @@ public partial class App : System.Windows.Application
                 if (SelectionCaptureResult.ShouldAskInstead(capture.Status, settings.SelectionRewrite.AskWhenNoSelection))
                 {
                     question = true;
-                    _log!.Info("§7.13.7 : aucune sélection — le raccourci pose une question.");
+                    _log!.Info("Aucune sélection — le raccourci pose une question.");
                     OpenAttachmentPreview(imageContext, capture.Image, target, settings);
                 }
                 else
@@ -1334,7 +1333,7 @@ public partial class App : System.Windows.Application
                 image = ImageAttachmentRule.Attachment(capture.Image, _badge?.IsAttachmentAttached ?? false);
                 CloseAttachmentPreview();
                 if (image != null)
-                    _log!.Info($"§7.13.9 : image jointe à la question — {capture.Image.Width} × {capture.Image.Height} px, {image.Length / 1024} Ko.");
+                    _log!.Info($"Image jointe à la question — {capture.Image.Width} × {capture.Image.Height} px, {image.Length / 1024} Ko.");
             }
             _badge!.ShowActivity(question ? Loc.T("App_Badge_Question") : Loc.T("App_Badge_Retouche"), "Glass.State.Processing");
             // A question sends only the instruction and the optional image. A rewrite sends the
@@ -1379,7 +1378,7 @@ public partial class App : System.Windows.Application
         }
     }
 
-    // The clipboard is watched only while image attachment is enabled and consented (§7.13.9).
+    // The clipboard is watched only while image attachment is enabled and consented.
     private void ApplyClipboardWatch()
     {
         var ai = _settings!.Current.Ai;
@@ -1403,7 +1402,7 @@ public partial class App : System.Windows.Application
             var detail = image is null || image.Status != ClipboardImageStatus.Jointe
                 ? "."
                 : $", {image.Width} × {image.Height} px, {(image.Jpeg?.Length ?? 0) / 1024} Ko.";
-            _log!.Info($"§7.13.9 : aperçu de la pièce jointe — {plan.Kind}, fraîcheur {freshness}" + detail);
+            _log!.Info($"Aperçu de la pièce jointe — {plan.Kind}, fraîcheur {freshness}" + detail);
         }
         // The method returns when ModeOf gives no preview mode for this plan, so no badge
         // attachment is shown.
@@ -1426,7 +1425,7 @@ public partial class App : System.Windows.Application
         }
         catch (Exception ex)
         {
-            _log!.Error("§7.13.9 : vignette non décodable — l'aperçu s'affiche sans elle", ex);
+            _log!.Error("Vignette non décodable — l'aperçu s'affiche sans elle", ex);
             return null;
         }
     }
@@ -1441,10 +1440,10 @@ public partial class App : System.Windows.Application
         if (SelectionDelivery.Decide(kind, hasInput, stillForeground) == SelectionDeliveryMode.Bubble)
         {
             _log!.Info(kind == AiOutputKind.Draft
-                ? "§7.13.4 : rédaction — la sélection reste intacte, le texte part en bulle."
+                ? "Rédaction — la sélection reste intacte, le texte part en bulle."
                 : !hasInput
-                    ? "§7.13.4 : cible en lecture seule — le résultat part en bulle."
-                    : "§7.13.6 : la cible n'est plus au premier plan — aucun collage, remise en bulle.");
+                    ? "Cible en lecture seule — le résultat part en bulle."
+                    : "La cible n'est plus au premier plan — aucun collage, remise en bulle.");
             await HandOffSelectionRewrite(text, kind);
             return;
         }
@@ -1557,7 +1556,7 @@ public partial class App : System.Windows.Application
         catch (Exception ex) { _log?.Warn("Notification impossible", ex); }
     }
 
-    // Favorites palette (§7.17) — one window, opened only at rest, aimed at the foreground app.
+    // Favorites palette — one window, opened only at rest, aimed at the foreground app.
     private void OpenFavoritesPalette()
     {
         // Only one palette window exists at a time; a second gesture brings the open one to the
@@ -1570,7 +1569,7 @@ public partial class App : System.Windows.Application
         // The palette opens only at Idle, so a dictation in progress ignores the Ctrl gesture.
         if (_state!.State != AppState.Idle)
         {
-            _log!.Info($"§7.17 : double-appui sur Ctrl ignoré — état {_state.State}.");
+            _log!.Info($"Double-appui sur Ctrl ignoré — état {_state.State}.");
             return;
         }
         var target = Win32.GetForegroundWindow();

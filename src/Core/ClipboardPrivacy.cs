@@ -9,7 +9,7 @@ using System.Windows;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// §7.16 — formats d'exclusion du presse-papier.
+/// Formats d'exclusion du presse-papier.
 ///
 /// On accompagne chacune de nos écritures dans le presse-papier de ces formats : des gestionnaires
 /// d'historique bien élevés savent alors qu'il ne faut pas conserver le contenu. La garantie est partielle :

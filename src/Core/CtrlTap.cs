@@ -13,7 +13,7 @@ using VoxLocal.Services;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// §7.17 — détection du double-appui sur Ctrl (Utilisation — Raccourci d'historique).
+/// Détection du double-appui sur Ctrl (Utilisation — Raccourci d'historique).
 ///
 /// État machine pure : aucune API Windows, aucun accès au temps hors de la valeur fournie en paramètre,
 /// aucun accès à l'interface. La décision est donc déterministe.
@@ -29,10 +29,10 @@ public readonly record struct CtrlTapState(long DownTicks, bool Tainted, long La
 /// </summary>
 public static class CtrlTap
 {
-    /// <summary>§7.17 — fenêtre des deux appuis : 400 ms, bornes incluses.</summary>
+    /// <summary>Fenêtre des deux appuis : 400 ms, bornes incluses.</summary>
     public const int WindowMs = 400;
 
-    /// <summary>§7.17 — durée maximale d'un Ctrl enfoncé seul : 250 ms, bornes incluses.</summary>
+    /// <summary>Durée maximale d'un Ctrl enfoncé seul : 250 ms, bornes incluses.</summary>
     public const int MaxHoldMs = 250;
 
     /// <summary>
@@ -46,7 +46,7 @@ public static class CtrlTap
 
         if (!isCtrl)
         {
-            // §7.17 — une autre touche enfoncée invalide l'appui en cours et oublie l'appui précédent.
+            // Une autre touche enfoncée invalide l'appui en cours et oublie l'appui précédent.
             if (!isKeyUp)
             {
                 // Pressing any other key, even while Ctrl is held, taints the current press and
@@ -59,7 +59,7 @@ public static class CtrlTap
 
         if (!isKeyUp)
         {
-            // §7.17 — Ctrl seul doit rester l'état initial d'une séquence. Un auto-répétition Ctrl enfoncé,
+            // Ctrl seul doit rester l'état initial d'une séquence. Un auto-répétition Ctrl enfoncé,
             // ou la pression du second Ctrl d'une combinaison, ne redémarre jamais le chronomètre.
             if (state.DownTicks != 0 || !state.Tainted && state.DownTicks != 0)
             {
@@ -75,7 +75,7 @@ public static class CtrlTap
         // earlier tap is forgotten.
         if (downTicks == 0 || state.Tainted || ticks - downTicks > MaxHoldMs)
         {
-            // §7.17 — relâchement sans Ctrl enfoncé, relâchement après 250 ms, ou séquence contaminée :
+            // Relâchement sans Ctrl enfoncé, relâchement après 250 ms, ou séquence contaminée :
             // l'état est rétabli à son état initial (DownTicks=0, Tainted=false, LastTapTicks=0).
             return (default, false);
         }
@@ -85,22 +85,22 @@ public static class CtrlTap
         // to release, not from press to press.
         if (state.LastTapTicks != 0 && ticks - state.LastTapTicks <= WindowMs)
         {
-            // §7.17 — second appui net dans la fenêtre : état initial rétabli, et le déclenchement armé.
+            // Second appui net dans la fenêtre : état initial rétabli, et le déclenchement armé.
             return (default, true);
         }
 
-        // §7.17 — premier appui net : LastTapTicks mémorise le relâchement. Un horodatage nul est porté à 1
+        // Premier appui net : LastTapTicks mémorise le relâchement. Un horodatage nul est porté à 1
         // pour ne pas se confondre avec « aucun appui ».
         return (new CtrlTapState(0, false, ticks == 0 ? 1 : ticks), false);
     }
 }
 
 /// <summary>
-/// §7.17 — hook global de clavier (<c>WH_KEYBOARD_LL</c>) intégré à la boucle de messages WPF.
+/// Hook global de clavier (<c>WH_KEYBOARD_LL</c>) intégré à la boucle de messages WPF.
 ///
 /// Il passe toujours l'événement à la prochaine fenêtre de hook, sans jamais consommer de frappe. Il appelle
-/// <c>Feed()</c> dans le thread qui l'a installé, qui doit avoir une boucle de messages (§6.13.1). Quand
-/// <c>isEnabled</c> le refuse, l'état est réinitialisé en interne (§10.2), sans fenêtre ni erreur.
+/// <c>Feed()</c> dans le thread qui l'a installé, qui doit avoir une boucle de messages. Quand
+/// <c>isEnabled</c> le refuse, l'état est réinitialisé en interne, sans fenêtre ni erreur.
 /// </summary>
 public sealed class CtrlTapHook : IDisposable
 {
@@ -143,13 +143,13 @@ public sealed class CtrlTapHook : IDisposable
             Win32.WH_KEYBOARD_LL, _callback, Win32.GetModuleHandle(null), 0);
         if (_hook == IntPtr.Zero)
         {
-            _log.Warn($"§7.17 : installation du hook Ctrl refusée (erreur {Marshal.GetLastWin32Error()}).");
+            _log.Warn($"Installation du hook Ctrl refusée (erreur {Marshal.GetLastWin32Error()}).");
             // On failure the delegate is released and IsInstalled stays false, so Install can be
             // tried again.
             _callback = null;
             return;
         }
-        _log.Info("§7.17 : hook du double-appui sur Ctrl installé (n'intercepte rien).");
+        _log.Info("Hook du double-appui sur Ctrl installé (n'intercepte rien).");
     }
 
     public void Uninstall()
@@ -161,12 +161,12 @@ public sealed class CtrlTapHook : IDisposable
         // Resetting the state means a tap made before removal cannot pair with one made after
         // reinstalling.
         _state = default;
-        _log.Info("§7.17 : hook du double-appui sur Ctrl retiré.");
+        _log.Info("Hook du double-appui sur Ctrl retiré.");
     }
 
     private nint HookCallback(int nCode, nint wParam, nint lParam)
     {
-        // §7.17 — chaque événement passe au prochain hook ; seul un événement reconnu post un message.
+        // Chaque événement passe au prochain hook ; seul un événement reconnu post un message.
         if (nCode >= 0)
         {
             int message = wParam.ToInt32();
@@ -179,7 +179,7 @@ public sealed class CtrlTapHook : IDisposable
                 // next key and leaves no half-finished sequence behind.
                 if (!_isEnabled())
                 {
-                    // §10.2 — réinitialisation interne, sans interface ni journal.
+                    // Réinitialisation interne, sans interface ni journal.
                     _state = default;
                 }
                 else

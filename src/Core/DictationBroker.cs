@@ -20,21 +20,21 @@ namespace VoxLocal.Core;
 /// <summary>
 /// Une seule dictée à la fois, demandée par MCP.
 ///
-/// <para><b>Règle de propriété de l'abandon (§10.4).</b> Un appel expire, disparaît avec son client, ou
+/// <para><b>Règle de propriété de l'abandon.</b> Un appel expire, disparaît avec son client, ou
 /// tombe en cours d'attente du verrou — sans jamais détenir la dictée. Seule l'acquisition réussie
 /// donne la propriété : une annulation ne coupe que la dictée que l'appel a lui-même démarrée.</para>
 ///
 /// <para>L'invocation peut venir du fil d'un serveur MCP : la session vit sur le fil WPF, seul
-/// habilité à démarrer le microphone (§6.12.2), d'où le marshalling par le <see cref="Dispatcher"/>.</para>
+/// habilité à démarrer le microphone, d'où le marshalling par le <see cref="Dispatcher"/>.</para>
 ///
 /// <para>Le démarrage de la session a lieu <em>sous</em> le verrou. La seule attente hors verrou est
 /// celle du verrou lui-même, bornée à 2 s.</para>
 /// </summary>
 public sealed class DictationBroker
 {
-    /// <summary>Le silence initial d'une session ouverte par MCP (§10.3).</summary>
+    /// <summary>Le silence initial d'une session ouverte par MCP.</summary>
     private const int McpInitialSilenceMs = 45_000;
-    /// <summary>§10.3 — silence initial d'une session d'instruction (12 s).</summary>
+    /// <summary>Silence initial d'une session d'instruction (12 s).</summary>
     public const int InstructionInitialSilenceMs = 12_000;
 
     private readonly IDictationSession _session;
@@ -57,18 +57,18 @@ public sealed class DictationBroker
     /// Dicte au nom d'un agent, jusqu'à <paramref name="timeout"/> ou jusqu'à <paramref name="ct"/>.
     ///
     /// <para>Un utilisateur qui dicte déjà reçoit <see cref="DictationOutcomeKind.Busy"/> sans être
-    /// perturbé. La contention avec un autre agent se résout par une attente finie du verrou (§10.3).</para>
+    /// perturbé. La contention avec un autre agent se résout par une attente finie du verrou.</para>
     ///
     /// <para>Le journal ne conserve jamais le texte dicté : seulement sa longueur.</para>
     /// </summary>
-    /// <param name="initialSilenceMs">§7.10 — <see langword="null"/> : silence d'une session ouverte par
+    /// <param name="initialSilenceMs"><see langword="null"/> : silence d'une session ouverte par
     /// MCP (45 s). Un appelant borné — serveur d'action directe — passe le sien, plus court.</param>
-    /// <param name="addToHistory">§7.21 — une dictée pour le compte d'un agent n'enrichit pas l'historique.</param>
+    /// <param name="addToHistory">Une dictée pour le compte d'un agent n'enrichit pas l'historique.</param>
     public async Task<DictationOutcome> DictateAsync(
         string reason, TimeSpan timeout, CancellationToken ct, int? initialSilenceMs = null,
         bool addToHistory = true)
     {
-        // §10.3 — attente finie du verrou, annulable par l'appelant.
+        // Attente finie du verrou, annulable par l'appelant.
         try
         {
             // Waits at most 2 seconds; a false result means another agent still holds the gate,
@@ -94,7 +94,7 @@ public sealed class DictationBroker
             // threads, hence the Volatile calls.
             long ownedId = 0;
 
-            // §10.4 — la propriété de la dictée ne se forme qu'ici, une fois le verrou acquis.
+            // La propriété de la dictée ne se forme qu'ici, une fois le verrou acquis.
             void OnEnded(SessionResult r)
             {
                 // Ends of other sessions, including the user's own, are ignored: only a non-zero
@@ -132,10 +132,10 @@ public sealed class DictationBroker
                     {
                         started = _session.TryStart(
                             IntPtr.Zero, false, out startError,
-                            // §7.10 — l'initial borné d'un outil d'action directe (12 s) ou, sinon, le
+                            // L'initial borné d'un outil d'action directe (12 s) ou, sinon, le
                             // silence d'une session ouverte par MCP (45 s).
                             initialSilenceMs ?? McpInitialSilenceMs,
-                            // §7.3 — session d'agent : elle s'arrête d'elle-même au silence, fin audible.
+                            // Session d'agent : elle s'arrête d'elle-même au silence, fin audible.
                             forceAutoStop: true,
                             mode: TranscriptionMode.Prompt,
                             addToHistory: addToHistory);
@@ -171,7 +171,7 @@ public sealed class DictationBroker
                 _log.Info($"Session MCP démarrée (question : {reason.Length} caractères, " +
                           $"timeout {timeout.TotalSeconds:F0} s).");
 
-                // §10.3 — n'annule que CETTE dictée : celle de l'utilisateur ne peut jamais être coupée.
+                // N'annule que CETTE dictée : celle de l'utilisateur ne peut jamais être coupée.
                 long cancelId = Volatile.Read(ref ownedId);
                 // Using the captured cancelId, a cancelled token ends only this session id.
                 // BeginInvoke queues the call, so the token's callback does not wait on the UI
@@ -237,11 +237,11 @@ public sealed class DictationBroker
 }
 
 /// <summary>
-/// §7.18 — hook de la touche Échap (<c>WH_KEYBOARD_LL</c>).
+/// Hook de la touche Échap (<c>WH_KEYBOARD_LL</c>).
 ///
 /// Le hook ne consomme jamais de frappe : il passe toujours l'événement au suivant. Chaque appui sur
 /// Échap est signalé par un message à la fenêtre de notification ; le traitement a lieu dans le thread
-/// de la boucle de messages (§6.13.1).
+/// de la boucle de messages.
 /// </summary>
 public sealed class EscapeHook : IDisposable
 {
@@ -293,7 +293,7 @@ public sealed class EscapeHook : IDisposable
         // WM_SYSKEYDOWN, is not signalled. Auto-repeat posts one message per repeated key-down.
         if (nCode >= 0 && wParam == Win32.WM_KEYDOWN)
         {
-            // §10.4 — le hook ne fait que signaler Échap ; l'annulation porte sur la session active.
+            // Le hook ne fait que signaler Échap ; l'annulation porte sur la session active.
             int vk = Marshal.ReadInt32(lParam);
             if (vk == Win32.VK_ESCAPE)
                 Win32.PostMessage(_notifyWindow, WmCancel, IntPtr.Zero, IntPtr.Zero);
@@ -307,17 +307,17 @@ public sealed class EscapeHook : IDisposable
 }
 
 /// <summary>
-/// §7.9.2 — sonde d'état du champ de saisie (UI Automation, v1.3).
+/// Sonde d'état du champ de saisie (UI Automation, v1.3).
 ///
 /// Un seul appel synchrone, borné à <see cref="TimeoutMs"/> : un appel UIA sur une application
 /// sollicitée en thread graphique peut ne pas revenir. La sonde n'écrit rien et ne journalise aucune
-/// donnée du champ (§2.2).
+/// donnée du champ.
 ///
 /// Biais sûr unique : tout doute rend <c>true</c> (on injecte).
 /// </summary>
 public static class FocusProbe
 {
-    /// <summary>§7.9.2 — délai de la sonde lui-même.</summary>
+    /// <summary>Délai de la sonde lui-même.</summary>
     private const int TimeoutMs = 400;
 
     /// <summary>Sonde l'élément focalisé. Sans fenêtre au premier plan, rend <c>false</c>.</summary>
@@ -335,7 +335,7 @@ public static class FocusProbe
             // result is dropped, and the answer is true.
             if (winner != probe)
             {
-                log.Warn($"§7.9.2 : sonde du champ de saisie au-delà de {TimeoutMs} ms — " +
+                log.Warn($"Sonde du champ de saisie au-delà de {TimeoutMs} ms — " +
                          "injection maintenue (biais sûr).");
                 return true;
             }
@@ -352,7 +352,7 @@ public static class FocusProbe
             if (focused is null)
             {
                 // « Aucun rapport » n'est pas « aucun champ de saisie » — biais sûr.
-                log.Info("§7.9.2 : aucun élément focalisé rapporté par UIA — injection maintenue.");
+                log.Info("Aucun élément focalisé rapporté par UIA — injection maintenue.");
                 return true;
             }
 
@@ -365,18 +365,18 @@ public static class FocusProbe
             try { name = Process.GetProcessById(focused.Current.ProcessId).ProcessName; }
             catch { /* process disparu entre les deux appels */ }
 
-            // Garantie de localité (§2.2) : uniquement des champs calculés localement — type de contrôle,
+            // Garantie de localité : uniquement des champs calculés localement — type de contrôle,
             // raison de la décision et nom de processus Windows. Jamais de valeur, de texte sélectionné,
             // de libellé, d'automation id ni de chemin : ces champs UIA peuvent contenir des titres de
             // fichiers ou d'onglets.
-            log.Info($"§7.9.2 : {name} / {type.ProgrammaticName} — {reason} → " +
+            log.Info($"{name} / {type.ProgrammaticName} — {reason} → " +
                      (isTextEntry ? "champ de saisie" : "aucun champ de saisie (bulle de note)"));
             return isTextEntry;
         }
         catch (Exception ex)
         {
             // Élément disparu, application qui refuse UIA : biais sûr.
-            log.Warn($"§7.9.2 : sonde impossible ({ex.GetType().Name}) — injection maintenue (biais sûr).");
+            log.Warn($"Sonde impossible ({ex.GetType().Name}) — injection maintenue (biais sûr).");
             return true;
         }
     }

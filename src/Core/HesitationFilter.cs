@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace VoxLocal.Core;
 
-/// <summary>Retrait des hésitations — cf. SPEC.md §9.2.</summary>
+/// <summary>Retrait des hésitations.</summary>
 public static class HesitationFilter
 {
     // Regex pré-compilées ; « hum+ » couvre le hum prolongé.

@@ -52,7 +52,7 @@ public sealed class HotkeyManager : IDisposable
     /// </summary>
     private bool _clipboardWatchFailureLogged;
 
-    /// <summary>Suivi de l’écouteur de presse-papiers (SPEC.md §7.13.9) — couple
+    /// <summary>Suivi de l’écouteur de presse-papiers — couple
     /// (séquence, tick) seulement : aucune donnée du presse-papiers n’y entre.</summary>
     internal ClipboardSequenceWatch ClipboardWatch { get; } = new();
 
@@ -81,14 +81,14 @@ public sealed class HotkeyManager : IDisposable
     public event Action? CtrlTapped;
 
     /// <summary>La session se suspend (<see cref="PowerTransition.Suspending"/>) — reçu par
-    /// WM_POWERBROADCAST avant la mise en veille (SPEC.md §6.6.3).</summary>
+    /// WM_POWERBROADCAST avant la mise en veille.</summary>
     public event EventHandler? SystemSuspending;
 
-    /// <summary>Le poste vient de se réveiller — SPEC.md §6.6.3.</summary>
+    /// <summary>Le poste vient de se réveiller.</summary>
     public event EventHandler? SystemResumed;
 
     /// <summary>
-    /// Classe un message de puissance reçu sur la fenêtre message-only (SPEC.md §6.6.3) :
+    /// Classe un message de puissance reçu sur la fenêtre message-only :
     /// PBT_APMSUSPEND → Suspending ; PBT_APMRESUMEAUTOMATIC / PBT_APMRESUMESUSPEND → Resumed ;
     /// tout le reste → Ignored. Fonction pure, sans effet de bord.
     /// </summary>
@@ -114,7 +114,7 @@ public sealed class HotkeyManager : IDisposable
     {
         error = null;
 
-        // Conflit intérieur : deux entrées ne doivent jamais partager une combinaison (§17.1).
+        // Conflit intérieur : deux entrées ne doivent jamais partager une combinaison.
         foreach (var (existingId, existing) in _hotkeys)
         {
             // The same combination under the same id is not a conflict, so re-registering a
@@ -175,7 +175,7 @@ public sealed class HotkeyManager : IDisposable
     }
 
     /// <summary>
-    /// Inscrit l’écouteur du tableau des formats (SPEC.md §7.13.9). <c>false</c> si
+    /// Inscrit l’écouteur du tableau des formats. <c>false</c> si
     /// l’inscription est refusée : la fraîcheur du presse-papiers vaudra alors « âge
     /// inconnu ». Idempotent.
     /// </summary>
@@ -189,14 +189,14 @@ public sealed class HotkeyManager : IDisposable
         if (Win32.AddClipboardFormatListener(Handle))
         {
             ClipboardWatch.Arm();
-            _log.Info("Écouteur de presse-papiers inscrit (§7.13.9) : couple (séquence, tick) seulement.");
+            _log.Info("Écouteur de presse-papiers inscrit : couple (séquence, tick) seulement.");
             return true;
         }
 
         if (!_clipboardWatchFailureLogged)
         {
             _clipboardWatchFailureLogged = true;
-            _log.Warn("AddClipboardFormatListener refusé : la fraîcheur du presse-papiers vaudra « âge inconnu » (§7.13.9).");
+            _log.Warn("AddClipboardFormatListener refusé : la fraîcheur du presse-papiers vaudra « âge inconnu ».");
         }
         // Leaves the watch disarmed after a failure, so its state matches the listener's absence.
         ClipboardWatch.Disarm();
@@ -213,7 +213,7 @@ public sealed class HotkeyManager : IDisposable
         // matching successful add.
         Win32.RemoveClipboardFormatListener(Handle);
         ClipboardWatch.Disarm();
-        _log.Info("Écouteur de presse-papiers retiré (§7.13.9).");
+        _log.Info("Écouteur de presse-papiers retiré.");
     }
 
     private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
@@ -250,7 +250,7 @@ public sealed class HotkeyManager : IDisposable
         else if (msg == Win32.WM_CLIPBOARDUPDATE)
         {
             // Le presse-papiers change : seul le couple (séquence, tick) est noté,
-            // sans lecture ni écriture du presse-papiers (§7.13.9).
+            // sans lecture ni écriture du presse-papiers.
             handled = true;
             // Only the sequence number and the current tick are recorded; the clipboard content is
             // never opened.

@@ -1,7 +1,7 @@
 namespace VoxLocal.Core;
 using VoxLocal.Models;
 
-/// <summary>Comment le texte d'une session a été remis (§6.8).</summary>
+/// <summary>Comment le texte d'une session a été remis.</summary>
 public enum TextDelivery
 {
     None,
@@ -28,7 +28,7 @@ public interface IDictationSession
     void CancelSession(long sessionId, string notice = "");
 }
 
-/// <summary>Ce que l'essai du parcours écoute d'une session de dictée (§17.10).</summary>
+/// <summary>Ce que l'essai du parcours écoute d'une session de dictée.</summary>
 public interface IEcouteDeDictee
 {
     event Action<string>? AccumulatedTextChanged;

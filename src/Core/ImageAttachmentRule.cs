@@ -7,7 +7,7 @@
  */
 namespace VoxLocal.Core;
 
-/// <summary>Décision pure de la règle §7.13.</summary>
+/// <summary>Décision pure de la règle.</summary>
 internal readonly record struct ImageAttachmentContext(
     bool AttachImages, bool ConsentGiven, bool AskWhenNoSelection, bool SupportsImages)
 {
@@ -19,7 +19,7 @@ internal readonly record struct ImageAttachmentContext(
 }
 
 /// <summary>
-/// §7.13 — règle du presse-papier vers l'image (§8.1.2.3).<br/>
+/// Règle du presse-papier vers l'image.<br/>
 /// Fonctions pures, sans aucun accès au presse-papier ni à l'interface.
 /// </summary>
 internal static class ImageAttachmentRule

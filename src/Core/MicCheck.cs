@@ -7,7 +7,7 @@
  */
 namespace VoxLocal.Core;
 
-/// <summary>Verdict d’un essai micro — SPEC.md §17.5.2.</summary>
+/// <summary>Verdict d’un essai micro.</summary>
 public enum MicVerdict
 {
     /// <summary>Aucune mesure, ou toutes presque nulles : le son n’arrive pas.</summary>
@@ -22,14 +22,14 @@ public enum MicVerdict
 
 /// <summary>
 /// Le verdict de l’essai micro, sans aucune transcription : le constat arrive avant
-/// l’écran suivant (SPEC.md §17.5.2).
+/// l’écran suivant.
 /// </summary>
 public static class MicCheck
 {
-    /// <summary>Sous ce plancher, la crête mesurée est jugée silencieuse (§17.5.2).</summary>
+    /// <summary>Sous ce plancher, la crête mesurée est jugée silencieuse.</summary>
     public const float PlancherSilence = 0.01f;
 
-    /// <summary>Le seuil « parle près du micro » (§17.5.2) : une mesure qui l’atteint compte
+    /// <summary>Le seuil « parle près du micro » : une mesure qui l’atteint compte
     /// comme voix.</summary>
     public const float SeuilEntendu = 0.08f;
 
@@ -79,12 +79,12 @@ public static class MicCheck
     }
 
     /// <summary>La panne s’annonce si la capture n’est pas ouverte, ou si la fenêtre est
-    /// complète sans que la voix soit entendue (§17.5.2).</summary>
+    /// complète sans que la voix soit entendue.</summary>
     public static bool PanneAAfficher(bool captureOuverte, MicVerdict verdict, bool fenetreComplete)
         => !captureOuverte || (fenetreComplete && verdict != MicVerdict.Entendu);
 
     /// <summary>
-    /// Le titre de la panne (§17.5) : « parle plus près » quand la capture est ouverte et le
+    /// Le titre de la panne : « parle plus près » quand la capture est ouverte et le
     /// son trop faible, la panne générale sinon.
     /// </summary>
     public static string CleDuTitreDePanne(bool captureOuverte, MicVerdict verdict)

@@ -11,7 +11,7 @@ using VoxLocal.Services;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// Les gestes de l’écran ② (SPEC.md §17.5) : liste des micros et essai de la source
+/// Les gestes de l’écran ② : liste des micros et essai de la source
 /// choisie. L’essai n’est refermé que s’il a été ouvert ici.
 /// </summary>
 public sealed class MicroDuParcours : IMicroDuParcours, IDisposable
@@ -43,7 +43,7 @@ public sealed class MicroDuParcours : IMicroDuParcours, IDisposable
     /// <summary>La liste des micros a changé : l’écran recharge la liste.</summary>
     public event EventHandler? ListeChangee;
 
-    /// <summary>L’essai s’est interrompu de lui-même (§17.5.2).</summary>
+    /// <summary>L’essai s’est interrompu de lui-même.</summary>
     public event EventHandler? Arretee;
 
     /// <summary>
@@ -58,7 +58,7 @@ public sealed class MicroDuParcours : IMicroDuParcours, IDisposable
 
     /// <summary>
     /// Ouvre le micro choisi, ou celui par défaut si <paramref name="identifiant"/> est
-    /// <c>null</c>. <c>false</c> si l’ouverture a échoué : la panne s’annonce (§17.5.2).
+    /// <c>null</c>. <c>false</c> si l’ouverture a échoué : la panne s’annonce.
     /// </summary>
     public bool Ouvrir(string? identifiant)
     {
@@ -85,7 +85,7 @@ public sealed class MicroDuParcours : IMicroDuParcours, IDisposable
         }
     }
 
-    /// <summary>Referme l’essai seulement si la capture a été ouverte ici (§17.5.2).</summary>
+    /// <summary>Referme l’essai seulement si la capture a été ouverte ici.</summary>
     public void Fermer()
     {
         if (!_notre)
@@ -110,7 +110,7 @@ public sealed class MicroDuParcours : IMicroDuParcours, IDisposable
 
     private void OnListeChangee(object? sender, EventArgs e) => ListeChangee?.Invoke(this, EventArgs.Empty);
 
-    // La panne ne s’annonce que si l’essai est encore le nôtre (§17.5.2).
+    // La panne ne s’annonce que si l’essai est encore le nôtre.
     private void OnCaptureArretee(Exception? cause)
     {
         // Stops of a capture not opened here, or already closed by Fermer, are not reported.

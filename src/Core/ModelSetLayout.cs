@@ -2,10 +2,10 @@ using System.IO;
 
 namespace VoxLocal.Core;
 
-/// <summary>Chemins résolus des fichiers du modèle (§8.4).</summary>
+/// <summary>Chemins résolus des fichiers du modèle.</summary>
 public sealed record ModelPaths(string Encoder, string Decoder, string Joiner, string Tokens);
 
-/// <summary>Résultat de la validation du modèle au démarrage (§8.4, §8.5).</summary>
+/// <summary>Résultat de la validation du modèle au démarrage.</summary>
 public sealed record ModelValidation(
     bool IsValid,
     string ModelDir,
@@ -14,7 +14,7 @@ public sealed record ModelValidation(
     IReadOnlyList<string> MissingFiles);
 
 /// <summary>
-/// Où vit l'ensemble de modèles actif et comment un nouvel ensemble le remplace (§3.4). The
+/// Où vit l'ensemble de modèles actif et comment un nouvel ensemble le remplace. The
 /// active set is the root itself; an install is staged in « .staging-* », and activation moves
 /// the old set to « .previous » before moving the new one in. Until the new set has loaded once,
 /// « .previous » stays as the set to fall back on. Names starting with a dot are never model

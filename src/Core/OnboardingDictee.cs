@@ -9,11 +9,11 @@ using VoxLocal.Services;
 
 namespace VoxLocal.Core;
 
-/// <summary>Les arguments immuables d’un essai — SPEC.md §17.10.</summary>
+/// <summary>Les arguments immuables d’un essai.</summary>
 public readonly record struct ArgumentsDEssai(nint Cible, bool RepliPressePapiers, bool SondeDeFocus);
 
 /// <summary>
-/// L’essai de la dictée (SPEC.md §17.10) : démarre, arrête ou annule une dictée d’essai
+/// L’essai de la dictée : démarre, arrête ou annule une dictée d’essai
 /// par les actions fournies par l’hôte.
 /// </summary>
 public sealed class OnboardingDictee
@@ -34,11 +34,11 @@ public sealed class OnboardingDictee
         _annuler = annuler;
     }
 
-    /// <summary>Les arguments de l’essai (§17.10) : aucune cible imposée, ni repli par le
+    /// <summary>Les arguments de l’essai : aucune cible imposée, ni repli par le
     /// presse-papiers, ni sonde de focus.</summary>
     public static ArgumentsDEssai Arguments() => new(nint.Zero, false, false);
 
-    /// <summary>Le geste <i>J’essaie</i> / <i>Arrêter l’essai</i> (§17.10).</summary>
+    /// <summary>Le geste <i>J’essaie</i> / <i>Arrêter l’essai</i>.</summary>
     public static GesteDEssai Geste(AppState etat) => etat switch
     {
         AppState.Idle => GesteDEssai.Demarrer,
@@ -57,7 +57,7 @@ public sealed class OnboardingDictee
                 // null, so the caller shows nothing.
                 if (_demarrer(Arguments(), out var echec))
                     return null;
-                _log.Info("Parcours, écran ④ : la dictée d'essai n'a pas pu démarrer (§17.10).");
+                _log.Info("Parcours, écran ④ : la dictée d'essai n'a pas pu démarrer.");
                 // The host's failure text is passed on to the caller; only a fixed line goes to
                 // the log.
                 return echec;
@@ -71,15 +71,14 @@ public sealed class OnboardingDictee
         }
     }
 
-    /// <summary>L'écran est quitté pendant une dictée d'essai : l'orchestrateur l'annule
-    /// (§17.10).</summary>
+    /// <summary>L'écran est quitté pendant une dictée d'essai : l'orchestrateur l'annule.</summary>
     public void TerminerSiVivante(bool sessionActive)
     {
         // No active session means nothing to cancel, so the cancel delegate is not called.
         if (!sessionActive)
             return;
 
-        _log.Info("Parcours, écran ④ quitté pendant une dictée : annulation par l'orchestrateur (§17.10).");
+        _log.Info("Parcours, écran ④ quitté pendant une dictée : annulation par l'orchestrateur.");
         _annuler();
     }
 }

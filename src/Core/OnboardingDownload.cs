@@ -13,7 +13,7 @@ using VoxLocal.Services;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// L’écran d’attente du parcours (SPEC.md §17.4) : lance l’installation du modèle,
+/// L’écran d’attente du parcours : lance l’installation du modèle,
 /// publie son avancement et son issue, et permet de réessayer ou d’annuler.
 ///
 /// <para>L’avancement est publié depuis le fil de fond ; l’hôte doit l’afficher sur le
@@ -34,7 +34,7 @@ public sealed class OnboardingDownload : IDisposable
     private CancellationTokenSource _annulation = new();
 
     /// <summary>
-    /// <paramref name="modeleDejaInstalle"/> : le modèle est déjà en place (§3.5).
+    /// <paramref name="modeleDejaInstalle"/> : le modèle est déjà en place.
     /// </summary>
     public OnboardingDownload(Logger log, InstallationDuModele installer, bool modeleDejaInstalle = false)
     {
@@ -47,13 +47,13 @@ public sealed class OnboardingDownload : IDisposable
     /// fil UI.</summary>
     public event EventHandler? Avance;
 
-    /// <summary>La tentative est terminée, réussie ou non (§17.4).</summary>
+    /// <summary>La tentative est terminée, réussie ou non.</summary>
     public event EventHandler? Fini;
 
-    /// <summary>État visible (§17.4).</summary>
+    /// <summary>État visible.</summary>
     public TelechargementEtat Etat { get; private set; }
 
-    /// <summary>L’avancement en pourcentage — <c>-1</c> tant qu’il est inconnu (§17.4).</summary>
+    /// <summary>L’avancement en pourcentage — <c>-1</c> tant qu’il est inconnu.</summary>
     public double Pourcentage { get; private set; } = -1;
 
     /// <summary>
@@ -61,10 +61,10 @@ public sealed class OnboardingDownload : IDisposable
     /// </summary>
     public string Phase { get; private set; } = "";
 
-    /// <summary>Cause de l’échec (§17.4) — <see cref="ModelInstallIssue.None"/> tant qu’il n’y en a pas.</summary>
+    /// <summary>Cause de l’échec — <see cref="ModelInstallIssue.None"/> tant qu’il n’y en a pas.</summary>
     public ModelInstallIssue Cause { get; private set; }
 
-    /// <summary>La tentative en cours, <c>null</c> tant qu’aucune n’a été lancée (§17.4).</summary>
+    /// <summary>La tentative en cours, <c>null</c> tant qu’aucune n’a été lancée.</summary>
     internal Task? Tentative { get; private set; }
 
     // ── les décisions pures du rendu ─────────────────────────────────────────
@@ -72,28 +72,28 @@ public sealed class OnboardingDownload : IDisposable
     /// <summary>Le modèle est en place : déjà installé, ou installé par cette tentative.</summary>
     public bool ModelePret => ModeleEstPret(Etat, _dejaInstalle);
 
-    /// <summary>L’écran de panne (§17.4).</summary>
+    /// <summary>L’écran de panne.</summary>
     public bool EcranDePanne => Etat == TelechargementEtat.Echoue;
 
-    /// <summary>Le message de l’écran de panne (§17.4).</summary>
+    /// <summary>Le message de l’écran de panne.</summary>
     public string Message => ModelDownloader.Describe(Cause);
 
-    /// <summary>L’action <i>Réessayer</i> est permise (§17.4).</summary>
+    /// <summary>L’action <i>Réessayer</i> est permise.</summary>
     public bool PeutReessayer => RelanceAutorisee(Etat, Cause);
 
-    /// <summary>« Le modèle est en place » (§17.4).</summary>
+    /// <summary>« Le modèle est en place ».</summary>
     public static bool ModeleEstPret(TelechargementEtat etat, bool dejaInstalle)
         => dejaInstalle || etat == TelechargementEtat.Reussi;
 
     /// <summary>
     /// « Réessayer » est permis après un échec, sauf quand un autre téléchargement est
-    /// déjà en cours (<see cref="ModelInstallIssue.AlreadyRunning"/>) (§17.4).
+    /// déjà en cours (<see cref="ModelInstallIssue.AlreadyRunning"/>).
     /// </summary>
     public static bool RelanceAutorisee(TelechargementEtat etat, ModelInstallIssue cause)
         => etat == TelechargementEtat.Echoue && cause != ModelInstallIssue.AlreadyRunning;
 
     /// <summary>
-    /// Titre de l’écran de panne (§17.4) : « Pas de connexion internet » pour
+    /// Titre de l’écran de panne : « Pas de connexion internet » pour
     /// <see cref="ModelInstallIssue.TimedOut"/> et <see cref="ModelInstallIssue.Network"/>.
     /// </summary>
     public static string CleDuTitre(ModelInstallIssue cause) => cause switch
@@ -103,7 +103,7 @@ public sealed class OnboardingDownload : IDisposable
     };
 
     /// <summary>
-    /// Sous-titre de l’écran (§17.4) : le moule avec pourcentage quand il est connu.
+    /// Sous-titre de l’écran : le moule avec pourcentage quand il est connu.
     /// </summary>
     public static string CleDuSousTitre(double pourcentage)
         => pourcentage >= 0 ? "Parcours_Attente_Panne_SousTitre_Format"
@@ -112,12 +112,12 @@ public sealed class OnboardingDownload : IDisposable
     // ── l’action des écrans ────────────────────────────────────────────────────
 
     /// <summary>Lance la première tentative. <c>false</c> sans tentative si le modèle est
-    /// déjà installé ou si une tentative a déjà été lancée (§17.4).</summary>
+    /// déjà installé ou si une tentative a déjà été lancée.</summary>
     public bool Demarrer()
     {
         if (_dejaInstalle)
         {
-            _log.Info("Parcours, ⟳ : modèle déjà installé — aucune tentative (§3.5).");
+            _log.Info("Parcours, ⟳ : modèle déjà installé — aucune tentative.");
             return false;
         }
         // Only the first call can start an attempt; later calls, running or finished, return
@@ -129,13 +129,13 @@ public sealed class OnboardingDownload : IDisposable
         return true;
     }
 
-    /// <summary>Relance après un échec (§17.4). <c>false</c> : la relance n’est pas
+    /// <summary>Relance après un échec. <c>false</c> : la relance n’est pas
     /// permise et rien n’a été fait.</summary>
     public bool Reessayer()
     {
         if (!PeutReessayer)
         {
-            _log.Info("Parcours, ⟳ : relance refusée — état " + Etat + ", cause " + Cause + " (§17.4).");
+            _log.Info("Parcours, ⟳ : relance refusée — état " + Etat + ", cause " + Cause + ".");
             return false;
         }
         // Clears the previous attempt's outcome and progress so the screen does not show them
@@ -147,7 +147,7 @@ public sealed class OnboardingDownload : IDisposable
         return true;
     }
 
-    /// <summary>Annule la tentative en cours (§17.4).</summary>
+    /// <summary>Annule la tentative en cours.</summary>
     public void Annuler()
     {
         // Cancelling outside EnCours does nothing, so a finished attempt keeps its outcome.
@@ -164,7 +164,7 @@ public sealed class OnboardingDownload : IDisposable
         if (_jete) return;
         _jete = true;
         // Annuler avant de libérer le jeton : l’écran quitté n’attend pas la fin
-        // d’un téléchargement abandonné (§17.4).
+        // d’un téléchargement abandonné.
         Annuler();
         // Annuler is called first, so the cancellation is requested before the source is released.
         _annulation.Dispose();
@@ -184,7 +184,7 @@ public sealed class OnboardingDownload : IDisposable
             _annulation = new CancellationTokenSource();
         }
         Etat = TelechargementEtat.EnCours;
-        _log.Info("Parcours, ⟳ : installation du modèle — " + raison + " (§3.4).");
+        _log.Info("Parcours, ⟳ : installation du modèle — " + raison + ".");
         // The task is kept but not awaited here; ExecuterAsync catches installer failures, so the
         // attempt ends with Fini rather than a fault.
         Tentative = ExecuterAsync(_annulation.Token);
@@ -192,7 +192,7 @@ public sealed class OnboardingDownload : IDisposable
 
     /// <summary>
     /// Exécute l’installation, publie l’avancement, puis fixe l’état et la cause avant de
-    /// lever <see cref="Fini"/>. Ne lève jamais : une faute est classée en cause (§17.4).
+    /// lever <see cref="Fini"/>. Ne lève jamais : une faute est classée en cause.
     /// </summary>
     private async Task ExecuterAsync(CancellationToken jeton)
     {
@@ -218,7 +218,7 @@ public sealed class OnboardingDownload : IDisposable
         }
         catch (Exception ex)
         {
-            // Frontière la plus externe : la faute devient une cause classée (§17.4).
+            // Frontière la plus externe : la faute devient une cause classée.
             var cause = ModelDownloader.Classify(ex, jeton.IsCancellationRequested);
             // The cause is chosen knowing whether cancellation was requested, so a user cancel can
             // be told apart from a network failure.
@@ -226,7 +226,7 @@ public sealed class OnboardingDownload : IDisposable
             resultat = new(cause, ModelDownloader.Describe(cause));
         }
 
-        // L’état et la cause sont fixés avant le signal Fini (§17.4).
+        // L’état et la cause sont fixés avant le signal Fini.
         Cause = resultat.Issue;
         // Etat follows the result's Succeeded flag; Cause keeps whatever issue the result carries.
         Etat = resultat.Succeeded ? TelechargementEtat.Reussi : TelechargementEtat.Echoue;
@@ -234,7 +234,7 @@ public sealed class OnboardingDownload : IDisposable
         // reported.
         if (resultat.Succeeded)
             Pourcentage = 100;
-        _log.Info("Parcours, ⟳ : installation terminée — " + Cause + " (§17.4).");
+        _log.Info("Parcours, ⟳ : installation terminée — " + Cause + ".");
         // Raised after Etat and Cause are final, so handlers can read EcranDePanne, Message and
         // PeutReessayer directly.
         Fini?.Invoke(this, EventArgs.Empty);

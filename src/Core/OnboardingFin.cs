@@ -9,7 +9,7 @@ using VoxLocal.Services;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// L’écran ⑦ « Vous êtes prêt » (SPEC.md §17.7) : l’enregistrement de la fin du parcours,
+/// L’écran ⑦ « Vous êtes prêt » : l’enregistrement de la fin du parcours,
 /// son verdict et les clés de textes de l’écran. Logique pure et testable ; la fenêtre
 /// n’y est pas.
 /// </summary>
@@ -27,14 +27,14 @@ public sealed class OnboardingFin
         _log = log;
     }
 
-    /// <summary>Le résultat de la dernière écriture de <c>completed</c> (§17.7).</summary>
+    /// <summary>Le résultat de la dernière écriture de <c>completed</c>.</summary>
     public PersistResult DerniereEcriture { get; private set; } = PersistResult.Ok;
 
-    /// <summary>Le verdict de l’écran de terminaison (§17.7).</summary>
+    /// <summary>Le verdict de l’écran de terminaison.</summary>
     public FinVerdict Verdict { get; private set; }
 
     /// <summary>
-    /// La clé du message de l’échec (§17.7), vide hors échec d’écriture.
+    /// La clé du message de l’échec, vide hors échec d’écriture.
     /// </summary>
     public static string CleDuMessage(FinVerdict verdict)
         => verdict == FinVerdict.EchecDEcriture ? "Parcours_Pret_EchecEcriture" : "";
@@ -45,7 +45,7 @@ public sealed class OnboardingFin
     public static bool EstUnEchec(FinVerdict verdict) => verdict == FinVerdict.EchecDEcriture;
 
     /// <summary>
-    /// L’en-tête et le sous-titre (§17.7), par verdict et selon que le modèle est prêt.
+    /// L’en-tête et le sous-titre, par verdict et selon que le modèle est prêt.
     /// </summary>
     public static (string Titre, string SousTitre) Entete(FinVerdict verdict, bool modelePret) => verdict switch
     {
@@ -55,7 +55,7 @@ public sealed class OnboardingFin
         _ => ("Parcours_Pret_Avant_Titre", "Parcours_Pret_SousTitre_Format"),
     };
 
-    /// <summary>Le bouton (§17.7) : <b>Commencer à dicter</b>, ou <i>Réessayer</i> après un échec.</summary>
+    /// <summary>Le bouton : <b>Commencer à dicter</b>, ou <i>Réessayer</i> après un échec.</summary>
     public static string CleDuBouton(FinVerdict verdict) => verdict switch
     {
         FinVerdict.EchecDEcriture => "Commun_Reessayer",
@@ -63,7 +63,7 @@ public sealed class OnboardingFin
     };
 
     /// <summary>
-    /// Écrit <c>onboarding.completed = true</c> et sauvegarde (§17.7). Si la sauvegarde
+    /// Écrit <c>onboarding.completed = true</c> et sauvegarde. Si la sauvegarde
     /// échoue, la valeur précédente est rétablie en mémoire et le verdict le dit.
     /// </summary>
     public FinVerdict Terminer()
@@ -84,11 +84,11 @@ public sealed class OnboardingFin
             // the button then offers Réessayer, which calls Terminer again.
             onboarding.Completed = etait;
             _log.Warn($"Parcours, écran ⑦ : fin NON enregistrée — {PersistResult.Describe(ecriture.Issue)} ; " +
-                      "le parcours se rejouera au prochain démarrage (§17.4).");
+                      "le parcours se rejouera au prochain démarrage.");
             return Verdict = FinVerdict.EchecDEcriture;
         }
 
-        _log.Info("Parcours, écran ⑦ : terminé — onboarding.completed enregistré (§17.7).");
+        _log.Info("Parcours, écran ⑦ : terminé — onboarding.completed enregistré.");
         // The verdict is stored as well as returned, so the screen can read it again later.
         return Verdict = FinVerdict.Termine;
     }

@@ -120,7 +120,7 @@ public sealed class OnboardingHotkey
         if (!Appuye)
         {
             Appuye = true;
-            _log.Info("Parcours, écran ③ : appui réel sur le raccourci de dictée (§17.4).");
+            _log.Info("Parcours, écran ③ : appui réel sur le raccourci de dictée.");
         }
 
         return true;
@@ -144,7 +144,7 @@ public sealed class OnboardingHotkey
             }
 
             _log.Warn($"Parcours, écran ③ : remplaçant refusé (modificateurs=0x{modificateurs:X}, " +
-                      $"vk=0x{toucheVirtuelle:X}) — §6.2.");
+                      $"vk=0x{toucheVirtuelle:X}).");
             // Nothing was written, so the result pairs Enregistre false with PersistResult.Ok, and
             // Retenu is false only because of the refusal.
             return new RemplacementDeTouche(false, PersistResult.Ok, MessageDErreur);
@@ -171,11 +171,11 @@ public sealed class OnboardingHotkey
             var restaure = _enregistrer(precedent.Modifiers, precedent.VirtualKey, out _);
             if (!restaure)
             {
-                _log.Warn("Parcours, écran ③ : raccourci NON écrit ET combinaison précédente non réenregistrable — le système garde la nouvelle jusqu'au redémarrage (§17.10).");
+                _log.Warn("Parcours, écran ③ : raccourci NON écrit ET combinaison précédente non réenregistrable — le système garde la nouvelle jusqu'au redémarrage.");
             }
 
             _log.Info("Parcours, écran ③ : raccourci de remplacement NON retenu — " +
-                      PersistResult.Describe(ecriture.Issue) + " (§9.7).");
+                      PersistResult.Describe(ecriture.Issue) + ".");
             // No error text is set here; the caller reads the failure from Ecriture, and Retenu is
             // false because the write did not succeed.
             return new RemplacementDeTouche(true, ecriture, null, restaure);
@@ -185,7 +185,7 @@ public sealed class OnboardingHotkey
         Resolu = true;
         MessageDErreur = null;
         _log.Info($"Parcours, écran ③ : raccourci de remplacement retenu " +
-                  $"(modificateurs=0x{modificateurs:X}, vk=0x{toucheVirtuelle:X}) — §9.7.");
+                  $"(modificateurs=0x{modificateurs:X}, vk=0x{toucheVirtuelle:X}).");
         return new RemplacementDeTouche(true, ecriture, null);
     }
 }

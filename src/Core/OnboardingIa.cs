@@ -140,7 +140,7 @@ public sealed class OnboardingIa
             ChoixRetenu = ChoixIa.PlusTard;
             var sansReponse = IaVerdict.PlusTard;
             DernierVerdict = sansReponse;
-            _log.Info("Parcours, écran ⑤ : « plus tard » — aucune IA configurée, rien écrit (§17.4).");
+            _log.Info("Parcours, écran ⑤ : « plus tard » — aucune IA configurée, rien écrit.");
             return sansReponse;
         }
 
@@ -156,7 +156,7 @@ public sealed class OnboardingIa
             ChoixRetenu = carte.Choix;
             var vide = IaVerdict.CleVide;
             DernierVerdict = vide;
-            _log.Info($"Parcours, écran ⑤ : aucune clé saisie pour {carte.Provider} — rien écrit (§17.4).");
+            _log.Info($"Parcours, écran ⑤ : aucune clé saisie pour {carte.Provider} — rien écrit.");
             return vide;
         }
 
@@ -169,7 +169,7 @@ public sealed class OnboardingIa
             DernierVerdict = secretEnEchec;
             // Only the key's length goes to the log, never its characters.
             _log.Warn($"Parcours, écran ⑤ : clé de {carte.Provider} NON enregistrée " +
-                      $"({valeur.Length} caractères) — réglages laissés intacts (§7.18.7).");
+                      $"({valeur.Length} caractères) — réglages laissés intacts.");
             return secretEnEchec;
         }
 
@@ -206,7 +206,7 @@ public sealed class OnboardingIa
             // key encrypted above stays stored.
             ChoixRetenu = carte.Choix;
             _log.Warn("Parcours, écran ⑤ : réglages NON enregistrés — " +
-                      $"{PersistResult.Describe(ecriture.Issue)} ; IA laissée désactivée (§9.7).");
+                      $"{PersistResult.Describe(ecriture.Issue)} ; IA laissée désactivée.");
             var echec = IaVerdict.EchecDEcriture;
             DernierVerdict = echec;
             return echec;
@@ -220,9 +220,9 @@ public sealed class OnboardingIa
         RetoucheActive = _activerLaRetouche?.Invoke() ?? false;
         if (!RetoucheActive)
             _log.Warn("Parcours, écran ⑤ : le raccourci de retouche n'a pas été enregistré — " +
-                      "le geste ne sera pas enseigné à l'écran ⑥ (§17.10).");
+                      "le geste ne sera pas enseigné à l'écran ⑥.");
         _log.Info($"Parcours, écran ⑤ : IA configurée — prestataire {carte.Provider}, " +
-                  $"clé de {valeur.Length} caractères chiffrée (§7.18.7).");
+                  $"clé de {valeur.Length} caractères chiffrée.");
         var ok = IaVerdict.CleRetenue;
         DernierVerdict = ok;
         return ok;

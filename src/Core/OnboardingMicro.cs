@@ -116,8 +116,7 @@ public sealed class OnboardingMicro
             return;
 
         _journalise = actuel;
-        _log.Info($"Parcours, écran ② : verdict du micro « {actuel} » sur {_remplies} mesures " +
-                  $"(§17.4).");
+        _log.Info($"Parcours, écran ② : verdict du micro « {actuel} » sur {_remplies} mesures.");
     }
 
     // ───────── Micro, etc.
@@ -135,7 +134,7 @@ public sealed class OnboardingMicro
         // Sans cause, aucun micro n'a été trouvé: un avertissement suffit.
         if (cause == null)
         {
-            _log.Warn("Parcours, écran ② : aucun micro à ouvrir (§17.5).");
+            _log.Warn("Parcours, écran ② : aucun micro à ouvrir.");
             return;
         }
         // With a cause, the exception is handed to the log as an error rather than a warning.
@@ -155,7 +154,7 @@ public sealed class OnboardingMicro
 
         CaptureOuverte = false;
         Reinitialiser();
-        _log.Warn("Parcours, écran ② : la capture s'est arrêtée seule — mesures invalidées (§17.10).");
+        _log.Warn("Parcours, écran ② : la capture s'est arrêtée seule — mesures invalidées.");
     }
 
     /// <summary>
@@ -193,7 +192,7 @@ public sealed class OnboardingMicro
         {
             // L'écriture a échoué: on rétablit le périphérique précédent.
             (audio.DeviceId, audio.DeviceName) = ancien;
-            _log.Info($"Parcours, écran ② : périphérique NON retenu — {PersistResult.Describe(ecriture.Issue)} (§9.7).");
+            _log.Info($"Parcours, écran ② : périphérique NON retenu — {PersistResult.Describe(ecriture.Issue)}.");
             return ecriture;
         }
 
@@ -201,7 +200,7 @@ public sealed class OnboardingMicro
         // the Windows default, and the log names that instead of the device name.
         PeripheriqueRetenu = identifiant;
         _log.Info("Parcours, écran ② : périphérique retenu — " +
-                  (identifiant == null ? "défaut de Windows" : $"« {nom} »") + " (§5.1.3).");
+                  (identifiant == null ? "défaut de Windows" : $"« {nom} »") + ".");
         return ecriture;
     }
 
@@ -213,7 +212,7 @@ public sealed class OnboardingMicro
         // Once set, this flag hides the failure screen and makes PeutContinuer true whatever the
         // verdict; Reinitialiser does not clear it.
         ContinuerQuandMemeDemande = true;
-        _log.Info("Parcours, écran ② : « Continuer quand même » — micro non vérifié (§17.5).");
+        _log.Info("Parcours, écran ② : « Continuer quand même » — micro non vérifié.");
     }
 
     /// <summary>
@@ -221,7 +220,7 @@ public sealed class OnboardingMicro
     /// </summary>
     public void OuvrirLesReglagesDeConfidentialite()
     {
-        _log.Info("Parcours, écran ② : ouverture de ms-settings:privacy-microphone (§17.5).");
+        _log.Info("Parcours, écran ② : ouverture de ms-settings:privacy-microphone.");
         _ouvrirLesReglages.Invoke();
     }
 }

@@ -88,7 +88,7 @@ public sealed class OnboardingTrial : IDisposable
         _source.AccumulatedTextChanged += OnTexteAccumule;
         _source.SessionEnded += OnSessionTerminee;
         Ecoute = true;
-        _log.Info("Parcours, écran ④ : écoute de la session — aucune injection (§17.4).");
+        _log.Info("Parcours, écran ④ : écoute de la session — aucune injection.");
     }
 
     /// <summary>Retire l'abonnement — idempotent.</summary>
@@ -100,7 +100,7 @@ public sealed class OnboardingTrial : IDisposable
         _source.AccumulatedTextChanged -= OnTexteAccumule;
         _source.SessionEnded -= OnSessionTerminee;
         Ecoute = false;
-        _log.Info($"Parcours, écran ④ : écoute retirée — verdict {Verdict} (§17.4).");
+        _log.Info($"Parcours, écran ④ : écoute retirée — verdict {Verdict}.");
     }
 
     public void Dispose()
@@ -121,7 +121,7 @@ public sealed class OnboardingTrial : IDisposable
         // Une dictée annulée ne change rien: l'écran garde ce qu'il montrait.
         if (resultat.Cancelled)
         {
-            _log.Info("Parcours, écran ④ : dictée annulée — l'écran garde ce qu'il montrait (§17.4).");
+            _log.Info("Parcours, écran ④ : dictée annulée — l'écran garde ce qu'il montrait.");
             return;
         }
 
@@ -140,7 +140,7 @@ public sealed class OnboardingTrial : IDisposable
             return;
 
         Texte = lu;
-        _log.Info($"Parcours, écran ④ : texte {origine} de {lu.Length} caractères, verdict {Verdict} (§17.4).");
+        _log.Info($"Parcours, écran ④ : texte {origine} de {lu.Length} caractères, verdict {Verdict}.");
         // The event fires after Texte is set, so handlers read the new value and the new verdict.
         TexteChange?.Invoke(this, EventArgs.Empty);
     }

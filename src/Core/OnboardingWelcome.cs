@@ -93,7 +93,7 @@ public sealed class OnboardingWelcome
         if (!ecriture.Succeeded)
         {
             _reglages.Current.Appearance.Language = ancienne;
-            _log.Info($"Parcours, écran ① : langue « {demandee} » NON retenue — {PersistResult.Describe(ecriture.Issue)} (§17.4).");
+            _log.Info($"Parcours, écran ① : langue « {demandee} » NON retenue — {PersistResult.Describe(ecriture.Issue)}.");
             return ecriture;
         }
 
@@ -101,7 +101,7 @@ public sealed class OnboardingWelcome
         // to a language the settings failed to record.
         LangueRetenue = demandee;
         _appliquerLaLangue(demandee);
-        _log.Info($"Parcours, écran ① : langue de l'interface retenue — « {demandee} » (§18.4).");
+        _log.Info($"Parcours, écran ① : langue de l'interface retenue — « {demandee} ».");
         return ecriture;
     }
 
@@ -117,7 +117,7 @@ public sealed class OnboardingWelcome
         // The flag is set before the callback runs, so even if the callback throws, a later
         // Quitter will not start a second download.
         TelechargementDemarre = true;
-        _log.Info("Parcours, écran ① quitté : départ du téléchargement du modèle (§17.4).");
+        _log.Info("Parcours, écran ① quitté : départ du téléchargement du modèle.");
         _demarrerLeTelechargement();
     }
 }

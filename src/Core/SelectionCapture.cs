@@ -18,10 +18,10 @@ using VoxLocal.Services;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// §7.13 — Capture de la sélection.
+/// Capture de la sélection.
 ///
 /// Le texte sélectionné est lu par un faux « Copier » (Ctrl+C). Le presse-papiers de
-/// l'utilisateur est sauvegardé puis restauré (§7.13.3).
+/// l'utilisateur est sauvegardé puis restauré.
 /// </summary>
 public static class SelectionCapture
 {
@@ -30,15 +30,15 @@ public static class SelectionCapture
 
     /// <summary>
     /// Capture le texte sélectionné dans la fenêtre au premier plan.
-    /// §7.13.9 — Fonctionne dans un thread STA dédié (accès GUI requis) ; le thread est joint avant le retour.
+    /// Fonctionne dans un thread STA dédié (accès GUI requis) ; le thread est joint avant le retour.
     /// </summary>
     public static SelectionCaptureResult Capture(
         nint targetWindow, int maxCharacters, bool preserveClipboard, Logger log, bool captureImage = false)
     {
-        // §7.13.2 — Refus dur sur console : le Ctrl+C serait interprété comme SIGINT (annulation du flux).
+        // Refus dur sur console : le Ctrl+C serait interprété comme SIGINT (annulation du flux).
         if (Win32.IsConsoleWindow(targetWindow))
         {
-            log.Info("§7.13.2 : fenêtre console au premier plan — capture refusée.");
+            log.Info("Fenêtre console au premier plan — capture refusée.");
             return new SelectionCaptureResult(SelectionCaptureStatus.ConsoleRefused, null,
                 Resources.Loc.T("Selection_ConsoleRefusee"));
         }
@@ -48,7 +48,7 @@ public static class SelectionCapture
         SelectionCaptureResult result = new(SelectionCaptureStatus.ClipboardUnavailable, null,
             Resources.Loc.T("Selection_PressePapiersInaccessible"));
 
-        // §7.13.9 — Tout accès au presse-papiers/GUI se fait dans un thread STA dédié.
+        // Tout accès au presse-papiers/GUI se fait dans un thread STA dédié.
         var thread = new Thread(() =>
         {
             try { result = CaptureCore(maxCharacters, preserveClipboard, captureImage, log); }
@@ -60,10 +60,10 @@ public static class SelectionCapture
         // Join blocks the calling thread until the capture finishes, so `result` is read only
         // after the worker thread has written it.
         thread.Join();
-        log.Info($"§7.13.3 : capture de la sélection — {result.Status}" +
+        log.Info($"Capture de la sélection — {result.Status}" +
             (result.Text is not null ? $" ({result.Text.Length} caractères)" : ""));
         if (result.Image is { } capture && capture.Status != ClipboardImageStatus.Aucune)
-            log.Info($"§7.13.9 : pièce jointe image — {capture.Status} " +
+            log.Info($"Pièce jointe image — {capture.Status} " +
                 $"({capture.Width}×{capture.Height}, {capture.Jpeg?.Length ?? 0} octets)");
         return result;
     }
@@ -113,7 +113,7 @@ public static class SelectionCapture
         // the reader may attach.
         if (!updated)
         {
-            // §7.13.9 — aucune copie de texte : lecture éventuelle de l'image du presse-papiers.
+            // Aucune copie de texte : lecture éventuelle de l'image du presse-papiers.
             var image = captureImage
                 ? ClipboardImageReader.Read(sequenceBefore, Win32.GetClipboardSequenceNumber, () => OuvrirImage(log),
                     1568, 40000000L, 3145728)
@@ -141,12 +141,12 @@ public static class SelectionCapture
 
         if (string.IsNullOrWhiteSpace(copied))
         {
-            log.Info("§7.13.3 : copie non textuelle — la sélection existe mais n'est pas du texte.");
+            log.Info("Copie non textuelle — la sélection existe mais n'est pas du texte.");
             return new SelectionCaptureResult(SelectionCaptureStatus.NonTextual, null,
                 Resources.Loc.T("Selection_NonTextuelle"));
         }
 
-        // §7.13.4 — Seuil anti-fuite.
+        // Seuil anti-fuite.
         if (copied.Length > maxCharacters)
         {
             // The text is dropped rather than truncated. For example, with maxCharacters 5000 and
@@ -162,7 +162,7 @@ public static class SelectionCapture
         return new SelectionCaptureResult(SelectionCaptureStatus.Ok, copied, info);
     }
 
-    /// <summary>Exécute une opération presse-papiers en tolérant les erreurs transitoires (§7.13.9).</summary>
+    /// <summary>Exécute une opération presse-papiers en tolérant les erreurs transitoires.</summary>
     private static bool TryClipboard(Action action, int attempts = 5, int delayMs = 20)
     {
         // With the defaults, at most five tries and about 100 ms of sleeping. Only COM/external
@@ -176,7 +176,7 @@ public static class SelectionCapture
         return false;
     }
 
-    /// <summary>§7.13.1 — Attend que les touches modificatrices physiques soient relâchées.</summary>
+    /// <summary>Attend que les touches modificatrices physiques soient relâchées.</summary>
     private static void WaitForModifierRelease()
     {
         // The wait is capped at 40 checks of 10 ms each; after about 400 ms the copy is sent even
@@ -203,7 +203,7 @@ public static class SelectionCapture
     }
 
     /// <summary>
-    /// §7.13.9 — Lecture protégée de l'image du presse-papiers : chaque opération passe par
+    /// Lecture protégée de l'image du presse-papiers : chaque opération passe par
     /// <see cref="TryClipboard"/> (verrou transitoire réessayé), tout échec donne un résultat
     /// « illisible ». L'image est gelée pour pouvoir changer de thread.
     /// </summary>
@@ -219,7 +219,7 @@ public static class SelectionCapture
                     if (contientImage) source = Clipboard.GetImage();
                 }))
             {
-                log.Info("§7.13.9 : presse-papiers inaccessible — aucune image lue.");
+                log.Info("Presse-papiers inaccessible — aucune image lue.");
                 return ClipboardImageProbe.Illisible();
             }
             // There are three outcomes: no image gives Aucune; ContainsImage true but GetImage
@@ -230,13 +230,13 @@ public static class SelectionCapture
         }
         catch (Exception ex)
         {
-            log.Error("§7.13.9 : lecture de l'image du presse-papiers impossible", ex);
+            log.Error("Lecture de l'image du presse-papiers impossible", ex);
             return ClipboardImageProbe.Illisible();
         }
     }
 
     /// <summary>
-    /// §7.13.9 — Image du presse-papiers en JPEG, sans jamais lever : un échec d'encodage
+    /// Image du presse-papiers en JPEG, sans jamais lever : un échec d'encodage
     /// renvoie null.
     /// </summary>
     private sealed class BitmapClipboardImageSource : IClipboardImageSource
@@ -276,7 +276,7 @@ public static class SelectionCapture
 }
 
 /// <summary>
-/// §7.13.5 — Décision de livraison et bannière d'affichage : le texte de remplacement n'est
+/// Décision de livraison et bannière d'affichage : le texte de remplacement n'est
 /// jamais affiché sans bannière de provenance.
 /// </summary>
 public static class SelectionDelivery

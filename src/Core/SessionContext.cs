@@ -9,7 +9,7 @@
 namespace VoxLocal.Core;
 
 /// <summary>
-/// Une session de transcription isolée (§7.12.3).
+/// Une session de transcription isolée.
 ///
 /// Cet objet porte tout ce qui appartient à une session afin qu'une nouvelle session puisse
 /// démarrer pendant qu'une ancienne s'arrête :
@@ -19,7 +19,7 @@ namespace VoxLocal.Core;
 ///     — les segments validés ;
 ///     — le décompte des workers qui lisent le buffer.
 ///
-/// §7.12.4 : le rappel d'égrainage n'est exécuté qu'une fois le dernier worker sorti.
+/// Le rappel d'égrainage n'est exécuté qu'une fois le dernier worker sorti.
 /// </summary>
 internal sealed class SessionContext
 {
@@ -72,13 +72,13 @@ internal sealed class SessionContext
     public System.Threading.Thread? PartialThread { get; set; }
 
     /// <summary>
-    /// §7.12.5 — Indique qu'un arrêt a été demandé pour cette session.
+    /// Indique qu'un arrêt a été demandé pour cette session.
     /// Volatile.Read garantit la visibilité immédiate entre le thread GUI et les threads worker.
     /// </summary>
     public bool StopRequested => System.Threading.Volatile.Read(ref _stopRequested) != 0;
 
     /// <summary>
-    /// §7.12.5 — Demande l'arrêt de façon atomique (Interlocked.Exchange) : une seule requête
+    /// Demande l'arrêt de façon atomique (Interlocked.Exchange) : une seule requête
     /// d'arrêt peut être signalée par session, même en cas d'appels concurrents.
     /// Retourne true au premier appel, false aux suivants.
     /// </summary>
@@ -92,7 +92,7 @@ internal sealed class SessionContext
     }
 
     /// <summary>
-    /// §7.12.5 — Vrai une fois la session retirée.
+    /// Vrai une fois la session retirée.
     /// </summary>
     public bool Retired => _retired;
 
@@ -102,13 +102,13 @@ internal sealed class SessionContext
     public void Retire() => _retired = true;
 
     /// <summary>
-    /// §7.12.5 — Vrai si le décodage partiel peut être publié : boucle non arrêtée, pas d'arrêt demandé
+    /// Vrai si le décodage partiel peut être publié : boucle non arrêtée, pas d'arrêt demandé
     /// et session non retirée.
     /// </summary>
     public bool CanPublishPartial => !_partialLoopStop && !StopRequested && !_retired;
 
     /// <summary>
-    /// §7.12.5 — Vrai si la transcription cumulée peut être publiée (session non retirée).
+    /// Vrai si la transcription cumulée peut être publiée (session non retirée).
     /// </summary>
     public bool CanPublishAccumulated => !_retired;
 
@@ -156,11 +156,11 @@ internal sealed class SessionContext
     public void MarkPartialRecovery() => _partialRecovery = true;
 
     /// <summary>
-    /// §7.12.4 — Vrai une fois le rappel d'égrainage exécuté, après la sortie du dernier worker.
+    /// Vrai une fois le rappel d'égrainage exécuté, après la sortie du dernier worker.
     /// </summary>
     public bool Released => _released;
 
-    /// <summary>Workers qui lisent actuellement ce buffer (§7.12.3).</summary>
+    /// <summary>Workers qui lisent actuellement ce buffer.</summary>
     public int LiveWorkers => System.Threading.Volatile.Read(ref _liveWorkers);
 
     /// <summary>Vrai tant qu'au moins un worker lit ce buffer.</summary>

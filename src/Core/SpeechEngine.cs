@@ -46,7 +46,7 @@ public sealed class SpeechEngine : IDisposable, ISpeechDecoder
     public event Action<bool>? LoadCompleted;
 
     /// <summary>Racine des modèles en LocalAppData. Doit rester hors du dossier d'application
-    /// pour survivre aux mises à jour Velopack (§3.2, CDC_TEHNIQUE §5.2).</summary>
+    /// pour survivre aux mises à jour Velopack.</summary>
     public static string ModelsRoot => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "VoxLocalData", "models");
@@ -78,7 +78,7 @@ public sealed class SpeechEngine : IDisposable, ISpeechDecoder
             // Creates the parent folder so the move has somewhere to land.
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             Directory.Move(legacy, target);
-            log?.Info("Modèle déplacé hors de la racine Velopack (§3.2, migration auto-update).");
+            log?.Info("Modèle déplacé hors de la racine Velopack (migration auto-update).");
         }
         catch (Exception ex) { log?.Warn("Migration du modèle impossible", ex); }
     }
@@ -222,7 +222,7 @@ public sealed class SpeechEngine : IDisposable, ISpeechDecoder
             }
             else
             {
-                _log.Info("Mode mémoire réduite : pas d'instance partielle (§5.5.3).");
+                _log.Info("Mode mémoire réduite : pas d'instance partielle.");
             }
 
             IsLoaded = true;
@@ -263,7 +263,7 @@ public sealed class SpeechEngine : IDisposable, ISpeechDecoder
         return new OfflineRecognizer(config);
     }
 
-    /// <summary>VAD Silero : segmentation des prises de parole (§5.4.2).</summary>
+    /// <summary>VAD Silero : segmentation des prises de parole.</summary>
     public VoiceActivityDetector CreateVad(int silenceDurationMs)
     {
         // Needs a successful Load first. The caller owns the returned detector and sets its

@@ -151,7 +151,7 @@ public sealed class Win32InjectionPlatform : IInjectionPlatform
 
 /// <summary>
 /// Injection dans la fenêtre cible : sauvegarde du presse-papiers, copie du texte, collage Ctrl+V,
-/// restauration si le presse-papiers ne contenait que du texte (§7.3).
+/// restauration si le presse-papiers ne contenait que du texte.
 ///
 /// Aucun fallback silencieux, aucune frappe clavier : si le collage échoue, le texte reste
 /// dans le presse-papiers.

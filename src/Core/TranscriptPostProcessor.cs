@@ -1,5 +1,5 @@
 /*
- * The post-processing of a final transcript (§9): hesitations removed, then the user's vocabulary
+ * The post-processing of a final transcript: hesitations removed, then the user's vocabulary
  * rules (whole words, case-insensitive), then technical terms restored by fuzzy matching. The
  * report counts each kind of change for the log; the text itself is never logged.
  */

@@ -19,11 +19,11 @@ using VoxLocal.Services;
 namespace VoxLocal.Core;
 
 /// <summary>
-/// Cycle de vie d'une dictée (§6.1, §25 — une session complète = un objet).
+/// Cycle de vie d'une dictée (une session complète = un objet).
 /// VAD Silero en streaming découpe le flux micro en segments de parole ;
 /// les segments sont décodés en tâche de fond pendant que l'utilisateur
 /// parle encore ; la fin de session assemble le texte, qui est injecté
-/// dans l'application cible (§6.6).
+/// dans l'application cible.
 /// Attention : VadModelConfig est décidé à la création du VAD — le seuil
 /// de silence est donc constant pendant une session ; en cours de session,
 /// seuls les délais de timeout se recalculent.
@@ -45,8 +45,8 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// Limit for the final whole-utterance re-decode: 20 s is 320000 samples, and a longer span
     /// keeps the text assembled from segments.
     /// </summary>
-    private const int FullRedecodeMaxSeconds = 20;       // §6.9 : au-delà, texte segmenté conservé
-    // §6.9.1 : marges d'audio ajoutées autour de chaque segment VAD avant décodage,
+    private const int FullRedecodeMaxSeconds = 20;       // Au-delà, texte segmenté conservé
+    // Marges d'audio ajoutées autour de chaque segment VAD avant décodage,
     // extraction bornée par AudioBase.
     private const int SegmentPadPreMs = 250;
     /// <summary>
@@ -89,8 +89,8 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// Read only by TargetAcceptsText during finalization; null means there is no probe and
     /// injection proceeds.
     /// </summary>
-    private Task<bool>? _targetHasTextInput;     // BF-4 : sonde §7.9.2 capturée à l'appui du raccourci
-    private bool _forceAutoStop;   // V-P11 : arrêt auto quel que soit le réglage
+    private Task<bool>? _targetHasTextInput;     // Sonde capturée à l'appui du raccourci
+    private bool _forceAutoStop;   // Arrêt auto quel que soit le réglage
     private TranscriptionMode _mode;
     /// <summary>
     /// Set by AttachAiCorrector and kept across sessions; null disables correction in
@@ -122,7 +122,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     private readonly float[] _block = new float[VadBlockSize];
     private int _blockFill;
 
-    // V48 §5.6.1 — état de session porté par l'objet : un worker de l'ancienne
+    // État de session porté par l'objet : un worker de l'ancienne
     // session ne touche jamais l'état de la suivante.
     // Tampon audio recyclé d'une session à l'autre.
     private float[]? _spareAudio = new float[AudioBufferSamples];
@@ -156,10 +156,10 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// </summary>
     private long _firstSpeechSample = -1;   // PP-8 : échantillon global au premier segment parlé
     private bool _speechSeen;
-    private int _initialSilenceMs = DefaultInitialSilenceTimeoutMs;  // V-P17 : par session
-    private bool _addToHistory = true;           // §7.10 : les instructions partent en Agent, pas en historique
+    private int _initialSilenceMs = DefaultInitialSilenceTimeoutMs;  // Par session
+    private bool _addToHistory = true;           // Les instructions partent en Agent, pas en historique
 
-    // §7.8.3 : métriques RMS de la session, pour le diagnostic du niveau d'entrée
+    // Métriques RMS de la session, pour le diagnostic du niveau d'entrée
     private float _maxRms;
     /// <summary>
     /// Notice shown with the result; each source appends to it with " — " as the separator, e.g. a
@@ -202,7 +202,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// </summary>
     public event Action<SessionResult>? SessionEnded;
 
-    /// <summary>§9.6 : correcteur IA partagé avec l'orchestrateur (session d'instruction, §7.10.3).</summary>
+    /// <summary>Correcteur IA partagé avec l'orchestrateur (session d'instruction).</summary>
     public void AttachAiCorrector(VoxLocal.Services.AiRewriteService corrector)
     {
         _aiCorrector = corrector;
@@ -219,7 +219,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// </summary>
     public long CurrentSessionId => Interlocked.Read(ref _currentSessionId);
 
-    /// <summary>§7.10.6 : session d'instruction active (hors historique).</summary>
+    /// <summary>Session d'instruction active (hors historique).</summary>
     public bool IsInstruction => !_addToHistory;
 
     /// <summary>
@@ -228,12 +228,12 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// </summary>
     public bool IsContinuous { get; private set; }
 
-    /// <param name="targetWindow">Fenêtre cible (mémorisée avant l'ouverture de l'overlay, §6.6.2).</param>
-    /// <param name="initialSilenceTimeoutMs">Délai d'abandon par session (V-P17) ;
+    /// <param name="targetWindow">Fenêtre cible (mémorisée avant l'ouverture de l'overlay).</param>
+    /// <param name="initialSilenceTimeoutMs">Délai d'abandon par session ;
     /// null = délai par défaut (15 s).</param>
-    /// <param name="targetHasTextInput">BF-4 : sonde §7.9.2 capturée à l'appui du raccourci.
+    /// <param name="targetHasTextInput">Sonde capturée à l'appui du raccourci.
     /// Tranchée en fin de dictée — une non-résolution en ~600 ms maintient l'injection.</param>
-    /// <returns>false si la session n'a pas pu démarrer (erreur annoncée, §6.8).</returns>
+    /// <returns>false si la session n'a pas pu démarrer (erreur annoncée).</returns>
     public bool TryStart(IntPtr targetWindow, bool clipboardFallbackIfNoTarget, out string? error,
                          int? initialSilenceTimeoutMs = null, bool forceAutoStop = false,
                          TranscriptionMode? mode = null, Task<bool>? targetHasTextInput = null,
@@ -241,13 +241,13 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     {
         error = null;
 
-        // §5.12/§6.1 : nouvelle session refusée — causes exclusives, avis non technique.
+        // Nouvelle session refusée — causes exclusives, avis non technique.
         error = RefuseNewSession(IsActive, _ctx?.HasLiveWorkers ?? false);
         // The refusal comes before any session field is touched, so a refused call leaves a
         // running or finalizing session intact.
         if (error is not null) return false;
 
-        // §6.7 : le chargement du moteur s'est soldé d'un échec — on le dit au lieu
+        // Le chargement du moteur s'est soldé d'un échec — on le dit au lieu
         // de laisser transcrire en silence.
         if (!_engine.IsLoaded)
         {
@@ -283,7 +283,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         _clipboardFallback = clipboardFallbackIfNoTarget;
         _targetHasTextInput = targetHasTextInput;
         _initialSilenceMs = initialSilenceTimeoutMs ?? DefaultInitialSilenceTimeoutMs;
-        _forceAutoStop = forceAutoStop || continuous;   // V-P11 + §7.10.5
+        _forceAutoStop = forceAutoStop || continuous;
         IsContinuous = continuous;
         _mode = mode ?? _settings.Current.Transcription.DefaultMode;
         // The previous context is retired before it is replaced; its buffer returns to the spare
@@ -335,7 +335,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             return false;
         }
 
-        // V-P10 : mode mémoire réduite = pas de worker partiel
+        // Mode mémoire réduite = pas de worker partiel
         if (_settings.Current.Transcription.ShowPartialText && !_settings.Current.Transcription.LowMemoryMode)
         {
             // The partial thread receives this context explicitly, so it keeps checking the stop
@@ -363,7 +363,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         }
     }
 
-    // V-P10 : décodage partiel périodique du segment en cours (§6.9.1)
+    // Décodage partiel périodique du segment en cours
     private void PartialLoopCore(SessionContext ctx)
     {
         while (!ctx.PartialLoopStop && !ctx.StopRequested)
@@ -438,7 +438,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     internal static bool CanRecycleAudio(bool partialThreadJoined, bool decodeChainCompleted)
         => partialThreadJoined && decodeChainCompleted;
 
-    // §5.12/§6.1 : refus des causes exclusives
+    // Refus des causes exclusives
     internal static string? RefuseNewSession(bool sessionActive, bool previousWorkersInFlight)
     {
         // An active session gives the session-in-progress notice; an inactive one whose previous
@@ -510,7 +510,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     internal static bool ShouldRearmContinuous(bool armed, bool settingEnabled, bool cancelled)
         => armed && settingEnabled && !cancelled;
 
-    /// <summary>Arrêt utilisateur : décode ce qui a été dit (§6.1), ou annule direct si silence.</summary>
+    /// <summary>Arrêt utilisateur : décode ce qui a été dit, ou annule direct si silence.</summary>
     public void RequestStop()
     {
         // With speech, the session is decoded and no notice is added; with no speech, it ends
@@ -520,7 +520,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                    _speechSeen, "arrêt demandé");
     }
 
-    /// <summary>Annulation : rien n'est injecté (§6.1, §6.5). notice vide = avis d'annulation par défaut.</summary>
+    /// <summary>Annulation : rien n'est injecté. notice vide = avis d'annulation par défaut.</summary>
     public void Cancel(string notice = "")
     {
         if (!IsActive) return;
@@ -538,8 +538,8 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// </summary>
     internal static string? AvisAnnulation(string? notice) => notice == "" ? Loc.T("Dictee_Annulee") : notice;
 
-    /// <summary>§6.6.2 : annulation visée par identité de session — une annulation tardive est ignorée.</summary>
-    /// <param name="sessionId">Identité de la session cible capturée à l'armement du clic (§6.6.2).</param>
+    /// <summary>Annulation visée par identité de session — une annulation tardive est ignorée.</summary>
+    /// <param name="sessionId">Identité de la session cible capturée à l'armement du clic.</param>
     public void CancelSession(long sessionId, string notice = "")
     {
         if (CurrentSessionId != sessionId)
@@ -552,8 +552,8 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     }
 
     /// <summary>
-    /// §7.6.6 BF-1 : change la fenêtre cible d'une session en cours.
-    /// BF-4 : la sonde de champ de saisie est retargetée sur la nouvelle cible.
+    /// Change la fenêtre cible d'une session en cours.
+    /// La sonde de champ de saisie est retargetée sur la nouvelle cible.
     /// </summary>
     public void Retarget(IntPtr targetWindow, Task<bool>? targetHasTextInput)
     {
@@ -572,7 +572,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         // Samples that arrive after a stop request are dropped.
         if (ctx is null || ctx.StopRequested) return;
 
-        // §7.8.3 : RMS de la session au moment du pull, pour le diagnostic de niveau
+        // RMS de la session au moment du pull, pour le diagnostic de niveau
         var rms = _capture.RmsLevel;
         if (rms > _maxRms) _maxRms = rms;
 
@@ -679,7 +679,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         return buf;
     }
 
-    // V48 §6.1 — les segments sont décodés l'un après l'autre sur une chaîne de tâches.
+    // Les segments sont décodés l'un après l'autre sur une chaîne de tâches.
     private void QueueSegmentDecode(SessionContext ctx, float[] samples)
     {
         QueueSegmentInto(ctx, _engine, samples, AccumulatedTextChanged, _log);
@@ -746,7 +746,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             return;
         }
 
-        // §7.10.5 : en session continue, le plafond de durée se mesure depuis la première parole.
+        // En session continue, le plafond de durée se mesure depuis la première parole.
         var speechMs = IsContinuous
             ? (ctx.SessionSamples - Math.Max(0, _firstSpeechSample)) * 1000 / 16000
             : elapsedMs;
@@ -786,7 +786,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         // notice.
         if (notice is not null) _endNotice = notice;
 
-        _finalized.Reset();                          // §5.12(v) : avant plus rien
+        _finalized.Reset();                          // Avant plus rien
         // Stops the partial loop and detaches the capture handlers, so no new samples or segments
         // enter the context during finalization.
         ctx.PartialLoopStop = true;
@@ -809,7 +809,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             // The partial thread gets 500 ms to exit; if it does not, the reference is kept and
             // the buffer is not recycled.
             partialJoined = pt is null || pt.Join(500);
-            if (partialJoined) ctx.PartialThread = null;   // §5.12(v) : thread arrêté libère la référence
+            if (partialJoined) ctx.PartialThread = null;   // Thread arrêté libère la référence
             _capture.Stop();
 
             if (decode && !ctx.Cancelled)
@@ -839,7 +839,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             if (IsPartialRecovery(drained, ctx.Cancelled))
             {
                 _log.Warn("File de décodage non drainée après 30 s — " +
-                          "transcription partielle (§5.6.1).");
+                          "transcription partielle.");
                 ctx.MarkPartialRecovery();
                 _endNotice = PartialRecoveryNotice(_endNotice, partial: true);
             }
@@ -850,25 +850,25 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
 
             var text = ctx.Accumulated.Trim();
 
-            // §7.10.5 : en session continue, la durée couvre la dictée, pas l'attente
+            // En session continue, la durée couvre la dictée, pas l'attente
             double audioSeconds =
                 (IsContinuous
                     ? (_speechSeen && _firstSpeechSample >= 0 ? ctx.SessionSamples - _firstSpeechSample : 0)
                     : ctx.SessionSamples) / 16000.0;
 
-            // §7.8.3 : diagnostic du niveau d'entrée
+            // Diagnostic du niveau d'entrée
             var svc = _log;
             svc.Info($"RMS max de la session : {_maxRms:F3} (gain auto ×{_capture.CurrentAgcGain:F1}) — " +
                      $"parole détectée : {(_speechSeen ? "oui" : "non")}");
 
-            // V48 §6.9 : redécodage intégral jusqu'à 20 s d'audio ; au-delà,
+            // Redécodage intégral jusqu'à 20 s d'audio ; au-delà,
             // texte segmenté conservé. L'audio est relu sous le gate.
             if (decode && !ctx.Cancelled && _speechSeen && _firstSpeechSample >= 0)
             {
                 // The span from first speech to the last stored sample is re-decoded in one pass
                 // when it fits within 20 s, and a non-empty result replaces the segmented text.
                 var end2 = Math.Min(ctx.SessionSamples, ctx.AudioBase + ctx.Audio.Length);
-                var firstSpeech = Math.Clamp(_firstSpeechSample, ctx.AudioBase, end2);   // §6.9.1 : bornage par audioBase
+                var firstSpeech = Math.Clamp(_firstSpeechSample, ctx.AudioBase, end2);   // Bornage par audioBase
                 var n = (int)(end2 - firstSpeech);
                 if (n > 0 && n <= FullRedecodeMaxSeconds * 16000)
                 {
@@ -906,7 +906,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                 }
             }
 
-            // §9.6 : correction contextuelle IA — une instruction n'est jamais réécrite
+            // Correction contextuelle IA — une instruction n'est jamais réécrite
             if (text.Length > 0 && !ctx.Cancelled)
                 text = ApplyAiCorrection(text);
 
@@ -917,9 +917,9 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                 {
                     // History is written before delivery, so the text is kept even if the
                     // injection step fails.
-                    if (_addToHistory) _history.Add(text, audioSeconds);    // §7.10.4
+                    if (_addToHistory) _history.Add(text, audioSeconds);
 
-                    // V-P13 + BF-4 : la sonde du champ de saisie n'est consultée que s'il y a une cible.
+                    // La sonde du champ de saisie n'est consultée que s'il y a une cible.
                     if (_targetWindow != IntPtr.Zero && TargetAcceptsText())
                     {
                         _state.TryTransition(AppState.Injecting, "insertion du texte");
@@ -929,13 +929,13 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                         // stays in the clipboard).
                         delivery = report.Outcome == InjectionOutcome.Injected
                             ? TextDelivery.Inserted : TextDelivery.Undelivered;
-                        // Jamais sans avis (§6.6.4) : le texte est dans le presse-papiers.
+                        // Jamais sans avis : le texte est dans le presse-papiers.
                         if (report.UserNotice is not null)
                             _endNotice = _endNotice is null ? report.UserNotice : $"{_endNotice} — {report.UserNotice}";
                     }
                     else if (_clipboardFallback)
                     {
-                        // §6.6.2 : texte dans le presse-papiers quand aucune cible ne le reçoit (§6.6.4)
+                        // Texte dans le presse-papiers quand aucune cible ne le reçoit
                         await _injector.CopyToClipboardAsync(text).ConfigureAwait(false);
                         delivery = TextDelivery.ClipboardOnly;
                         var avis = Loc.T("Dictee_TexteCopieSansCible");
@@ -949,7 +949,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                     ? $"session terminée — {text.Length} caractères, {audioSeconds:F1} s d'audio"
                     : "session terminée — texte vide");
 
-            // §7.9 BF-5 : id de session porté par le résultat
+            // Id de session porté par le résultat
             SessionEnded?.Invoke(new SessionResult(text, audioSeconds, ctx.Cancelled, _endNotice,
                 delivery, _aiCorrected, ctx.Id, ctx.PartialRecovery));
         }
@@ -976,7 +976,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                 }
                 else
                 {
-                    _log.Warn("§5.6.1 : worker attardé — tampon audio laissé à sa session, non recyclé.");
+                    _log.Warn("Worker attardé — tampon audio laissé à sa session, non recyclé.");
                 }
             }
 
@@ -985,13 +985,13 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
 
             if (ctx.HasLiveWorkers)
             {
-                _log.Warn($"§5.6.1 : {ctx.LiveWorkers} worker(s) attardé(s) — session maintenue " +
+                _log.Warn($"{ctx.LiveWorkers} worker(s) attardé(s) — session maintenue " +
                           $"en finalisation, moteur indisponible jusqu'à leur retour.");
             }
             // ReleaseSession is handed to the context to run once its workers have drained; that
             // is where IsActive becomes false, so a late worker keeps the engine reserved.
             ctx.OnWorkersDrained(ReleaseSession);
-            _finalized.Set();                        // §C1
+            _finalized.Set();
         }
     }
 
@@ -1000,11 +1000,11 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     {
         IsActive = false;
         if (ctx.PartialRecovery)
-            _log.Info($"§5.6.1 : worker attardé revenu — session {ctx.Id} libérée, moteur à nouveau disponible.");
+            _log.Info($"Worker attardé revenu — session {ctx.Id} libérée, moteur à nouveau disponible.");
     }
 
     /// <summary>
-    /// §9.6 : correction IA — repli automatique sur le texte brut, jamais une erreur.
+    /// Correction IA — repli automatique sur le texte brut, jamais une erreur.
     /// </summary>
     private string ApplyAiCorrection(string text)
     {
@@ -1043,30 +1043,30 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     }
 
     /// <summary>
-    /// §7.9.2 : sonde du champ de saisie lancée à l'appui du raccourci.
+    /// Sonde du champ de saisie lancée à l'appui du raccourci.
     /// Une non-résolution en ~600 ms maintient l'injection.
     /// </summary>
-    /// <returns>Faux = aucun champ de saisie focalisé : afficher la bulle de note (§7.9).</returns>
+    /// <returns>Faux = aucun champ de saisie focalisé : afficher la bulle de note.</returns>
     private bool TargetAcceptsText()
     {
-        if (_targetHasTextInput is null) return true;   // pas de sonde (§6.6.1)
+        if (_targetHasTextInput is null) return true;   // pas de sonde
         try
         {
             // A probe that is still unresolved after 600 ms, or that throws, counts as accepting
             // text; only a completed false result blocks injection.
             if (!_targetHasTextInput.Wait(TimeSpan.FromMilliseconds(600)))
             {
-                _log.Warn("§7.9.2 : sonde du champ de saisie non résolue — injection maintenue.");
+                _log.Warn("Sonde du champ de saisie non résolue — injection maintenue.");
                 return true;   // maintien sur doute
             }
 
             if (_targetHasTextInput.Result) return true;
-            _log.Info("§7.9.2 : aucun champ de saisie focalisé au démarrage — bulle de note (§7.9).");
+            _log.Info("Aucun champ de saisie focalisé au démarrage — bulle de note.");
             return false;
         }
         catch (Exception ex)
         {
-            _log.Warn($"§7.9.2 : sonde en échec ({ex.GetType().Name}) — injection maintenue.");
+            _log.Warn($"Sonde en échec ({ex.GetType().Name}) — injection maintenue.");
             return true;
         }
     }
@@ -1079,7 +1079,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         // Waits up to 2 s for FinalizeSession to set the event.
         var finalized = _finalized.Wait(TimeSpan.FromSeconds(2));
         if (!finalized)
-            _log.Warn("§C1 : fin de session non terminée après 2 s à la fermeture — libération forcée.");
+            _log.Warn("Fin de session non terminée après 2 s à la fermeture — libération forcée.");
         // The VAD is disposed even if finalization is still running; the gate prevents this from
         // overlapping a VAD call.
         lock (_vadGate)

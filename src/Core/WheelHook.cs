@@ -1,5 +1,5 @@
 /*
- * The global Ctrl+Alt+wheel gesture (§7.21.1): a WH_MOUSE_LL hook that, while the gate says the
+ * The global Ctrl+Alt+wheel gesture: a WH_MOUSE_LL hook that, while the gate says the
  * power wheel applies, turns each wheel event made with Ctrl and Alt held into a WM_APP + 2 message
  * to the hotkey window (wParam = signed delta) and keeps it from scrolling the window below.
  * WheelNotch turns those deltas into whole power steps.
@@ -49,11 +49,11 @@ public sealed class WheelHook : IDisposable
         _hook = Win32.SetWindowsHookEx(Win32.WH_MOUSE_LL, _callback, Win32.GetModuleHandle(null), 0);
         if (_hook == IntPtr.Zero)
         {
-            _log.Warn($"§7.21.1 : installation du hook de molette refusée (erreur {Marshal.GetLastWin32Error()}).");
+            _log.Warn($"Installation du hook de molette refusée (erreur {Marshal.GetLastWin32Error()}).");
             _callback = null;
             return;
         }
-        _log.Info("§7.21.1 : hook de molette globale installé.");
+        _log.Info("Hook de molette globale installé.");
     }
 
     private nint HookCallback(int nCode, nint wParam, nint lParam)

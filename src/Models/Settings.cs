@@ -26,7 +26,7 @@ public sealed class Settings
 
 public sealed class AppearanceSettings
 {
-    /// <summary>Langue de l'interface (§16.2), un code admis par le catalogue.</summary>
+    /// <summary>Langue de l'interface, un code admis par le catalogue.</summary>
     public string Language { get; set; } = "fr";
     /// <summary>« Auto », « Toujours » ou « Jamais ».</summary>
     public string GlassEffects { get; set; } = "Auto";

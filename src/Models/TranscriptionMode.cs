@@ -2,7 +2,7 @@ namespace VoxLocal.Models;
 
 /// <summary>
 /// Post-traitement d'un transcript : dictée ordinaire, ou consigne destinée à une IA
-/// (sessions ouvertes par un agent, §7.3).
+/// (sessions ouvertes par un agent).
 /// </summary>
 public enum TranscriptionMode
 {
