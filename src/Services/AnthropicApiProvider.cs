@@ -305,8 +305,8 @@ public sealed class AnthropicApiProvider : IAiProvider
             // ExtractText returns null when the reply holds no text block. This check comes before
             // the MaxTokens check, so a truncated reply with no text reports an empty response,
             // not a too-long one.
-            var output2 = ExtractText(resp);
-            if (string.IsNullOrWhiteSpace(output2))
+            var reply = ExtractText(resp);
+            if (string.IsNullOrWhiteSpace(reply))
             {
                 _log.Warn($"Retouche IA : réponse vide (stop_reason={resp.StopReason}).");
                 return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_ReponseVide"));
@@ -325,7 +325,7 @@ public sealed class AnthropicApiProvider : IAiProvider
 
             // TryReadOutput yields the final text and its kind. The kind tells the caller whether
             // the result replaces the current text (retouche) or stands apart from it (redaction).
-            if (!AiRewriteService.TryReadOutput(output2, out var cleaned, out var kind))
+            if (!AiRewriteService.TryReadOutput(reply, out var cleaned, out var kind))
             {
                 _log.Warn("Retouche IA : réponse illisible (schéma non respecté).");
                 return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_ReponseInattendue"));
