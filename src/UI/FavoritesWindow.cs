@@ -740,7 +740,7 @@ public partial class FavoritesWindow : Window
             PinOutcome.Pinned => Loc.T("Favoris_Toast_Epingle"),
             PinOutcome.PinnedNotSaved => Loc.F("Favoris_Toast_EpingleSession_Format", _favorites.LastSave.Label),
             PinOutcome.AlreadyPinned => Loc.T("Favoris_Toast_DejaEpingle"),
-            PinOutcome.Full => Loc.F("Favoris_Toast_Pleins_Format", 200),
+            PinOutcome.Full => Loc.F("Favoris_Toast_Pleins_Format", FavoritesService.MaxEntries),
             _ => Loc.T("Favoris_Toast_RienACopier"),
         };
         ShowToast(message);

@@ -1362,7 +1362,7 @@ public partial class NoteBubbleWindow : Window
             PinOutcome.PinnedNotSaved =>
                 Loc.F("Favoris_Toast_EpingleSession_Format", _favorites.LastSave.Label),
             PinOutcome.AlreadyPinned => Loc.T("Favoris_Toast_DejaEpingle"),
-            PinOutcome.Full => Loc.F("Favoris_Toast_Pleins_Format", 200),
+            PinOutcome.Full => Loc.F("Favoris_Toast_Pleins_Format", FavoritesService.MaxEntries),
             _ => Loc.T("Note_Statut_RienAEpingler"),
         };
 

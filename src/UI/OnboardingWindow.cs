@@ -459,13 +459,13 @@ namespace VoxLocal.UI
         {
             // BeginInvoke queues the refresh on the window's dispatcher, so controls are only
             // touched on the UI thread, whichever thread raised the event.
-            Dispatcher.BeginInvoke((Action)RafraichirLesMicros);
+            Dispatcher.BeginInvoke(RafraichirLesMicros);
         }
 
         private void OnCaptureInterrompue(object? sender, EventArgs e)
         {
             // This handler is queued the same way as OnListeDesMicrosChangee, for the same reason.
-            Dispatcher.BeginInvoke((Action)TraiterLaCaptureInterrompue);
+            Dispatcher.BeginInvoke(TraiterLaCaptureInterrompue);
         }
 
         /// <summary>

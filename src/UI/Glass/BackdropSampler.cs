@@ -104,7 +104,7 @@ internal static class BackdropSampler
         try
         {
             if (!Win32.SetWindowDisplayAffinity(hwnd,
-                (uint)(exclude ? Win32.WDA_EXCLUDEFROMCAPTURE : Win32.WDA_NONE)))
+                exclude ? Win32.WDA_EXCLUDEFROMCAPTURE : Win32.WDA_NONE))
             {
                 if (exclude)
                     SupportsLiveCapture = false;

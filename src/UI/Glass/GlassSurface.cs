@@ -803,7 +803,7 @@ public sealed class GlassSurface : SquircleBorder
             (byte)(tint.A * 0.85), (byte)(tint.A * 0.45)));
 
         _rimPen = FrozenPen(
-            Frozen(new SolidColorBrush(Color.FromArgb((byte)46, 0, 0, 0))), 0.75);
+            Frozen(new SolidColorBrush(Color.FromArgb(46, 0, 0, 0))), 0.75);
 
         // The diagonal highlight strengthens with refraction.
         double v = 0.55 + 0.45 * refraction;
