@@ -116,7 +116,7 @@ public static class SelectionCapture
             // Aucune copie de texte : lecture éventuelle de l'image du presse-papiers.
             var image = captureImage
                 ? ClipboardImageReader.Read(sequenceBefore, Win32.GetClipboardSequenceNumber, () => OuvrirImage(log),
-                    1568, 40000000L, 3145728)
+                    ClipboardImageSizingRule.LongSideMax, ClipboardImageSizingRule.InputPixelMax, ClipboardImageReader.MaxBytes)
                 : null;
             return new SelectionCaptureResult(SelectionCaptureStatus.NothingSelected, null,
                 Resources.Loc.T("Selection_AucunTexte")) { Image = image };

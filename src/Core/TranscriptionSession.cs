@@ -57,7 +57,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
 
     // Session continue sans parole : au-delà de 30 s, le tampon est ramené
     // aux dernières 1,5 s pour ne pas croître indéfiniment.
-    private const int StandbyTrimThresholdSamples = 30 * 16000;
+    private const int StandbyTrimThresholdSamples = 30 * AudioCapture.TargetSampleRate;
     /// <summary>
     /// The threshold of 30 s is 480000 samples; the 24000 samples kept are 1.5 s of audio ending at
     /// the current position.
@@ -373,7 +373,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             // decoding.
             long sinceSpeechMs = 0;
             if (_speechSeen && _firstSpeechSample >= 0)
-                sinceSpeechMs = (ctx.SessionSamples - _firstSpeechSample) * 1000 / 16000;
+                sinceSpeechMs = (ctx.SessionSamples - _firstSpeechSample) * 1000 / AudioCapture.TargetSampleRate;
             // PP-9 : < 12 s = config utilisateur, 12-25 s = 1000 ms, au-delà = plus de partiel
             int delay = sinceSpeechMs < 12000
                 ? _settings.Current.Transcription.PartialIntervalMs
@@ -655,7 +655,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             vad.Pop();
             if (!ctx.StopRequested && _speechSeen)
                 _state.TryTransition(AppState.Speaking,
-                    $"segment clos ({padded.Length / 16000.0:F1} s)");
+                    $"segment clos ({padded.Length / (double)AudioCapture.TargetSampleRate:F1} s)");
 
             QueueSegmentDecode(ctx, padded);
         }
@@ -711,7 +711,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         {
             var sw = Stopwatch.StartNew();
             var text = decoder.DecodeFinal(samples);
-            log.Info($"Segment décodé : {samples.Length / 16000.0:F1} s " +
+            log.Info($"Segment décodé : {samples.Length / (double)AudioCapture.TargetSampleRate:F1} s " +
                      $"d'audio → {text.Length} caractères en {sw.ElapsedMilliseconds} ms");
             // Empty text is neither appended nor published.
             if (text.Length == 0) return;
@@ -735,7 +735,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         if (ctx.StopRequested) return;
         // Samples convert to milliseconds as samples * 1000 / 16000; for example, 240000 samples
         // is 15000 ms.
-        var elapsedMs = ctx.SessionSamples * 1000 / 16000;
+        var elapsedMs = ctx.SessionSamples * 1000 / AudioCapture.TargetSampleRate;
 
         if (!_speechSeen)
         {
@@ -748,7 +748,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
 
         // En session continue, le plafond de durée se mesure depuis la première parole.
         var speechMs = IsContinuous
-            ? (ctx.SessionSamples - Math.Max(0, _firstSpeechSample)) * 1000 / 16000
+            ? (ctx.SessionSamples - Math.Max(0, _firstSpeechSample)) * 1000 / AudioCapture.TargetSampleRate
             : elapsedMs;
         // Continuous example: first speech at 160000 with 1040000 samples seen gives 880000
         // samples, which is 55000 ms and ends the session.
@@ -761,7 +761,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             {
                 // Example: with AutoStopSilenceMs at 2000, the session ends once 32000 samples
                 // have arrived after the last speech block.
-                var silenceMs = (ctx.SessionSamples - _lastSpeechSample) * 1000 / 16000;
+                var silenceMs = (ctx.SessionSamples - _lastSpeechSample) * 1000 / AudioCapture.TargetSampleRate;
                 if (silenceMs >= dict.AutoStopSilenceMs) EndSession(null, decode: true, "arrêt automatique (silence)");
             }
         }
@@ -854,12 +854,11 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             double audioSeconds =
                 (IsContinuous
                     ? (_speechSeen && _firstSpeechSample >= 0 ? ctx.SessionSamples - _firstSpeechSample : 0)
-                    : ctx.SessionSamples) / 16000.0;
+                    : ctx.SessionSamples) / (double)AudioCapture.TargetSampleRate;
 
             // Diagnostic du niveau d'entrée
-            var svc = _log;
-            svc.Info($"RMS max de la session : {_maxRms:F3} (gain auto ×{_capture.CurrentAgcGain:F1}) — " +
-                     $"parole détectée : {(_speechSeen ? "oui" : "non")}");
+            _log.Info($"RMS max de la session : {_maxRms:F3} (gain auto ×{_capture.CurrentAgcGain:F1}) — " +
+                      $"parole détectée : {(_speechSeen ? "oui" : "non")}");
 
             // Redécodage intégral jusqu'à 20 s d'audio ; au-delà,
             // texte segmenté conservé. L'audio est relu sous le gate.
@@ -867,10 +866,10 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             {
                 // The span from first speech to the last stored sample is re-decoded in one pass
                 // when it fits within 20 s, and a non-empty result replaces the segmented text.
-                var end2 = Math.Min(ctx.SessionSamples, ctx.AudioBase + ctx.Audio.Length);
-                var firstSpeech = Math.Clamp(_firstSpeechSample, ctx.AudioBase, end2);   // Bornage par audioBase
-                var n = (int)(end2 - firstSpeech);
-                if (n > 0 && n <= FullRedecodeMaxSeconds * 16000)
+                var end = Math.Min(ctx.SessionSamples, ctx.AudioBase + ctx.Audio.Length);
+                var firstSpeech = Math.Clamp(_firstSpeechSample, ctx.AudioBase, end);   // Bornage par audioBase
+                var n = (int)(end - firstSpeech);
+                if (n > 0 && n <= FullRedecodeMaxSeconds * AudioCapture.TargetSampleRate)
                 {
                     try
                     {
@@ -879,9 +878,8 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                         lock (_vadGate) Array.Copy(ctx.Audio, (int)(firstSpeech - ctx.AudioBase), buf, 0, n);
                         var sw = Stopwatch.StartNew();
                         var full = _engine.DecodeFinal(buf);
-                        var log = _log;
-                        log.Info($"Redécodage intégral : {n / 16000.0:F1} s " +
-                                 $"→ {full.Length} caractères en {sw.ElapsedMilliseconds} ms");
+                        _log.Info($"Redécodage intégral : {n / (double)AudioCapture.TargetSampleRate:F1} s " +
+                                  $"→ {full.Length} caractères en {sw.ElapsedMilliseconds} ms");
                         if (full.Length > 0) text = full;
                     }
                     catch (Exception ex)
@@ -901,8 +899,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                 text = TranscriptPostProcessor.Process(text, _mode, _settings.Current, out var report);
                 if (report.HasChanges)
                 {
-                    var svcR = _log;
-                    svcR.Info($"Post-traitement ({_mode}) : {report}.");
+                    _log.Info($"Post-traitement ({_mode}) : {report}.");
                 }
             }
 
