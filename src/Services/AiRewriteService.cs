@@ -399,7 +399,7 @@ public sealed class AiRewriteService
     public Task<AiRewriteResult> TestKeyAsync(string apiKey, string model, CancellationToken ct) =>
         Prestataire.TestKeyAsync(apiKey, model, ct);
 
-    // ---------------- Correcteur de transcription (v1.4) ----------------
+    // ---------------- Correcteur de transcription ----------------
     //
     // Un appel deuxième et distinct, pas une option du premier : il part tout
     // seul, juste après, et son échec ne dit rien à l'utilisateur.
