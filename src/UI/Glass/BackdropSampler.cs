@@ -68,9 +68,9 @@ internal static class BackdropSampler
             BoxBlur(pixels, sampleW, sampleH);
             var luma = Saturate(pixels);
 
-            var source_ = BitmapSource.Create(sampleW, sampleH, 96, 96,
+            var image = BitmapSource.Create(sampleW, sampleH, 96, 96,
                 PixelFormats.Bgra32, null, pixels, sampleW * 4);
-            source_.Freeze();
+            image.Freeze();
 
             // This is the screen-pixel margin in surface units, so the image overhangs the
             // surface: 36*300/450 = 24 gives a placement of (-24, -24, 348, 168).
@@ -78,7 +78,7 @@ internal static class BackdropSampler
             var dy = OsBleed * surface.ActualHeight / screenH;
             var placement = new Rect(-dx, -dy,
                 surface.ActualWidth + 2 * dx, surface.ActualHeight + 2 * dy);
-            return new BackdropCapture(source_, placement,
+            return new BackdropCapture(image, placement,
                 new Size(surface.ActualWidth, surface.ActualHeight), luma);
         }
         catch (Exception)

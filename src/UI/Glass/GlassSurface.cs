@@ -869,13 +869,13 @@ public sealed class GlassSurface : SquircleBorder
         _backdropBrush = LensBrush(backdrop, size, 1, 0);
 
         // Two half-band rings, each centred on its own inset path so they meet without a gap.
-        double band2 = band / 2;
-        _outerLensInset = band2 / 2;
-        _innerLensInset = band2 + band2 / 2;
+        double halfBand = band / 2;
+        _outerLensInset = halfBand / 2;
+        _innerLensInset = halfBand + halfBand / 2;
         // The outer ring is magnified more, e.g. 1.3 at full refraction against 1.12 for the inner
         // ring.
-        _outerLensPen = FrozenPen(LensBrush(backdrop, size, 1 + .30 * refraction, _outerLensInset), band2);
-        _innerLensPen = FrozenPen(LensBrush(backdrop, size, 1 + .12 * refraction, _innerLensInset), band2);
+        _outerLensPen = FrozenPen(LensBrush(backdrop, size, 1 + .30 * refraction, _outerLensInset), halfBand);
+        _innerLensPen = FrozenPen(LensBrush(backdrop, size, 1 + .12 * refraction, _innerLensInset), halfBand);
     }
 
     /// <summary>
