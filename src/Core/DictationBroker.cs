@@ -307,7 +307,7 @@ public sealed class EscapeHook : IDisposable
 }
 
 /// <summary>
-/// Sonde d'état du champ de saisie (UI Automation, v1.3).
+/// Sonde d'état du champ de saisie (UI Automation).
 ///
 /// Un seul appel synchrone, borné à <see cref="TimeoutMs"/> : un appel UIA sur une application
 /// sollicitée en thread graphique peut ne pas revenir. La sonde n'écrit rien et ne journalise aucune

@@ -299,7 +299,7 @@ public sealed class HotkeyManager : IDisposable
         _ => "Hotkey_Nom_Autre",
     };
 
-    /// <summary>Le journal reste en langue d'origine (NFR-010) : jamais de clé d'UI.</summary>
+    /// <summary>Le journal reste en langue d'origine : jamais de clé d'UI.</summary>
     private static string NomPourLeJournal(int id) => id switch
     {
         DictationId => "la dictée",

@@ -154,7 +154,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
     /// Stays -1 until speech is seen; the partial loop, the continuous-mode duration cap and the
     /// full re-decode all test it before use.
     /// </summary>
-    private long _firstSpeechSample = -1;   // PP-8 : échantillon global au premier segment parlé
+    private long _firstSpeechSample = -1;   // Échantillon global au premier segment parlé
     private bool _speechSeen;
     private int _initialSilenceMs = DefaultInitialSilenceTimeoutMs;  // Par session
     private bool _addToHistory = true;           // Les instructions partent en Agent, pas en historique
@@ -342,7 +342,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             // flags of its own session even after a new session replaces _ctx.
             var thread = new Thread(() => PartialLoop(ctx)) { IsBackground = true, Priority = ThreadPriority.BelowNormal, Name = "VoxLocal.Partials" };
             ctx.PartialThread = thread;
-            ctx.EnterWorker();   // SL-P2 : le worker est dans le total sitôt démarré
+            ctx.EnterWorker();   // Le worker est dans le total sitôt démarré
             thread.Start();
         }
 
@@ -419,7 +419,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         }
     }
 
-    // R-P-9 : une publication en vol ne peut pas rattraper le stop (racine R-P-1).
+    // Une publication en vol ne peut pas rattraper le stop.
     internal static void DecodePartialInto(SessionContext ctx, ISpeechDecoder decoder,
                                            float[] chunk, Action<string, string>? publish)
     {
@@ -568,7 +568,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
 
     private void OnSamples(float[] buffer, int count)
     {
-        var ctx = _ctx;                              // R-P-8 : snapshot — Dispose peut poser null
+        var ctx = _ctx;                              // Snapshot — Dispose peut poser null
         // Samples that arrive after a stop request are dropped.
         if (ctx is null || ctx.StopRequested) return;
 
@@ -612,7 +612,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
                         if (!_speechSeen)
                         {
                             _speechSeen = true;
-                            // PP-8 : 8 000 échantillons (500 ms) d'amorce avant la détection
+                            // 8 000 échantillons (500 ms) d'amorce avant la détection
                             _firstSpeechSample = Math.Max(0, ctx.SessionSamples + (i + 1) - 8000);
                             // Partials of the first segment start at this pre-rolled index; e.g. a
                             // detection ending at sample 5512 gives max(0, -2488) = 0.
@@ -992,7 +992,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
         }
     }
 
-    // SL-P1 : la session se libère quand tous ses workers sont revenus.
+    // La session se libère quand tous ses workers sont revenus.
     private void ReleaseSession(SessionContext ctx)
     {
         IsActive = false;
