@@ -590,7 +590,7 @@ public sealed class OpenAiCompatProvider : IAiProvider
         if (!AiRewriteService.IsPlausibleCorrection(text, output))
         {
             _log.Warn($"Correction IA écartée : {text.Length} → {output.Length} caractères, " +
-                      $"ce n'est plus une correction.");
+                      "ce n'est plus une correction.");
             return new AiRewriteResult(AiRewriteStatus.Failed, null, Loc.T("Ia_CorrectionEcartee"), AiOutputKind.Rewrite, false);
         }
 
