@@ -184,7 +184,7 @@ public sealed class OnboardingHotkey
         // Resolu is set only on this path, and nothing in this class resets it.
         Resolu = true;
         MessageDErreur = null;
-        _log.Info($"Parcours, écran ③ : raccourci de remplacement retenu " +
+        _log.Info("Parcours, écran ③ : raccourci de remplacement retenu " +
                   $"(modificateurs=0x{modificateurs:X}, vk=0x{toucheVirtuelle:X}).");
         return new RemplacementDeTouche(true, ecriture, null);
     }

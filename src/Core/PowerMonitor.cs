@@ -24,7 +24,7 @@ public sealed class PowerMonitor : IDisposable
         _registration = RegisterSuspendResumeNotification(messageWindow, 0u);
         if (_registration == IntPtr.Zero)
         {
-            _log.Warn($"RegisterSuspendResumeNotification a échoué — la reprise après veille ne sera pas détectée.");
+            _log.Warn("RegisterSuspendResumeNotification a échoué — la reprise après veille ne sera pas détectée.");
             return;
         }
 

@@ -983,7 +983,7 @@ public sealed class TranscriptionSession : IDisposable, IDictationSession, IEcou
             if (ctx.HasLiveWorkers)
             {
                 _log.Warn($"{ctx.LiveWorkers} worker(s) attardé(s) — session maintenue " +
-                          $"en finalisation, moteur indisponible jusqu'à leur retour.");
+                          "en finalisation, moteur indisponible jusqu'à leur retour.");
             }
             // ReleaseSession is handed to the context to run once its workers have drained; that
             // is where IsActive becomes false, so a late worker keeps the engine reserved.
