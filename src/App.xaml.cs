@@ -315,16 +315,16 @@ public partial class App : System.Windows.Application
             // Onboarding in progress: its screens take the chord, dictation and retouch must
             // wait their turn.
             if (_parcours is not null) { _parcours.SignalerAppui(id); return; }
-            // The ids map to actions here: 40961 to dictation, 40962 to selection rewrite, 40963
-            // to continuous mode. Registration below, the onboarding screens and the settings
+            // The ids map to actions here: dictation, selection rewrite and continuous mode.
+            // Registration below, the onboarding screens and the settings
             // window's close handler use the same ids.
-            if (id == 40961) ToggleDictation();
-            else if (id == 40962) StartSelectionRewrite();
-            else if (id == 40963) ToggleContinuous();
+            if (id == HotkeyManager.DictationId) ToggleDictation();
+            else if (id == HotkeyManager.SelectionRewriteId) StartSelectionRewrite();
+            else if (id == HotkeyManager.ContinuousId) ToggleContinuous();
         };
         // A refusal leaves dictation without a hotkey, but startup goes on. The conflict text is
         // kept so the onboarding hotkey screen can show it if onboarding opens.
-        if (!_hotkeys.TryRegister(40961, _settings.Current.Hotkey.Modifiers, _settings.Current.Hotkey.VirtualKey, out var initialHotkey))
+        if (!_hotkeys.TryRegister(HotkeyManager.DictationId, _settings.Current.Hotkey.Modifiers, _settings.Current.Hotkey.VirtualKey, out var initialHotkey))
         {
             _conflitDeRaccourciAuDemarrage = initialHotkey;
             // A first launch leaves the message to the onboarding, which shows it on its hotkey screen.
@@ -343,9 +343,9 @@ public partial class App : System.Windows.Application
         if (_settings.Current.SelectionRewrite.Enabled)
         {
             var srHotkey = _settings.Current.SelectionRewrite.Hotkey;
-            // Uses id 40962, the id the HotkeyPressed handler routes to StartSelectionRewrite. A
+            // Uses SelectionRewriteId, the id the HotkeyPressed handler routes to StartSelectionRewrite. A
             // refusal is only notified, and the rest of startup continues.
-            if (!_hotkeys.TryRegister(40962,
+            if (!_hotkeys.TryRegister(HotkeyManager.SelectionRewriteId,
                     srHotkey.Modifiers, srHotkey.VirtualKey, out var srError))
                 ShowTrayNotification(Loc.F("App_Notif_RetoucheSelection_Format", srError));
         }
@@ -353,9 +353,9 @@ public partial class App : System.Windows.Application
         if (_settings.Current.Transcription.ContinuousEnabled)
         {
             var contHotkey = _settings.Current.Transcription.ContinuousHotkey;
-            // Uses id 40963. The settings window's close handler registers or unregisters this
+            // Uses ContinuousId. The settings window's close handler registers or unregisters this
             // same id again whenever the continuous setting changes.
-            if (!_hotkeys.TryRegister(40963,
+            if (!_hotkeys.TryRegister(HotkeyManager.ContinuousId,
                     contHotkey.Modifiers, contHotkey.VirtualKey, out var contError))
                 ShowTrayNotification(Loc.F("App_Notif_DicteeContinue_Format", contError));
         }
@@ -795,9 +795,9 @@ public partial class App : System.Windows.Application
     private bool ActiverLaRetoucheDeSelection()
     {
         var modeRetouche = _settings!.Current.SelectionRewrite.Hotkey;
-        // Uses the same id 40962 as the startup registration, so a success here makes the rewrite
+        // Uses the same SelectionRewriteId as the startup registration, so a success here makes the rewrite
         // hotkey live at once.
-        if (_hotkeys!.TryRegister(40962,
+        if (_hotkeys!.TryRegister(HotkeyManager.SelectionRewriteId,
                 modeRetouche.Modifiers, modeRetouche.VirtualKey, out var retoucheError))
             return true;
 
@@ -848,7 +848,7 @@ public partial class App : System.Windows.Application
     /// Essaie d'enregistrer le raccourci de dictée ; refusé = false et l'écran dit pourquoi.
     /// </summary>
     private bool EssayerDEnregistrerLeRaccourci(uint modificateurs, uint toucheVirtuelle, out string erreur)
-        => _hotkeys!.TryRegister(40961, modificateurs, toucheVirtuelle, out erreur);
+        => _hotkeys!.TryRegister(HotkeyManager.DictationId, modificateurs, toucheVirtuelle, out erreur);
 
     private void DemarrerLeChargementDuMoteur()
     {
@@ -1608,14 +1608,14 @@ public partial class App : System.Windows.Application
             if (_settings!.Current.Transcription.ContinuousEnabled)
             {
                 var contHotkey = _settings.Current.Transcription.ContinuousHotkey;
-                if (!_hotkeys!.TryRegister(40963, contHotkey.Modifiers, contHotkey.VirtualKey, out var contError))
+                if (!_hotkeys!.TryRegister(HotkeyManager.ContinuousId, contHotkey.Modifiers, contHotkey.VirtualKey, out var contError))
                     ShowTrayNotification(Loc.F("App_Notif_DicteeContinue_Format", contError));
             }
             else
             {
                 // Turning continuous mode off removes its hotkey, disarms it and cancels a live
                 // session.
-                _hotkeys!.Unregister(40963);
+                _hotkeys!.Unregister(HotkeyManager.ContinuousId);
                 if (_continuousArmed)
                 {
                     _continuousArmed = false;
