@@ -19,9 +19,6 @@ namespace VoxLocal.UI;
 
 public sealed class SettingsWindow : Window
 {
-    private const int DictationHotkeyId = 40961;
-    private const int SelectionHotkeyId = 40962;
-
     private readonly Logger _log;
     private readonly SettingsService _settings;
     private readonly AudioDeviceManager _devices;
@@ -127,17 +124,17 @@ public sealed class SettingsWindow : Window
         Number(Loc.T("App_Reglages_Micro_Silence"), current.Audio.SilenceDurationMs, v => current.Audio.SilenceDurationMs = v);
 
         Section(Loc.T("App_Reglages_Raccourcis"));
-        Hotkey(Loc.T("Hotkey_Nom_Dictee"), current.Hotkey, () => DictationHotkeyId);
+        Hotkey(Loc.T("Hotkey_Nom_Dictee"), current.Hotkey, () => HotkeyManager.DictationId);
         Check(Loc.T("App_Reglages_Retouche"), current.SelectionRewrite.Enabled, v =>
         {
             current.SelectionRewrite.Enabled = v;
             var hotkey = current.SelectionRewrite.Hotkey;
-            if (!v) _hotkeys.Unregister(SelectionHotkeyId);
-            else if (!_hotkeys.TryRegister(SelectionHotkeyId, hotkey.Modifiers, hotkey.VirtualKey, out var error))
+            if (!v) _hotkeys.Unregister(HotkeyManager.SelectionRewriteId);
+            else if (!_hotkeys.TryRegister(HotkeyManager.SelectionRewriteId, hotkey.Modifiers, hotkey.VirtualKey, out var error))
                 _status.Text = error ?? Loc.T("Hotkey_DejaPris");
         });
         Hotkey(Loc.T("Hotkey_Nom_Retouche"), current.SelectionRewrite.Hotkey,
-            () => current.SelectionRewrite.Enabled ? SelectionHotkeyId : null);
+            () => current.SelectionRewrite.Enabled ? HotkeyManager.SelectionRewriteId : null);
         Check(Loc.T("App_Reglages_Retouche_Question"), current.SelectionRewrite.AskWhenNoSelection, v => current.SelectionRewrite.AskWhenNoSelection = v);
         Check(Loc.T("App_Reglages_Continue"), current.Transcription.ContinuousEnabled, v => current.Transcription.ContinuousEnabled = v);
         // Registered by App when the window closes.
@@ -303,7 +300,7 @@ public sealed class SettingsWindow : Window
             hotkey.VirtualKey = virtualKey;
             hotkey.Display = display;
             _log.Info($"Paramètres : raccourci « {label} » changé en {display}.");
-            if (registered == DictationHotkeyId) _hotkeyChanged();
+            if (registered == HotkeyManager.DictationId) _hotkeyChanged();
             _status.Text = Loc.F("App_Reglages_Raccourci_Format", label, display);
         };
         _panel.Children.Add(recorder);
