@@ -42,7 +42,7 @@ public static class CtrlTap
     public static (CtrlTapState State, bool Fired) Feed(CtrlTapState state, int virtualKey, bool isKeyUp, long ticks)
     {
         // The generic, left and right Ctrl virtual-key codes all count as Ctrl.
-        bool isCtrl = virtualKey is 0x11 or 0xA2 or 0xA3;
+        bool isCtrl = virtualKey is Win32.VK_CONTROL or 0xA2 or 0xA3;
 
         if (!isCtrl)
         {

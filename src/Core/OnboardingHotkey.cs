@@ -39,7 +39,7 @@ public sealed class OnboardingHotkey
     /// Incoming hotkey identifiers are compared against this value in EstLAppuiAttendu, and Appuyer
     /// ignores any other identifier.
     /// </summary>
-    private const int IdentifiantDeDictee = 0xA001;
+    private const int IdentifiantDeDictee = HotkeyManager.DictationId;
 
     private readonly SettingsService _reglages;
     private readonly Logger _log;

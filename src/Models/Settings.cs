@@ -2,6 +2,8 @@
  * The settings root, saved as settings.json by SettingsService, and the sections that have no file
  * of their own. Defaults are those a first start needs.
  */
+using VoxLocal.Native;
+
 namespace VoxLocal.Models;
 
 public sealed class Settings
@@ -43,11 +45,11 @@ public sealed class HotkeySettings
     public string Display { get; set; } = "";
 
     /// <summary>Dictée : Ctrl+Maj+Espace.</summary>
-    public static HotkeySettings CreateDefault() => new() { Modifiers = 0x2 | 0x4, VirtualKey = 0x20, Display = "Ctrl+Maj+Espace" };
+    public static HotkeySettings CreateDefault() => new() { Modifiers = Win32.MOD_CONTROL | Win32.MOD_SHIFT, VirtualKey = 0x20, Display = "Ctrl+Maj+Espace" };
     /// <summary>Retouche de la sélection : Ctrl+Maj+R.</summary>
-    public static HotkeySettings CreateSelectionDefault() => new() { Modifiers = 0x2 | 0x4, VirtualKey = 0x52, Display = "Ctrl+Maj+R" };
+    public static HotkeySettings CreateSelectionDefault() => new() { Modifiers = Win32.MOD_CONTROL | Win32.MOD_SHIFT, VirtualKey = 0x52, Display = "Ctrl+Maj+R" };
     /// <summary>Dictée continue : Ctrl+Maj+D.</summary>
-    public static HotkeySettings CreateContinuousDefault() => new() { Modifiers = 0x2 | 0x4, VirtualKey = 0x44, Display = "Ctrl+Maj+D" };
+    public static HotkeySettings CreateContinuousDefault() => new() { Modifiers = Win32.MOD_CONTROL | Win32.MOD_SHIFT, VirtualKey = 0x44, Display = "Ctrl+Maj+D" };
 }
 
 public sealed class SelectionRewriteSettings
