@@ -648,8 +648,8 @@ public partial class App : System.Windows.Application
         // The step comes from saved settings, so reopening the app resumes where the last run left
         // off.
         var etape = _settings!.Current.Onboarding.Step;
-        _log!.Info($"Premier lancement — parcours d'accueil, reprise à l'étape {etape} " +
-                   $" ; modèle déjà présent : {modelePresent}.");
+        _log!.Info($"Premier lancement — parcours d'accueil, reprise à l'étape {etape} ; " +
+                   $"modèle déjà présent : {modelePresent}.");
         // L'écran ⑦ n'est qu'une vue sur la tâche d'installation — le fermer ne l'arrête pas.
         var telechargement = new OnboardingDownload(_log, (phase, pourcentage, jeton) =>
                 _downloader!.DownloadAndInstallAsync(phase, pourcentage, jeton),
