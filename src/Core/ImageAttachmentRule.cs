@@ -7,7 +7,7 @@
  */
 namespace VoxLocal.Core;
 
-/// <summary>Décision pure de la règle.</summary>
+/// <summary>Décision pure de la règle du presse-papier vers l'image.</summary>
 internal readonly record struct ImageAttachmentContext(
     bool AttachImages, bool ConsentGiven, bool AskWhenNoSelection, bool SupportsImages)
 {
